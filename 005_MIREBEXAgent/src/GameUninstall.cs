@@ -52,7 +52,7 @@ internal static class GameUninstall
     };
 
     /// <summary>How this game would be removed, or nothing when there is no safe way.</summary>
-    public static Plan? Find(GameInstall game, IGameRegistry registry) => Find(game, new(() => Entries(registry)));
+    public static Plan? Find(GameInstall game, IGameRegistry registry) => Find(game, new Lazy<List<UninstallEntry>>(() => Entries(registry)));
 
     /// <summary>Decides the way from entries that are only read when the answer needs them.</summary>
     internal static Plan? Find(GameInstall game, Lazy<List<UninstallEntry>> entries)

@@ -2,7 +2,6 @@
 
 namespace MIREBEX.Agent.Estate;
 
-using System.CommandLine;
 using System.Diagnostics;
 using System.Globalization;
 using System.Net.WebSockets;
@@ -10,7 +9,6 @@ using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Http;
-using MIREBEX.Net;
 
 /// <summary>
 /// What you do when this PC borrows <b>another PC's</b> NPU, over the encrypted link (the
