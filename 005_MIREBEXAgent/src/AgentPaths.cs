@@ -4,7 +4,7 @@ namespace MIREBEX.Agent;
 internal static class AgentPaths
 {
     /// <summary>%LOCALAPPDATA%\Talvevo: the reports, notes and log of this account's agent.</summary>
-    public static string Home => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Talvevo");
+    public static string Home => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "Talvevo");
 
     public static string LogFile => Path.Combine(Home, "talvevo.log");
 
