@@ -29,6 +29,8 @@ function Log([string]$text) {
 # Times go to the files as ISO 8601 UTC, as the agent reads them; Windows PowerShell reads them back as text.
 function Utc([datetime]$t) { $t.ToUniversalTime().ToString('o') }
 function When($text) {
+    # PowerShell 7 reads them back as times already.
+    if ($text -is [datetime]) { return $text.ToUniversalTime() }
     if ($text) { [datetime]::Parse($text, [Globalization.CultureInfo]::InvariantCulture, [Globalization.DateTimeStyles]::RoundtripKind).ToUniversalTime() }
 }
 

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Runtime.InteropServices;
 using MIREBEX.Agent;
 
 namespace Agent.Tests;
@@ -61,6 +62,9 @@ public sealed class VerbTests : IDisposable
         Assert.StartsWith("usage: mirebex", said.ToString());
     }
 
+    [DllImport("libc", SetLastError = true)]
+    private static extern int kill(int pid, int signal);
+
     [Fact]
     public void WithNoVerbTheAgentRunsUntilCtrlC()
     {
@@ -71,7 +75,7 @@ public sealed class VerbTests : IDisposable
         Assert.StartsWith("Talvevo's agent is running", agent.StandardOutput.ReadLine());
         Thread.Sleep(500);
         Assert.False(agent.HasExited);
-        Process.Start("kill", ["-INT", agent.Id.ToString()])!.WaitForExit();
+        Assert.Equal(0, kill(agent.Id, 2)); // SIGINT: what Ctrl+C sends
         Assert.True(agent.WaitForExit(10_000));
         Assert.Equal(0, agent.ExitCode);
     }
