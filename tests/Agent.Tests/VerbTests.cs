@@ -22,14 +22,21 @@ public sealed class VerbTests : IDisposable
         finally { Console.SetOut(was); }
     }
 
+    // Both first ask Windows whether this run is elevated, which only Windows can answer.
     [Fact]
-    public void DevdrivesOnAndOffGoToTurnOnAndTurnOffWhichNeedWindowsToAskForRights()
+    public void DevdrivesOnGoesToTurnOn()
     {
         var on = Record.Exception(() => Run("devdrives", "--on", "--user", "S-1-5-21-1-2-3-1001", "--disk", @"D:\dev.vhdx"));
         Assert.IsType<PlatformNotSupportedException>(on);
         Assert.Contains("DevDrives.TurnOn", on.StackTrace);
+    }
+
+    [Fact]
+    public void DevdrivesOffGoesToTurnOff()
+    {
         var off = Record.Exception(() => Run("devdrives", "--off"));
-        Assert.Contains("DevDrives.TurnOff", off!.StackTrace);
+        Assert.IsType<PlatformNotSupportedException>(off);
+        Assert.Contains("DevDrives.TurnOff", off.StackTrace);
     }
 
     [Fact]
