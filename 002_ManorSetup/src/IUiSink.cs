@@ -8,6 +8,7 @@ internal interface IUiSink
     void Line(string text);
     bool Ask(string question, bool yes);
 
+#if NET
     /// <summary>
     /// Default bodies make Failed and Hiring optional for a sink.
     /// </summary>
@@ -18,4 +19,5 @@ internal interface IUiSink
     public void Hiring(IReadOnlyList<(string Name, string Via)> hires)
     {
     }
+#endif
 }

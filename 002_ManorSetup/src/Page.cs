@@ -84,7 +84,7 @@ internal static class Page
     public static async Task<string?> EnsureUpAsync(Places p, IMachine m, TimeSpan wait)
     {
         var port = Port(p);
-        if (await m.PingAsync(port) == Answer.Up) return null;
+        if (await m.PingAsync(port) == PageAnswer.Up) return null;
         var task = Task(p);
         var (run, reason) = m.Query(RealMachine.Schtasks, ["/Run", "/TN", task]);
         if (run != 0 && TaskNames.IsOwn(OldTask, m))
@@ -97,7 +97,7 @@ internal static class Page
         while (DateTime.UtcNow < until)
         {
             await m.Wait(TimeSpan.FromMilliseconds(500));
-            if (await m.PingAsync(port) == Answer.Up) return null;
+            if (await m.PingAsync(port) == PageAnswer.Up) return null;
         }
         return $"Castellan's page didn't answer within {wait.TotalSeconds:0} seconds at {Url(port)}."
             + $" Task Scheduler's {task} serves it: see its History there.";
@@ -121,11 +121,11 @@ internal sealed class OpenCommand(Places places, IMachine machine)
         }
         if (!places.ManorInstalled)
         {
-            machine.Tell("Castellan isn't installed on this PC (there's nothing in " + places.App + "). Run Castellan's setup to install it.", warning: true);
+            machine.Tell("Castellan isn't installed on this PC (there's nothing in " + places.App + "). Run Castellan's setup to install it.", problem: true);
             return 1;
         }
         var failed = await Page.EnsureUpAsync(places, machine, TimeSpan.FromSeconds(20));
-        if (failed != null) { machine.Tell(failed, warning: true); return 1; }
+        if (failed != null) { machine.Tell(failed, problem: true); return 1; }
         machine.OpenInBrowser(await Page.OpenAddressAsync(places, machine, Page.Port(places)));
         return 0;
     }

@@ -50,7 +50,7 @@ internal interface IMachine {
     Task<PageAnswer> PingAsync(int port);
     void OpenInBrowser(string url);
     void CreateShortcut(Shortcut s);
-    (string Target, string WorkingDir)? ReadShortcut(string lnk);
+    (string Target, string Arguments)? ReadShortcut(string lnk);
     /// <summary>
     /// the removal is left to run after this process has ended, so the installer can take away
     /// files it is still holding while it runs.

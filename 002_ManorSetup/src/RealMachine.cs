@@ -10,9 +10,6 @@ using Castellan.Launcher;
 
 namespace Manor.Setup;
 
-/// <summary>What the local page says about itself when it is pinged.</summary>
-public enum PageAnswer { None, Ours, Updating }
-
 /// <summary>Talk to the world - the network, a process, the disk. Only ever used by the entrance, where such a thing is actually correct.</summary>
 internal sealed partial class RealMachine : IMachine
 {
@@ -176,7 +173,7 @@ internal sealed partial class RealMachine : IMachine
             // Updating is checked before the status code, so a page that is mid-update is
             // recognised whatever status it sends.
             if (json.TryGetProperty("updating", out var updating) && updating.ValueKind == JsonValueKind.True) return PageAnswer.Updating;
-            return response.IsSuccessStatusCode ? PageAnswer.Ours : PageAnswer.None;
+            return response.IsSuccessStatusCode ? PageAnswer.Up : PageAnswer.None;
         }
         catch (Exception e) when (e is HttpRequestException or TaskCanceledException or JsonException or InvalidOperationException)
         {

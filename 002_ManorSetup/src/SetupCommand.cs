@@ -16,7 +16,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 
 	// The ports a test replaces.
 	public Func<Architecture, NodePin?> PinFor { get; init; } = NodeRuntime.PinFor;
-	public string NodeDist { get; init; } = "https://nodejs.org/dist/v22.23.3/";
+	public string NodeDist { get; init; } = Environment.GetEnvironmentVariable("MANOR_NODE_DIST") ?? "https://nodejs.org/dist/v22.23.3/";
 
 	// Node's zip as this setup carries it for a target, or null when it has to be downloaded.
 	public Func<NodePin, Stream?> CarriedNode { get; init; } = NodeRuntime.Carried;
@@ -58,7 +58,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		ui.Line("");
 
 		// The license's terms: accepted by --accept-terms, left to Castellan's page on a store install, or asked here.
-		ui.Say($"Castellan's license terms ({Terms.Effective}): https://vendor.example/terms, or \"setup.exe terms\" shows them here.");
+		ui.Say($"Castellan's license terms ({Terms.Effective}): {Terms.Url}, or \"setup.exe terms\" shows them here.");
 		if (o.AcceptTerms)
 		{
 			if (!dry) Terms.KeepAccepted(places, version, "--accept-terms");
@@ -179,7 +179,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		var plan = SetupPlan.Make(bundle, places, o.Force, o.Hire, o.DeveloperOptions, o.Use, covers, o.Pace, o.Name, o.ImportFrom, o.ImportName);
 		// The label width is the longest carried or fetched name, so every detail line lines up;
 		// DefaultIfEmpty keeps Max from throwing when nothing is fetched.
-		int width = Math.Max(bundle.All.Max(r => r.ShownName.Length), plan.Fetched.Select(f => f.name.Length).DefaultIfEmpty(0).Max());
+		int width = Math.Max(bundle.All.Max(r => r.ShownName.Length), plan.Fetched.Select(f => f.File.Length).DefaultIfEmpty(0).Max());
 		foreach (var line in plan.Agents.Prepend(plan.Manor)) { var label = line.Release.ShownName.PadRight(width); ui.Detail($"{label}  {line.Text(o.Force, false)}", $"{label}  {line.Text(o.Force, true)}"); }
 		foreach (var (_, name) in plan.Fetched) ui.Detail($"{name.PadRight(width)}  to hire now, downloaded");
 		if (plan.Fetched.Count > 0) ui.Detail("Downloaded with this PC's license, from Castellan's releases.");
@@ -288,7 +288,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 			var marked = Bookmarks.AddEverywhere(places, name, url, dry);
 			if (marked.Count == 0) ui.Detail("No Edge, Chrome, Brave or Vivaldi profiles here: on Castellan's page, Ctrl+D bookmarks it.");
 			foreach (var (_, _, text) in marked) ui.Detail(text);
-			ui.Log("bookmarks: " + (marked.Count == 0 ? "no browsers" : string.Join(", ", marked.Select(m => $"{m.name} {m.result}"))));
+			ui.Log("bookmarks: " + (marked.Count == 0 ? "no browsers" : string.Join(", ", marked.Select(m => $"{m.Browser} {m.Result}"))));
 		}
 
 		ui.Line("");
@@ -352,7 +352,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		{
 			ui.Detail("This PC couldn't sign in with " + how + ": " + refusal.Message);
 			if (refusal.Holders.Count > 0)
-				ui.Detail("The license is on " + List(refusal.Holders) + ". Uninstall Castellan from one of them, which gives its place back, then run the setup again. A PC that's lost or broken: write to support@vendor.example, and we'll free its place.");
+				ui.Detail("The license is on " + List(refusal.Holders.Select(h => h.Name)) + ". Uninstall Castellan from one of them, which gives its place back, then run the setup again. A PC that's lost or broken: write to support@vendor.example, and we'll free its place.");
 			ui.Detail("Nothing was installed.");
 			ui.Log("license: " + refusal.Code);
 			return (held, true);
@@ -468,7 +468,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		string parts = string.Join(", and ", new[]
 		{
 			kept.Count > 0 ? List(kept.Select(p => p.Release.Name)) + " (installed here already)" : "",
-			plan.Hired.Count + plan.Fetched.Count == 0 ? "" : List(plan.Hired.Select(p => p.Release.Name).Concat(plan.Fetched.Select(f => f.name))) + " (hired now)",
+			plan.Hired.Count + plan.Fetched.Count == 0 ? "" : List(plan.Hired.Select(p => p.Release.Name).Concat(plan.Fetched.Select(f => f.File))) + " (hired now)",
 		}.Where(x => x.Length > 0));
 		string what = plan.WithManor ? parts.Length > 0 ? "Castellan, and " + parts : "Castellan" : parts.Length > 0 ? parts : "The staff installed here";
 		ui.Step(plan.WithManor ? what + ", by the installer of the Castellan this setup carries:" : what + ", by the installed Castellan's installer (it is newer than this setup's):");
@@ -481,7 +481,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		// unpacked into stage and run from there.
 		string argv = plan.WithManor ? Path.Combine(stage, "src", "cli.ts") : places.ManorCli;
 		var staff = toInstall.ToDictionary(a => a.Release.Id, a => Path.Combine(places.Unpacked, a.Release.File));
-		var arguments = plan.InstallerArgs(argv: argv, staffZips: staff, offline: places.Sandbox);
+		var arguments = plan.InstallerArgs(cli: argv, files: staff, dryRun: places.Sandbox);
 		if (dry)
 		{
 			ui.Detail($"The releases unpacked in {places.Unpacked}, then:");

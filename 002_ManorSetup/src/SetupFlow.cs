@@ -395,7 +395,7 @@ internal sealed class SetupFlow
         if (bundle == null) return Array.Empty<string>();
         var names = Guide.Staff.Where(h => !h.Carried)
             .ToDictionary(h => h.Id, h => h.Name, StringComparer.OrdinalIgnoreCase);
-        var plan = SetupPlan.Make(bundle, places, Again, ChosenHires, names: names);
+        var plan = SetupPlan.Make(bundle, places, Again, ChosenHires, fetchable: names);
         // Pads every name to the widest release or fetched name so the text columns line up.
         var width = Math.Max(
             bundle.All.Max(r => r.ShownName.Length),

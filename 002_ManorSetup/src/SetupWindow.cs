@@ -8,7 +8,7 @@ namespace Manor.Setup;
 /// Castellan's setup and uninstall, as a window: the flow runs underneath, on a thread of its
 /// own, and every step's line arrives here by way of Ui.ForWindow.
 /// </summary>
-internal sealed class SetupWindow : Form, IUiSink
+internal sealed partial class SetupWindow : Form, IUiSink
 {
     private readonly Places places;
     private readonly Bundle? bundle;

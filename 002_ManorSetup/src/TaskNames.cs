@@ -45,7 +45,7 @@ internal static class TaskNames
     public static bool IsOwn(string name, IMachine m)
     {
         // A nonzero code covers a task that does not exist, so a missing task is not ours.
-        var (code, xml) = m.Query(RealMachine.Schtasks, "/Query", "/TN", name, "/XML");
+        var (code, xml) = m.Query(RealMachine.Schtasks, ["/Query", "/TN", name, "/XML"]);
         // Ours only where the task is there and runs as this account.
         return code == 0 && Owned(xml, Sid(), Environment.UserDomainName + "\\" + Environment.UserName);
     }

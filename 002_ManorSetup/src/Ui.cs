@@ -154,7 +154,7 @@ internal sealed class Ui
             if (GetConsoleProcessList(new uint[4], 4) != 0) return false;
             // -11 is STD_OUTPUT_HANDLE; null and INVALID_HANDLE_VALUE both mean no output.
             var handle = GetStdHandle(-11);
-            return handle == nint.Zero || handle == new nint(-1);
+            return handle == nint.Zero || handle == (nint)(-1);
         }
         catch (EntryPointNotFoundException) { return false; }
     }
