@@ -71,7 +71,7 @@ internal static class EveryoneInstall
         new()
         {
             Setup = version,
-            At = now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ"),
+            At = now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
 
             /// What isn't given this time keeps the answer the setup before wrote.
             Use = o.Use ?? before?.Use,
@@ -154,7 +154,7 @@ internal static class EveryoneInstall
     /// </summary>
     public static void MarkAccount(Places p, string version) =>
         File.WriteAllText(p.EveryoneAccount,
-            JsonSerializer.Serialize(new { version, at = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") }, Json)
+            JsonSerializer.Serialize(new { version, at = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) }, Json)
                 + "\n");
 
     /// <summary>

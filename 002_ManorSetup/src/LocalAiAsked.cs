@@ -24,7 +24,7 @@ internal static class LocalAiAsked
             // milliseconds.
             var at = System.DateTime.UtcNow;
             System.IO.File.WriteAllText(path,
-                System.Text.Json.JsonSerializer.Serialize(new { at = at.ToString("yyyy-MM-ddTHH:mm:ss.fffZ") }) + "\n");
+                System.Text.Json.JsonSerializer.Serialize(new { at = at.ToString("yyyy-MM-ddTHH:mm:ss.fffZ", System.Globalization.CultureInfo.InvariantCulture) }) + "\n");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { /* best effort */ }
     }

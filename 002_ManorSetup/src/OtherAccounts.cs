@@ -36,7 +36,7 @@ internal static class OtherAccounts
         try
         {
             Directory.CreateDirectory(Dir(p));
-            var entry = new Entry { User = user, Name = name, Profile = p.Profile, Everyone = everyone, At = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ") };
+            var entry = new Entry { User = user, Name = name, Profile = p.Profile, Everyone = everyone, At = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) };
             File.WriteAllText(FileOf(p, user), JsonSerializer.Serialize(entry, Json) + "\n");
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException) { }

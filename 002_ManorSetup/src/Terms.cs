@@ -47,7 +47,7 @@ internal static partial class Terms
             // machine's culture.
             File.WriteAllText(AcceptedFile(places), JsonSerializer.Serialize(new {
                 effective = Effective,
-                accepted = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ"),
+                accepted = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
                 setup,
                 how,
             }) + "\n");

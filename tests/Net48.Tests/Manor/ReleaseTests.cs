@@ -58,6 +58,20 @@ public class ReleaseTests
     }
 
     [Fact]
+    public void DatesWrittenAreGregorianWhateverTheCulture()
+    {
+        var culture = Thread.CurrentThread.CurrentCulture;
+        Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("th-TH");
+        try
+        {
+            var places = Places.InSandbox(Path.Combine(Path.GetTempPath(), "manor-dates-" + Guid.NewGuid().ToString("N")));
+            Assert.Equal("20240501", AppsEntry.Values(places, "1.0.0", 0, new DateTime(2024, 5, 1)).Single(v => v.Name == "InstallDate").Data);
+            Assert.Matches("^20[0-9]{2}-", EveryoneInstall.ChoicesFrom(new Options(), "1.0.0", DateTime.UtcNow).At);
+        }
+        finally { Thread.CurrentThread.CurrentCulture = culture; }
+    }
+
+    [Fact]
     public void TheLicenseKeptHereReadsBackInEitherForm()
     {
         var places = Places.InSandbox(Path.Combine(Path.GetTempPath(), "manor-licence-" + Guid.NewGuid().ToString("N")));
