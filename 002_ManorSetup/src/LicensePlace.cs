@@ -23,8 +23,8 @@ internal static class LicensePlace
         "To give it back later, install Castellan on this PC again and uninstall it once it can reach the Exchequer; "
         + "if this PC is going for good, write to support@licensing.example and we'll free its place.";
 
-    /// <summary>The Exchequer's address: MANOR_EXCHEQUER where it is set, otherwise the constant.</summary>
-    public static string ExchequerBase() => Environment.GetEnvironmentVariable("MANOR_EXCHEQUER") is { Length: > 0 } set ? set.TrimEnd('/') : ExchequerUrl;
+    /// <summary>The Exchequer's address: MANOR_EXCHEQUER_URL where it is set, otherwise the constant.</summary>
+    public static string ExchequerBase() => Environment.GetEnvironmentVariable("MANOR_EXCHEQUER_URL") is { Length: > 0 } set ? set.TrimEnd('/') : ExchequerUrl;
 
     /// <summary>The holder token — the bearer token written to <c>licence.json</c> in the install's home, when there is one.</summary>
     public static string? Token(Places places) => Token(places.Home);
