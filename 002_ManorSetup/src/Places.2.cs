@@ -177,7 +177,8 @@ internal sealed class Places
             Home = string.IsNullOrWhiteSpace(home) ? Path.Combine(profile, ".manor") : Path.GetFullPath(home),
             LocalAppData = env("LOCALAPPDATA") is { Length: > 0 } localAppData ? localAppData : Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
             AppsKey = AppsKeyPath,
-            StartMenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs),
+            // Mono has no Programs folder (""): the profile's, laid out as the sandbox's.
+            StartMenu = Environment.GetFolderPath(Environment.SpecialFolder.Programs) is { Length: > 0 } programs ? programs : Path.Combine(profile, "Start Menu", "Programs"),
             Desktop = Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory),
             ProgramData = env("ProgramData") is { Length: > 0 } programData ? programData : Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
             OwnHome = !string.IsNullOrWhiteSpace(home) };

@@ -7,8 +7,11 @@ tool would: a stand-in, since that tool and the real releases aren't here. Into 
   castellan-1.0.0.zip  Castellan's stand-in (stubs/castellan): release.json, staff.json, roles.json,
                        src/cli.ts (its installer), src/page.js (its page)
   quill-0.4.0.zip, ledger-0.2.1.zip   two staff releases: release.json, src/cli.ts
-Build Manor with -p:ManorBundle=<that folder> to carry it (the files go in as releases/<file>).
-The same sources give the same bytes: the entries' dates and the cards' dates are the commit's.
+  node-v22.23.3-win-x64.zip, node-v22.23.3-win-arm64.zip   Node as the setup carries it beside them
+                       (NodeRuntime.Carried; listed in SHA256SUMS.txt only): node-v22.23.3-win-<arch>/node.exe,
+                       the stand-in stubs/node/node.cs built with mcs (Mono's compiler)
+Manor's build carries that folder when it is .cache/bundle, or with -p:ManorBundle=<folder> (as releases/<file>).
+The same sources give the same bytes, but for node.exe: the entries' dates and the cards' dates are the commit's.
 
     python3 stubs/bundle/make-bundle.py [FOLDER]
 """
@@ -61,10 +64,16 @@ for id, name, version in (("quill", "Quill", "0.4.0"), ("ledger", "Ledger", "0.2
     pack(file, [("release.json", as_json(card(id, name, version))), ("src/cli.ts", source("staff", "cli.ts"))])
     bundle["agents"].append(dict(card(id, name, version), file=file))
 
+node = os.path.join(out, "node.exe")
+subprocess.run(["mcs", "-nologo", "-out:" + node, os.path.join(stubs, "node", "node.cs")], check=True)
+for arch in ("x64", "arm64"):
+    pack(f"node-v22.23.3-win-{arch}.zip", [(f"node-v22.23.3-win-{arch}/node.exe", open(node, "rb").read())])
+os.remove(node)
+
 files = [bundle["manor"]["file"]] + [a["file"] for a in bundle["agents"]]
 with open(os.path.join(out, "bundle.json"), "wb") as f:
     f.write(as_json(bundle))
 with open(os.path.join(out, "SHA256SUMS.txt"), "w", newline="\n") as f:
-    for file in files:
+    for file in files + [f"node-v22.23.3-win-{arch}.zip" for arch in ("x64", "arm64")]:
         f.write(hashlib.sha256(open(os.path.join(out, file), "rb").read()).hexdigest() + "  " + file + "\n")
-print(f"The plain bundle is in {out}: bundle.json, SHA256SUMS.txt, " + ", ".join(files))
+print(f"The plain bundle is in {out}: bundle.json, SHA256SUMS.txt, " + ", ".join(files) + ", and Node's two zips")

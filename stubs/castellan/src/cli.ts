@@ -75,9 +75,10 @@ function readArgs(argv) {
   return a;
 }
 
-// Registers the sign-in task that runs a program on this Node, and starts it.
+// Registers the sign-in task that runs a program on the Node this installer runs on (the setup's
+// <home>/node/node.exe, which here hands on to this machine's node), and starts it.
 function task(name, script, args, dry) {
-  const node = fs.existsSync(path.join(home, "node", "node.exe")) ? path.join(home, "node", "node.exe") : process.execPath;
+  const node = process.execPath;
   const command = [node, script, ...args].map((w) => `"${w}"`).join(" ");
   const tn = `\\${name} (${account()})\\Home page`;
   if (dry) { console.log(`Would register ${tn} to run ${command} at sign-in, and start it.`); return true; }

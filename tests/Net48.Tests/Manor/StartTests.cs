@@ -36,12 +36,13 @@ public class StartTests
     }
 
     [Fact]
-    public void VersionSaysTheSetupsVersionAndThatItCarriesNoReleases()
+    public void VersionSaysTheSetupsVersionAndTheReleasesItCarries()
     {
         var (code, said, _) = Caught(() => Program.Main(["version"]));
         Assert.Equal(0, code);
         Assert.StartsWith("Castellan setup 1.0.0" + Environment.NewLine, said);
-        Assert.Contains("It carries no releases.", said);
+        // The build carries the plain bundle where stubs/bundle/make-bundle.py wrote it (.cache/bundle).
+        Assert.Contains(Bundle.Embedded() is null ? "It carries no releases." : "  Castellan 1.0.0" + Environment.NewLine + "  Quill 0.4.0", said);
     }
 
     [Fact]
