@@ -83,7 +83,7 @@ internal sealed class ExchequerClient
 
         // An empty or missing "message", or a message that is not a string, falls back to the
         // default text.
-        return sent.RootElement.TryGetProperty("message", out JsonElement m) && m.GetString() is { Length: > 0 } said
+        return sent.RootElement.TryGetProperty("message", out JsonElement m) && m.ValueKind == JsonValueKind.String && m.GetString() is { Length: > 0 } said
             ? said
             : "A code is on its way to that email. It works for 10 minutes.";
     }
@@ -348,7 +348,7 @@ internal sealed class ExchequerClient
                 ? e2.GetString()!
                 : "http-" + (int)res.StatusCode;
 
-            string self = parsed is { RootElement.ValueKind: JsonValueKind.Object } root4 && root4.RootElement.TryGetProperty("message", out var m2) && m2.GetString() is { Length: > 0 } said
+            string self = parsed is { RootElement.ValueKind: JsonValueKind.Object } root4 && root4.RootElement.TryGetProperty("message", out var m2) && m2.ValueKind == JsonValueKind.String && m2.GetString() is { Length: > 0 } said
                 ? said
                 : $"The license service answered HTTP {(int)res.StatusCode}. Try again in a minute.";
 
