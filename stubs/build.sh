@@ -3,7 +3,7 @@
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$here/bin"
-gcc -shared -fPIC -O2 -o "$here/bin/libkernel32stub.so" "$here/kernel32/execution_state.c"
+gcc -shared -fPIC -O2 -o "$here/bin/libkernel32stub.so" "$here/kernel32/execution_state.c" "$here/kernel32/console.c"
 # ole32 (COM ShellLink), secur32 and user32: found by Mono on LD_LIBRARY_PATH=stubs/bin.
 gcc -shared -fPIC -O2 -o "$here/bin/libole32.so" "$here/ole32/shelllink.c"
 gcc -shared -fPIC -O2 -o "$here/bin/libsecur32.so" "$here/secur32/username.c"
