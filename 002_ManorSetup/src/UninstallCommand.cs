@@ -67,7 +67,6 @@ internal sealed class UninstallCommand(Places places, IMachine machine, Ui ui, B
             }
         }
 
-        bool ok = failed.Count == 0;
         ui.Step($"Castellan: its own uninstall, from {places.Home}");
         try
         {
@@ -86,8 +85,9 @@ internal sealed class UninstallCommand(Places places, IMachine machine, Ui ui, B
         catch (Exception e) when (e is IOException or UnauthorizedAccessException)
         {
             ui.Failed($"Castellan couldn't be removed: {e.Message}");
-            ok = false;
+            failed.Add("Castellan");
         }
+        bool ok = failed.Count == 0;
 
         if (LicensePlace.Token(places.LicenseHome) is not null)
         {
