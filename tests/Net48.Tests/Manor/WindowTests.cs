@@ -22,14 +22,15 @@ public class WindowTests
     private static string FindRepo(string dir) =>
         File.Exists(Path.Combine(dir, "Castellan.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir)!);
 
-    /// <summary>The window as the start builds it, with the start's run (Program.Run's Command).</summary>
-    private static SetupWindow Window(Places places, Bundle bundle, ExchequerClient exchequer)
+    /// <summary>The window as the start builds it, with the start's run (Program.Run's Command and Uninstall).</summary>
+    private static SetupWindow Window(Places places, Bundle bundle, ExchequerClient exchequer, bool uninstall = false)
     {
         var machine = new RealMachine();
         var self = typeof(Program).Assembly.Location;
-        var window = new SetupWindow(places, bundle, Program.Version, false,
-            (ui, chosen) => new SetupCommand(places, machine, ui, bundle, Program.Version, self, RuntimeInformation.OSArchitecture,
-                RuntimeInformation.ProcessArchitecture, ManorName.ForThisUser()).RunAsync(chosen),
+        var window = new SetupWindow(places, bundle, Program.Version, uninstall,
+            (ui, chosen) => chosen.Verb == Verb.Uninstall ? new UninstallCommand(places, machine, ui, bundle, Program.Version, self).RunAsync(chosen)
+                : new SetupCommand(places, machine, ui, bundle, Program.Version, self, RuntimeInformation.OSArchitecture,
+                    RuntimeInformation.ProcessArchitecture, ManorName.ForThisUser()).RunAsync(chosen),
             exchequer, RuntimeInformation.OSArchitecture);
         window.Show();
         Pump(() => window.IsHandleCreated);
@@ -61,6 +62,13 @@ public class WindowTests
 
     private static string Texts(Control window) => string.Join("\n", Within(window).OfType<TextBox>().Select(b => b.Text));
 
+    /// <summary>Castellan as an earlier setup left it.</summary>
+    private static void Installed(Places places, Bundle bundle)
+    {
+        using var zip = new ZipArchive(bundle.OpenRelease(bundle.Manor));
+        zip.ExtractToDirectory(places.App);
+    }
+
     private static string Sandbox() => Path.Combine(Path.GetTempPath(), "manor-window-" + Guid.NewGuid().ToString("N"));
 
     [Fact]
@@ -72,9 +80,9 @@ public class WindowTests
         var places = Places.InSandbox(folder);
         try
         {
-            // Castellan as an earlier setup left it: this run updates it, so no license, uses or staff pages.
-            using (var zip = new ZipArchive(bundle!.OpenRelease(bundle.Manor))) zip.ExtractToDirectory(places.App);
-            using var window = Window(places, bundle, ExchequerClient.For(new HttpClient()));
+            // This run updates Castellan, so it has no license, uses or staff pages.
+            Installed(places, bundle!);
+            using var window = Window(places, bundle!, ExchequerClient.For(new HttpClient()));
 
             Assert.Equal(SetupWindow.WelcomePage, window.Page);
             Assert.Contains("Castellan is set up here already", window.PageText);
@@ -106,6 +114,30 @@ public class WindowTests
             Assert.Contains("Castellan is set up.", File.ReadAllText(places.SetupLog));
             Click(window, "Close");
             Pump(() => window.IsDisposed || !window.Visible);
+        }
+        finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
+    }
+
+    [Fact]
+    public void TheUninstallWindowsOnePageHandsItsChoiceToTheUninstall()
+    {
+        var bundle = Bundle.Embedded();
+        Assert.NotNull(bundle);
+        var folder = Sandbox();
+        var places = Places.InSandbox(folder);
+        try
+        {
+            Installed(places, bundle!);
+            using var window = Window(places, bundle!, ExchequerClient.For(new HttpClient()), uninstall: true);
+            Assert.Equal("Uninstall Castellan", window.Heading);
+            Assert.False(Within(window).OfType<Button>().Single(b => b.Text == "Back").Visible);
+            Shown<CheckBox>(window, "Keep the settings and data of Castellan and its staff, for a later install").Checked = false;
+            Click(window, "Uninstall");
+            Pump(() => window.Page == SetupWindow.DonePage, 120);
+            Assert.True(window.ExitCode == 0, Texts(window));
+            Assert.Equal("Castellan is uninstalled", window.Heading);
+            Assert.Contains("Their settings and data are gone too.", window.PageText);
+            Assert.False(Directory.Exists(places.Home));
         }
         finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     }
