@@ -62,92 +62,76 @@ public class WindowTests
 
     private static string Texts(Control window) => string.Join("\n", Within(window).OfType<TextBox>().Select(b => b.Text));
 
-    /// <summary>Castellan as an earlier setup left it.</summary>
-    private static void Installed(Places places, Bundle bundle)
-    {
-        using var zip = new ZipArchive(bundle.OpenRelease(bundle.Manor));
-        zip.ExtractToDirectory(places.App);
-    }
-
-    private static string Sandbox() => Path.Combine(Path.GetTempPath(), "manor-window-" + Guid.NewGuid().ToString("N"));
-
-    [Fact]
-    public void AnUpdateWalksFromWelcomeThroughTheTermsAndTheChoiceToTheRunItsStepsAndDone()
+    /// <summary>Runs the test on the embedded bundle in a sandbox of its own, removed after; installed: with Castellan as an earlier setup left it.</summary>
+    private static void InSandbox(bool installed, Action<Places, Bundle> test)
     {
         var bundle = Bundle.Embedded();
         Assert.NotNull(bundle);
-        var folder = Sandbox();
+        var folder = Path.Combine(Path.GetTempPath(), "manor-window-" + Guid.NewGuid().ToString("N"));
         var places = Places.InSandbox(folder);
         try
         {
-            // This run updates Castellan, so it has no license, uses or staff pages.
-            Installed(places, bundle!);
-            using var window = Window(places, bundle!, ExchequerClient.For(new HttpClient()));
-
-            Assert.Equal(SetupWindow.WelcomePage, window.Page);
-            Assert.Contains("Castellan is set up here already", window.PageText);
-            Assert.False(Within(window).OfType<Button>().Single(b => b.Text == "Back").Visible);
-            Click(window, "Next");
-            Assert.Equal(SetupWindow.TermsPage, window.Page);
-            Assert.Equal(Manor.Setup.Terms.Text, window.TermsShown);
-            Click(window, "Next"); // not until the terms are accepted
-            Assert.Equal(SetupWindow.TermsPage, window.Page);
-            Shown<CheckBox>(window, "I accept the license terms").Checked = true;
-            Click(window, "Next");
-            Assert.Equal(SetupWindow.ChoosePage, window.Page);
-            Click(window, "Back");
-            Assert.Equal(SetupWindow.TermsPage, window.Page);
-            Click(window, "Next");
-            Assert.Equal("What to set up", window.Heading);
-            Assert.Contains("Install again what's installed already (to repair it)", window.Checkboxes);
-            Assert.Contains("Castellan", window.PlanText);
-
-            Click(window, "Set up");
-            Assert.Equal(SetupWindow.RunningPage, window.Page);
-            Assert.False(Shown<Button>(window, "Cancel").Enabled);
-            // The flow's steps arrive through the window's IUiSink, numbered there.
-            Pump(() => Texts(window).Contains("1. This PC: Windows on"));
-            Pump(() => window.Page == SetupWindow.DonePage, 300);
-            Assert.True(window.ExitCode == 0, Texts(window));
-            Assert.Equal("Castellan is set up", window.Heading);
-            Assert.Contains("2. Your license, which brings the staff:", Texts(window));
-            Assert.Contains("Castellan is set up.", File.ReadAllText(places.SetupLog));
-            Click(window, "Close");
-            Pump(() => window.IsDisposed || !window.Visible);
+            if (installed) using (var zip = new ZipArchive(bundle!.OpenRelease(bundle.Manor))) zip.ExtractToDirectory(places.App);
+            test(places, bundle!);
         }
         finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
     }
 
     [Fact]
-    public void TheUninstallWindowsOnePageHandsItsChoiceToTheUninstall()
+    public void AnUpdateWalksFromWelcomeThroughTheTermsAndTheChoiceToTheRunItsStepsAndDone() => InSandbox(true, (places, bundle) =>
     {
-        var bundle = Bundle.Embedded();
-        Assert.NotNull(bundle);
-        var folder = Sandbox();
-        var places = Places.InSandbox(folder);
-        try
-        {
-            Installed(places, bundle!);
-            using var window = Window(places, bundle!, ExchequerClient.For(new HttpClient()), uninstall: true);
-            Assert.Equal("Uninstall Castellan", window.Heading);
-            Assert.False(Within(window).OfType<Button>().Single(b => b.Text == "Back").Visible);
-            Shown<CheckBox>(window, "Keep the settings and data of Castellan and its staff, for a later install").Checked = false;
-            Click(window, "Uninstall");
-            Pump(() => window.Page == SetupWindow.DonePage, 120);
-            Assert.True(window.ExitCode == 0, Texts(window));
-            Assert.Equal("Castellan is uninstalled", window.Heading);
-            Assert.Contains("Their settings and data are gone too.", window.PageText);
-            Assert.False(Directory.Exists(places.Home));
-        }
-        finally { if (Directory.Exists(folder)) Directory.Delete(folder, true); }
-    }
+        // This run updates Castellan, so it has no license, uses or staff pages.
+        using var window = Window(places, bundle, ExchequerClient.For(new HttpClient()));
+        Assert.Equal(SetupWindow.WelcomePage, window.Page);
+        Assert.Contains("Castellan is set up here already", window.PageText);
+        Assert.False(Within(window).OfType<Button>().Single(b => b.Text == "Back").Visible);
+        Click(window, "Next");
+        Assert.Equal(SetupWindow.TermsPage, window.Page);
+        Assert.Equal(Manor.Setup.Terms.Text, window.TermsShown);
+        Click(window, "Next"); // not until the terms are accepted
+        Assert.Equal(SetupWindow.TermsPage, window.Page);
+        Shown<CheckBox>(window, "I accept the license terms").Checked = true;
+        Click(window, "Next");
+        Assert.Equal(SetupWindow.ChoosePage, window.Page);
+        Click(window, "Back");
+        Assert.Equal(SetupWindow.TermsPage, window.Page);
+        Click(window, "Next");
+        Assert.Equal("What to set up", window.Heading);
+        Assert.Contains("Install again what's installed already (to repair it)", window.Checkboxes);
+        Assert.Contains("Castellan", window.PlanText);
+
+        Click(window, "Set up");
+        Assert.Equal(SetupWindow.RunningPage, window.Page);
+        Assert.False(Shown<Button>(window, "Cancel").Enabled);
+        // The flow's steps arrive through the window's IUiSink, numbered there.
+        Pump(() => Texts(window).Contains("1. This PC: Windows on"));
+        Pump(() => window.Page == SetupWindow.DonePage, 300);
+        Assert.True(window.ExitCode == 0, Texts(window));
+        Assert.Equal("Castellan is set up", window.Heading);
+        Assert.Contains("2. Your license, which brings the staff:", Texts(window));
+        Assert.Contains("Castellan is set up.", File.ReadAllText(places.SetupLog));
+        Click(window, "Close");
+        Pump(() => window.IsDisposed || !window.Visible);
+    });
+
+    [Fact]
+    public void TheUninstallWindowsOnePageHandsItsChoiceToTheUninstall() => InSandbox(true, (places, bundle) =>
+    {
+        using var window = Window(places, bundle, ExchequerClient.For(new HttpClient()), uninstall: true);
+        Assert.Equal("Uninstall Castellan", window.Heading);
+        Assert.False(Within(window).OfType<Button>().Single(b => b.Text == "Back").Visible);
+        Shown<CheckBox>(window, "Keep the settings and data of Castellan and its staff, for a later install").Checked = false;
+        Click(window, "Uninstall");
+        Pump(() => window.Page == SetupWindow.DonePage, 120);
+        Assert.True(window.ExitCode == 0, Texts(window));
+        Assert.Equal("Castellan is uninstalled", window.Heading);
+        Assert.Contains("Their settings and data are gone too.", window.PageText);
+        Assert.False(Directory.Exists(places.Home));
+    });
 
     [Fact]
     public void TheLicensePageSaysWhyTheLicenceServiceRefusedAndLetsNothingPast()
     {
-        var bundle = Bundle.Embedded();
-        Assert.NotNull(bundle);
-        var folder = Sandbox();
         var free = new TcpListener(IPAddress.Loopback, 0);
         free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
         var asked = new List<string>();
@@ -155,56 +139,55 @@ public class WindowTests
             { WorkingDirectory = Repo, UseShellExecute = false, RedirectStandardError = true })!;
         exchequer.ErrorDataReceived += (_, e) => { if (e.Data is { } line) lock (asked) asked.Add(line); };
         exchequer.BeginErrorReadLine();
+        bool Asked(string route) { lock (asked) return asked.Any(l => l.Contains(route)); }
+        const string refused = "This licence service grants nothing: it refuses every sign-in, code, key and token.";
         try
         {
-            Pump(() => { lock (asked) return asked.Any(l => l.Contains("refusing on")); });
-            using var window = Window(Places.InSandbox(folder), bundle!, new ExchequerClient(new HttpClient(), $"http://127.0.0.1:{port}"));
-            bool Asked(string route) { lock (asked) return asked.Any(l => l.Contains("POST /api/v1/" + route)); }
-            const string refused = "This licence service grants nothing: it refuses every sign-in, code, key and token.";
-            Click(window, "Next");
-            window.Accept(true);
-            Click(window, "Next");
-            Assert.Equal(SetupWindow.LicensePage, window.Page);
-            Assert.False(window.NextEnabled);
+            Pump(() => Asked("refusing on"));
+            InSandbox(false, (places, bundle) =>
+            {
+                using var window = Window(places, bundle, new ExchequerClient(new HttpClient(), $"http://127.0.0.1:{port}"));
+                Click(window, "Next");
+                window.Accept(true);
+                Click(window, "Next");
+                Assert.Equal(SetupWindow.LicensePage, window.Page);
+                Assert.False(window.NextEnabled);
 
-            var email = Beside(window, "Send the code");
-            email.Text = "someone.example.com";
-            Assert.False(Shown<Button>(window, "Send the code").Enabled); // no @, no code
-            email.Text = "someone@example.com";
-            Click(window, "Send the code");
-            Pump(() => window.PageText.Contains(refused));
-            Assert.True(Asked("signin/start"));
+                var email = Beside(window, "Send the code");
+                email.Text = "someone.example.com";
+                Assert.False(Shown<Button>(window, "Send the code").Enabled); // no @, no code
+                email.Text = "someone@example.com";
+                Click(window, "Send the code");
+                Pump(() => window.PageText.Contains(refused));
+                Assert.True(Asked("POST /api/v1/signin/start"));
 
-            // The stand-in never sends a code: the code row is shown as it is once one has gone.
-            typeof(SetupWindow).GetField("codeSent", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
-            window.LicenseChanged();
-            Beside(window, "Sign in").Text = "123 456";
-            int trials = 0;
-            window.ConfirmTrial = () => ++trials > 1; // no at first: nothing is asked of the service
-            Click(window, "Sign in");
-            Assert.False(Asked("signin/verify"));
-            Click(window, "Sign in");
-            Pump(() => Asked("signin/verify") && window.PageText.Contains(refused) && Shown<Button>(window, "Sign in").Enabled);
-            Assert.Equal(2, trials);
+                // The stand-in never sends a code: the code row is shown as it is once one has gone.
+                typeof(SetupWindow).GetField("codeSent", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
+                window.LicenseChanged();
+                Beside(window, "Sign in").Text = "123 456";
+                int trials = 0;
+                window.ConfirmTrial = () => ++trials > 1; // no at first: nothing is asked of the service
+                Click(window, "Sign in");
+                Assert.False(Asked("POST /api/v1/signin/verify"));
+                Click(window, "Sign in");
+                Pump(() => Asked("POST /api/v1/signin/verify") && window.PageText.Contains(refused) && Shown<Button>(window, "Sign in").Enabled);
+                Assert.Equal(2, trials);
 
-            var link = Shown<LinkLabel>(window, "I have a license key");
-            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
-                .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
-            Beside(window, "Enter").Text = "CASTELLAN-AAAAA-BBBBB-CCCCC-DDDDD";
-            Click(window, "Enter");
-            Pump(() => Asked("activate") && Shown<Button>(window, "Enter").Enabled);
-            Assert.Contains(refused, window.PageText);
+                var link = Shown<LinkLabel>(window, "I have a license key");
+                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+                    .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+                Beside(window, "Enter").Text = "CASTELLAN-AAAAA-BBBBB-CCCCC-DDDDD";
+                Click(window, "Enter");
+                Pump(() => Asked("POST /api/v1/activate") && Shown<Button>(window, "Enter").Enabled);
+                Assert.Contains(refused, window.PageText);
 
-            // No license, so Next stays off: nothing that needs one is chosen past this page.
-            Assert.False(window.NextEnabled);
-            Click(window, "Next");
-            Assert.Equal(SetupWindow.LicensePage, window.Page);
-            Assert.Null(LicenseFiles.Read(Places.InSandbox(folder)));
+                // No license, so Next stays off: nothing that needs one is chosen past this page.
+                Assert.False(window.NextEnabled);
+                Click(window, "Next");
+                Assert.Equal(SetupWindow.LicensePage, window.Page);
+                Assert.Null(LicenseFiles.Read(places));
+            });
         }
-        finally
-        {
-            exchequer.Kill();
-            if (Directory.Exists(folder)) Directory.Delete(folder, true);
-        }
+        finally { exchequer.Kill(); }
     }
 }
