@@ -162,7 +162,8 @@ namespace Manor.Setup
 
         extension(Environment)
         {
-            public static string? ProcessPath => Process.GetCurrentProcess().MainModule?.FileName;
+            // The program's own file: under Mono the process's main module is mono itself.
+            public static string? ProcessPath => System.Reflection.Assembly.GetEntryAssembly()?.Location;
             public static int ProcessId => Process.GetCurrentProcess().Id;
         }
 
