@@ -46,7 +46,7 @@ namespace System.Text.RegularExpressions
 
 namespace System.Collections.Generic
 {
-    /// <summary>net48 has no IReadOnlySet; a class with conversions from the sets stands in.</summary>
+    /// <summary>net48 has no IReadOnlySet; a class with a conversion from HashSet stands in.</summary>
     internal sealed class IReadOnlySet<T>(ISet<T> set) : IReadOnlyCollection<T>
     {
         public bool Contains(T item) => set.Contains(item);
@@ -54,7 +54,6 @@ namespace System.Collections.Generic
         public IEnumerator<T> GetEnumerator() => set.GetEnumerator();
         Collections.IEnumerator Collections.IEnumerable.GetEnumerator() => set.GetEnumerator();
         public static implicit operator IReadOnlySet<T>(HashSet<T> s) => new(s);
-        public static implicit operator IReadOnlySet<T>(SortedSet<T> s) => new(s);
     }
 }
 
@@ -66,9 +65,6 @@ namespace System.Threading.Tasks
         private readonly TaskCompletionSource<bool> inner = new(TaskCreationOptions.RunContinuationsAsynchronously);
         public Task Task => inner.Task;
         public bool TrySetResult() => inner.TrySetResult(true);
-        public void SetResult() => inner.SetResult(true);
-        public bool TrySetException(Exception e) => inner.TrySetException(e);
-        public bool TrySetCanceled() => inner.TrySetCanceled();
     }
 }
 
@@ -109,7 +105,6 @@ namespace Manor.Setup
 
         extension(string)
         {
-            public static string Join(char c, IEnumerable<string?> v) => string.Join(c.ToString(), v);
             public static string Join<T>(char c, IEnumerable<T> v) => string.Join(c.ToString(), v);
         }
 
@@ -209,7 +204,6 @@ namespace Manor.Setup
 
         public static void Deconstruct<K, V>(this KeyValuePair<K, V> kv, out K key, out V value) { key = kv.Key; value = kv.Value; }
         public static V GetValueOrDefault<K, V>(this IReadOnlyDictionary<K, V> d, K key, V fallback) => d.TryGetValue(key, out var v) ? v : fallback;
-        public static V GetValueOrDefault<K, V>(this Dictionary<K, V> d, K key, V fallback) where K : notnull => d.TryGetValue(key, out var v) ? v : fallback;
 
         // WinForms of .NET 9/10
         extension(Application)
