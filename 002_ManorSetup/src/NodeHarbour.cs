@@ -61,18 +61,19 @@ namespace Manor.Setup
             var listed = Sums.Parse(await http.GetStringAsync(dist + "SHASUMS256.txt"));
             if (!listed.TryGetValue(pin.Zip, out var sha))
                 throw new InvalidDataException($"{new Uri(dist).Host}'s SHASUMS256.txt has no line for {pin.Zip}, so it can't be checked.");
-            if (OwnSha(pin) is { } own && own != sha)
+            var own = OwnSha(pin);
+            if (own is not null && own != sha)
                 throw new InvalidDataException($"{new Uri(dist).Host}'s SHA-256 for {pin.Zip} isn't the one this setup knows: nothing was unpacked.");
             say($"Downloading {dist}{pin.Zip} ({pin.ZipBytes / 1_000_000} MB)...");
             using var response = await http.GetAsync(dist + pin.Zip, HttpCompletionOption.ResponseHeadersRead);
             response.EnsureSuccessStatusCode();
             using var body = await response.Content.ReadAsStreamAsync();
             var file = await SaveAsync(body, unpacked, pin.Zip, sha);
-            say("Checked against nodejs.org's SHASUMS256.txt" + (OwnSha(pin) is null ? "." : " and this setup's own SHA-256 for it."));
+            say("Checked against nodejs.org's SHASUMS256.txt" + (own is null ? "." : " and this setup's own SHA-256 for it."));
             Unpack(pin, file, nodeDir, say);
         }
 
-        /// <summary>The zip written to the scratch folder and hashed as it is written; a file that doesn't match goes.</summary>
+        /// <summary>The zip written to the scratch folder, then hashed; a file that doesn't match goes.</summary>
         private static async Task<string> SaveAsync(Stream from, string unpacked, string name, string sha)
         {
             Directory.CreateDirectory(unpacked);
