@@ -16,7 +16,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 
 	// The ports a test replaces.
 	public Func<Architecture, NodePin?> PinFor { get; init; } = NodeRuntime.PinFor;
-	public string NodeDist { get; init; } = Environment.GetEnvironmentVariable("MANOR_NODE_DIST") ?? "https://nodejs.org/dist/v22.23.3/";
+	public string NodeDist { get; init; } = "https://nodejs.org/dist/v22.23.3/";
 
 	// Node's zip as this setup carries it for a target, or null when it has to be downloaded.
 	public Func<NodePin, Stream?> CarriedNode { get; init; } = NodeRuntime.Carried;
