@@ -1,7 +1,6 @@
 using System.Diagnostics;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
@@ -16,9 +15,7 @@ namespace Net48.Tests.ManorSetup;
 /// </summary>
 public class SetupTests
 {
-    private static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
-
-    private static string FindRepo(string dir) => File.Exists(Path.Combine(dir, "Castellan.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/'))!);
+    private static readonly string Repo = UninstallTests.Repo;
 
     private static string NewFolder(string what) => Path.Combine(Path.GetTempPath(), $"manor-{what}-{Guid.NewGuid():N}");
 
@@ -106,14 +103,11 @@ public class SetupTests
     [Fact]
     public void AKeyIsAskedOfTheLicenceServiceWhichRefusesAndHiresThatNeedALicenceWait()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
+        int port = UninstallTests.FreePort();
         using var service = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo, "stubs", "exchequer", "server.py")}\" {port}") { UseShellExecute = false, RedirectStandardError = true })!;
         try
         {
-            for (int i = 0; i < 50 && !Listening(port); i++) Thread.Sleep(100);
+            UninstallTests.WaitForPort(port);
             var box = NewFolder("licence");
             var env = Sandbox(box);
             env["MANOR_EXCHEQUER_URL"] = $"http://127.0.0.1:{port}";
@@ -130,12 +124,6 @@ public class SetupTests
             Assert.EndsWith("--dry-run: nothing was changed.", said.TrimEnd());
         }
         finally { service.Kill(); }
-
-        static bool Listening(int port)
-        {
-            try { using var c = new TcpClient("127.0.0.1", port); return true; }
-            catch (SocketException) { return false; }
-        }
     }
 
     [Fact]

@@ -7,7 +7,7 @@ namespace Net48.Tests.ManorSetup;
 public class StartTests
 {
     /// <summary>Runs the start with the console caught: the exit code, what went to standard output and to standard error.</summary>
-    private static (int Code, string Out, string Err) Caught(Func<int> start)
+    internal static (int Code, string Out, string Err) Caught(Func<int> start)
     {
         var (oldOut, oldErr) = (Console.Out, Console.Error);
         var (o, e) = (new StringWriter(), new StringWriter());

@@ -52,12 +52,13 @@ public class UninstallTests : IDisposable
 
     private (int Code, string Said) Run(Options o)
     {
-        var old = Console.Out;
-        var said = new StringWriter();
-        Console.SetOut(said);
-        try { return (Program.Run(o, places, Bundle.Embedded(), Console.Out), said.ToString()); }
-        finally { Console.SetOut(old); }
+        var (code, said, _) = StartTests.Caught(() => Program.Run(o, places, Bundle.Embedded(), Console.Out));
+        return (code, said);
     }
+
+    /// <summary>Places in this sandbox with their home elsewhere, to be refused or not.</summary>
+    private Places At(string home) => new() { Profile = box, Home = home, LocalAppData = places.LocalAppData, AppsKey = places.AppsKey,
+        StartMenu = places.StartMenu, Desktop = places.Desktop, ProgramData = places.ProgramData, Temp = places.Temp, Sandbox = true };
 
     private (int Code, string Said) Run(params string[] args) => Run(Program.Parse(args).Options!);
 
@@ -88,16 +89,11 @@ public class UninstallTests : IDisposable
         Assert.False(Directory.Exists(places.AgentHome("quill")), said);
 
         // A home that isn't verifiably Castellan's: nothing at all is removed.
-        var mine = new Places { Profile = box, Home = Path.Combine(box, "Documents"), LocalAppData = places.LocalAppData, AppsKey = places.AppsKey,
-            StartMenu = places.StartMenu, Desktop = places.Desktop, ProgramData = places.ProgramData, Temp = box, Sandbox = true };
+        var mine = At(Path.Combine(box, "Documents"));
         Put(Path.Combine(mine.App, "src", "cli.ts"));
-        var old = Console.Out;
-        var words = new StringWriter();
-        Console.SetOut(words);
-        try { code = Program.Run(Program.Parse(["uninstall", "--delete", "--yes"]).Options!, mine, null, Console.Out); }
-        finally { Console.SetOut(old); }
+        (code, said, _) = StartTests.Caught(() => Program.Run(Program.Parse(["uninstall", "--delete", "--yes"]).Options!, mine, null, Console.Out));
         Assert.Equal(1, code);
-        Assert.Contains("Nothing was removed: " + mine.Home + " is one of Windows' own folders.", words.ToString());
+        Assert.Contains("Nothing was removed: " + mine.Home + " is one of Windows' own folders.", said);
         Assert.True(File.Exists(mine.ManorCli));
     }
 
@@ -167,8 +163,6 @@ public class UninstallTests : IDisposable
     [Fact]
     public void PurgeRefusalRefusesWhatIsntVerifiablyCastellansHome()
     {
-        Places At(string home) => new() { Profile = box, Home = home, LocalAppData = places.LocalAppData, AppsKey = places.AppsKey,
-            StartMenu = places.StartMenu, Desktop = places.Desktop, ProgramData = places.ProgramData, Temp = places.Temp, Sandbox = true };
         Assert.EndsWith("is a drive's root.", At("/").PurgeRefusal());
         Assert.EndsWith("is your user folder.", At(box + "/").PurgeRefusal());
         Assert.EndsWith("is one of Windows' own folders.", At(Path.Combine(box, "AppData", "Local")).PurgeRefusal());
@@ -195,14 +189,14 @@ public class UninstallTests : IDisposable
         Assert.EndsWith("Once they're uninstalled, install Castellan again and uninstall it, which gives the place back, or write to support@licensing.example.", LicensePlace.KeepsPlace([], ["Ledger", "Forge"]));
     }
 
-    private static int FreePort()
+    internal static int FreePort()
     {
         var l = new TcpListener(System.Net.IPAddress.Loopback, 0);
         l.Start();
         try { return ((System.Net.IPEndPoint)l.LocalEndpoint).Port; } finally { l.Stop(); }
     }
 
-    private static void WaitForPort(int port)
+    internal static void WaitForPort(int port)
     {
         for (var until = DateTime.UtcNow.AddSeconds(20); DateTime.UtcNow < until; Thread.Sleep(100))
         {

@@ -1,8 +1,6 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Windows.Forms;
@@ -17,10 +15,7 @@ namespace Net48.Tests.ManorSetup;
 /// </summary>
 public class WindowTests
 {
-    private static readonly string Repo = FindRepo(AppContext.BaseDirectory);
-
-    private static string FindRepo(string dir) =>
-        File.Exists(Path.Combine(dir, "Castellan.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir)!);
+    private static readonly string Repo = UninstallTests.Repo;
 
     /// <summary>The window as the start builds it, with the start's run (Program.Run's Command and Uninstall).</summary>
     private static SetupWindow Window(Places places, Bundle bundle, ExchequerClient exchequer, bool uninstall = false)
@@ -132,8 +127,7 @@ public class WindowTests
     [Fact]
     public void TheLicensePageSaysWhyTheLicenceServiceRefusedAndLetsNothingPast()
     {
-        var free = new TcpListener(IPAddress.Loopback, 0);
-        free.Start(); int port = ((IPEndPoint)free.LocalEndpoint).Port; free.Stop();
+        int port = UninstallTests.FreePort();
         var asked = new List<string>();
         using var exchequer = Process.Start(new ProcessStartInfo("python3", $"stubs/exchequer/server.py {port}")
             { WorkingDirectory = Repo, UseShellExecute = false, RedirectStandardError = true })!;
