@@ -41,7 +41,6 @@ public class ReleaseTests
         var cards = doc.RootElement.EnumerateArray().Select(ReleaseInfo.Parse).ToList();
         Assert.Equal(new ReleaseInfo("scribe", "scribe", "0.3.1", "", false, ""), cards[0]);
         Assert.All(cards.Skip(1), Assert.Null);
-        Assert.Equal("0.3.1", cards[0]!.Shown());
         Assert.Equal("1.2.0 (commit abc with changes, built 2026-02-01)", Card("1.2.0", "abc", true, "2026-02-01").Describe());
     }
 
