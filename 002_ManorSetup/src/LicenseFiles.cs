@@ -34,7 +34,7 @@ internal static class LicenseFiles
             if (!File.Exists(file)) return null;
             using var doc = JsonDocument.Parse(File.ReadAllText(file).TrimStart('\uFEFF'));
             var o = doc.RootElement;
-            if (o.ValueKind != JsonValueKind.Object || Str(o, "token") is not { Length: > 0 } token || Str(o, "licence") is not { Length: > 0 } licence) return null;
+            if (o.ValueKind != JsonValueKind.Object || Staff.Str(o, "token") is not { Length: > 0 } token || Staff.Str(o, "licence") is not { Length: > 0 } licence) return null;
             return Parse(token, licence);
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException or JsonException or FormatException) { return null; }
@@ -50,10 +50,10 @@ internal static class LicenseFiles
         var json = parts.Length == 3 ? Base64Url(parts[1]) : licence;
         using var doc = JsonDocument.Parse(json);
         var o = doc.RootElement;
-        if (o.ValueKind != JsonValueKind.Object || Str(o, "tier") is not { Length: > 0 } tier) return null;
-        DateTimeOffset? When(string name) => DateTimeOffset.TryParse(Str(o, name), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? at : null;
+        if (o.ValueKind != JsonValueKind.Object || Staff.Str(o, "tier") is not { Length: > 0 } tier) return null;
+        DateTimeOffset? When(string name) => DateTimeOffset.TryParse(Staff.Str(o, name), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? at : null;
         int places = o.TryGetProperty("places", out var p) && p.TryGetInt32(out var n) && n > 0 ? n : 1;
-        return new HeldLicense(token, tier, When("runsUntil"), When("updatesUntil"), Str(o, "lic"), places);
+        return new HeldLicense(token, tier, When("runsUntil"), When("updatesUntil"), Staff.Str(o, "lic"), places);
     }
 
     private static string Base64Url(string s)
@@ -61,9 +61,6 @@ internal static class LicenseFiles
         s = s.Replace('-', '+').Replace('_', '/');
         return Encoding.UTF8.GetString(Convert.FromBase64String(s.PadRight(s.Length + (4 - s.Length % 4) % 4, '=')));
     }
-
-    private static string? Str(JsonElement o, string name) =>
-        o.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
 
     /// <summary>
     /// Asks the Exchequer about the token held here. True when it no longer knows it, and the license
@@ -95,7 +92,7 @@ internal static class LicenseFiles
             if (File.Exists(DeviceFile(places)))
             {
                 using var doc = JsonDocument.Parse(File.ReadAllText(DeviceFile(places)));
-                id = doc.RootElement.ValueKind == JsonValueKind.Object ? Str(doc.RootElement, "id") : null;
+                id = Staff.Str(doc.RootElement, "id");
             }
             if (id is not { Length: > 0 })
             {

@@ -37,7 +37,7 @@ internal static class NearbyPcs
             {
                 using var doc = JsonDocument.Parse(Encoding.UTF8.GetString(got.Buffer));
                 var o = doc.RootElement;
-                string? Str(string n) => o.ValueKind == JsonValueKind.Object && o.TryGetProperty(n, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+                string? Str(string n) => Staff.Str(o, n);
                 if (Str("lic") == lic && Str("id") is { Length: > 0 } pc && pc != id && !found.Any(f => f.Id == pc))
                     found.Add(new NearbyPc(pc, Str("name") is { Length: > 0 } n ? n : pc, got.RemoteEndPoint.Address.ToString()));
             }

@@ -25,7 +25,7 @@ internal sealed record ReleaseInfo(string Id, string Name, string Version, strin
     public static ReleaseInfo? Parse(JsonElement j)
     {
         if (j.ValueKind != JsonValueKind.Object) return null;
-        string? Str(string name) => j.TryGetProperty(name, out var v) && v.ValueKind == JsonValueKind.String ? v.GetString() : null;
+        string? Str(string name) => Staff.Str(j, name);
         if (Str("id") is not { Length: > 0 } id || Str("version") is not { Length: > 0 } version) return null;
         return new ReleaseInfo(id, Str("name") is { Length: > 0 } name ? name : id, version, Str("commit") ?? "",
             j.TryGetProperty("dirty", out var d) && d.ValueKind == JsonValueKind.True, Str("built") ?? "");
