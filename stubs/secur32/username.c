@@ -1,14 +1,13 @@
 /* Stand-in for secur32's GetUserNameExW, which Mono on Linux lacks (ManorName asks it for the
  * account's display name). Found by Mono as libsecur32.so on LD_LIBRARY_PATH. It answers from
- * the account database: NameDisplay (3) is the GECOS full name, the first field before a comma;
- * NameSamCompatible (2) is HOST\user. Like Windows, a buffer too small fails, with the size needed. */
+ * the account database: NameDisplay (3), the one format ManorName asks, is the GECOS full name, the
+ * first field before a comma. Like Windows, a buffer too small fails, with the size needed. */
 #include <errno.h>
 #include <pwd.h>
 #include <stdint.h>
 #include <string.h>
 #include <unistd.h>
 
-#define NameSamCompatible 2
 #define NameDisplay 3
 
 int GetUserNameExW(int format, uint16_t *name, uint32_t *size)
@@ -16,19 +15,11 @@ int GetUserNameExW(int format, uint16_t *name, uint32_t *size)
     char text[1024] = "";
     struct passwd *me = getpwuid(geteuid());
     if (!me || !size) return 0;
-    if (format == NameDisplay) {
-        size_t n = me->pw_gecos ? strcspn(me->pw_gecos, ",") : 0;
-        if (n == 0 || n >= sizeof text) { errno = ENOENT; return 0; }   /* ERROR_NONE_MAPPED */
-        memcpy(text, me->pw_gecos, n);
-        text[n] = 0;
-    } else if (format == NameSamCompatible) {
-        gethostname(text, 256);
-        text[256] = 0;
-        strcat(text, "\\");
-        strncat(text, me->pw_name, sizeof text - strlen(text) - 1);
-    } else {
-        return 0;
-    }
+    if (format != NameDisplay) return 0;
+    size_t n = me->pw_gecos ? strcspn(me->pw_gecos, ",") : 0;
+    if (n == 0 || n >= sizeof text) { errno = ENOENT; return 0; }   /* ERROR_NONE_MAPPED */
+    memcpy(text, me->pw_gecos, n);
+    text[n] = 0;
     /* UTF-8 to UTF-16 */
     uint16_t out[1024];
     size_t o = 0;

@@ -1,7 +1,7 @@
 /* Stand-in for user32's MessageBoxW, which Mono on Linux lacks (RealMachine.Tell). Found by Mono
  * as libuser32.so on LD_LIBRARY_PATH; linked against libMonoSupportW.so so that the user32
  * functions Mono keeps for itself still resolve through it. There is no one to click here: it says
- * the caption and text on standard error and answers as a box closed by its default button would. */
+ * the caption and text on standard error and answers as the OK box that RealMachine.Tell shows. */
 #include <stdint.h>
 #include <stdio.h>
 
@@ -26,12 +26,6 @@ int MessageBoxW(void *owner, const uint16_t *text, const uint16_t *caption, uint
     say(text);
     fputc('\n', stderr);
     fflush(stderr);
-    /* No one clicks: the answer is the default button's (MB_DEFBUTTONn in bits 8-11) of the
-     * buttons that the low four bits name (IDOK 1, IDCANCEL 2, IDABORT 3, IDRETRY 4, IDIGNORE 5,
-     * IDYES 6, IDNO 7, IDTRYAGAIN 10, IDCONTINUE 11). */
-    static const int buttons[7][4] = {{1}, {1, 2}, {3, 4, 5}, {6, 7, 2}, {6, 7}, {4, 2}, {2, 10, 11}};
-    uint32_t kind = type & 0xF, button = type >> 8 & 3;
-    if (kind > 6) return 1;
-    while (button > 0 && buttons[kind][button] == 0) button--;
-    return buttons[kind][button];
+    (void)type;
+    return 1;   /* IDOK: Tell's boxes are MB_OK (with an icon), whose one button is OK */
 }
