@@ -38,9 +38,9 @@ namespace System.Text.RegularExpressions
 {
     /// <summary>Only so [GeneratedRegex] binds; Terms' partial method gets its body below.</summary>
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Property)]
-    internal sealed class GeneratedRegexAttribute(string pattern, RegexOptions options = RegexOptions.None) : Attribute
+    internal sealed class GeneratedRegexAttribute : Attribute
     {
-        public string Pattern => pattern; public RegexOptions Options => options;
+        public GeneratedRegexAttribute(string pattern, RegexOptions options = RegexOptions.None) { }
     }
 }
 
@@ -235,6 +235,5 @@ namespace Manor.Setup
     internal sealed class ArgList(ProcessStartInfo info) : List<string>, IList<string>
     {
         void ICollection<string>.Add(string item) { Add(item); info.Arguments = string.Join(" ", this.Select(CommandLine.Quote)); }
-        void ICollection<string>.Clear() { Clear(); info.Arguments = ""; }
     }
 }
