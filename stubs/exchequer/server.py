@@ -3,7 +3,8 @@
 (origin + /api/v1: /signin/start, /signin/verify, /link/start, /link/poll, /activate, /licence,
 /deactivate). It always refuses: every known route answers 403 with the refusal body that
 ExchequerClient reads ({error, message, devices, ticket, retryAt}); no code, key, token or licence is
-ever granted. It listens on 127.0.0.1 at the port given, and says each request on standard error.
+ever granted. So it knows no token: GET /licence, a bearer's own licence, answers 401 (the token
+refused). It listens on 127.0.0.1 at the port given, and says each request on standard error.
 
     python3 stubs/exchequer/server.py PORT
 """
@@ -21,7 +22,9 @@ class Refuse(BaseHTTPRequestHandler):
         if length:
             self.rfile.read(length)
         route = self.path.split("?", 1)[0].rstrip("/")
-        if (method, route) in ROUTES:
+        if (method, route) == ("GET", "/api/v1/licence"):
+            status, body = 401, {"error": "unknown-token", "message": "This licence service granted no token, so it knows none."}
+        elif (method, route) in ROUTES:
             status, body = 403, {"error": "refused",
                                  "message": "This licence service grants nothing: it refuses every sign-in, code, key and token.",
                                  "devices": [], "ticket": None, "retryAt": None}

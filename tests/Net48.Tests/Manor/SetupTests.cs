@@ -101,7 +101,7 @@ public class SetupTests
     }
 
     [Fact]
-    public void AKeyIsAskedOfTheLicenceServiceWhichRefusesAndHiresThatNeedALicenceWait()
+    public void TheLicenceServiceRefusesAKeyAndALicenceHeldHereAndHiresThatNeedALicenceWait()
     {
         int port = UninstallTests.FreePort();
         using var service = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo, "stubs", "exchequer", "server.py")}\" {port}") { UseShellExecute = false, RedirectStandardError = true })!;
@@ -116,6 +116,16 @@ public class SetupTests
             Assert.Contains("This PC couldn't sign in with the license key given: This licence service grants nothing", said);
             Assert.EndsWith("Nothing was installed.", said.TrimEnd());
             Assert.False(Directory.Exists(Places.InSandbox(box).NodeDir));
+
+            // A licence kept here that the service doesn't know is forgotten; the setup goes on without it.
+            var held = NewFolder("held");
+            LicenseFiles.Save(Places.InSandbox(held), new Granted("t-1", """{"tier":"workshop"}"""));
+            env = Sandbox(held);
+            env["MANOR_EXCHEQUER_URL"] = $"http://127.0.0.1:{port}";
+            (code, said) = Manor(env, "setup", "--yes", "--accept-terms");
+            Assert.True(code == 0, said);
+            Assert.Contains("This PC's earlier sign-in no longer works: its place on the license was given back.", said);
+            Assert.Null(LicenseFiles.Read(Places.InSandbox(held)));
 
             // Without a key, Forge (a Workshop hire) waits for a licence; a dry run says so and changes nothing.
             (code, said) = Manor(Sandbox(NewFolder("waits")), "setup", "--yes", "--accept-terms", "--hire", "forge", "--dry-run");
