@@ -65,7 +65,7 @@ internal static class LicenseFiles
     /// <summary>
     /// Asks the Exchequer about the token held here. True when it no longer knows it, and the license
     /// was forgotten; a licence it answers with is kept as the current one. An Exchequer that can't be
-    /// reached leaves everything as it is.
+    /// reached, or that fails otherwise, leaves everything as it is.
     /// </summary>
     public static async Task<bool> ForgetIfUnknownAsync(Places places, ExchequerClient exchequer)
     {
