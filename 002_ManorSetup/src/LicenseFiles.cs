@@ -41,14 +41,14 @@ internal static class LicenseFiles
     }
 
     /// <summary>
-    /// The licence's terms: a JSON object, or a signed token whose middle part is one (base64url).
+    /// The licence's terms: a signed token whose middle part is a JSON object (base64url).
     /// It names its tier, and may name its id (lic), its places and the dates it runs and updates until.
     /// </summary>
     internal static HeldLicense? Parse(string token, string licence)
     {
         var parts = licence.Split('.');
-        var json = parts.Length == 3 ? Base64Url(parts[1]) : licence;
-        using var doc = JsonDocument.Parse(json);
+        if (parts.Length != 3) return null;
+        using var doc = JsonDocument.Parse(Base64Url(parts[1]));
         var o = doc.RootElement;
         if (o.ValueKind != JsonValueKind.Object || Staff.Str(o, "tier") is not { Length: > 0 } tier) return null;
         DateTimeOffset? When(string name) => DateTimeOffset.TryParse(Staff.Str(o, name), System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out var at) ? at : null;
@@ -131,8 +131,6 @@ internal sealed class ExchequerRefusal(int status, string code, string message, 
     public string Code { get; } = code;
     /// <summary>The PCs that hold the license's places, where the refusal names them.</summary>
     public IReadOnlyList<Holder> Holders { get; } = holders;
-    /// <summary>What signs in again after the refusal, where it carries one.</summary>
-    public string? Ticket { get; } = ticket;
     /// <summary>When to ask again, for a refusal that throttles.</summary>
     public DateTimeOffset? RetryAt { get; init; }
 }

@@ -127,7 +127,7 @@ internal sealed class UninstallCommand(Places places, IMachine machine, Ui ui, B
 
     /// <summary>
     /// machine-uninstall (an administrator's): the guards for every account off, the machine-wide copy,
-    /// the shared folder, the PC's license, its Settings > Apps entry, the sign-in entry and every
+    /// the shared folder, the PC's place on its license (its record kept unless given back), its Settings > Apps entry, the sign-in entry and every
     /// account's shortcuts; removed.json is what's left, so each account's Castellan finds it gone.
     /// </summary>
     public async Task<int> MachineAsync(Options o)
@@ -143,7 +143,7 @@ internal sealed class UninstallCommand(Places places, IMachine machine, Ui ui, B
             AppsEntry.Delete(places.MachineAppsKey, places.MachineRegistry);
             using (var run = places.MachineRegistry.OpenSubKey(places.MachineRunKey, writable: true)) run?.DeleteValue(EveryoneInstall.RunValue, throwOnMissingValue: false);
             foreach (var link in new[] { places.MachineStartMenuLink, places.MachineDesktopLink }) Remove(link, false);
-            foreach (var file in new[] { places.EveryoneFile, OtherAccounts.Dir(places), EveryoneInstall.LicenseFolder(places) }) Remove(file, false);
+            foreach (var file in new[] { places.EveryoneFile, OtherAccounts.Dir(places) }) Remove(file, false);
             if (Directory.Exists(places.Shared))
             {
                 File.WriteAllText(places.RemovedFile, JsonSerializer.Serialize(new { setup = version, at = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) }) + "\n");

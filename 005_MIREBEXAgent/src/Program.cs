@@ -4,7 +4,7 @@ namespace MIREBEX.Agent;
 internal static class Program
 {
     private const string Usage = "usage: mirebex                                   the agent, until Ctrl+C\n"
-        + "       mirebex devdrives --on [--user SID] --disk FILE...\n"
+        + "       mirebex devdrives --on [--user SID] [--disk FILE...]\n"
         + "       mirebex devdrives --off\n"
         + "       mirebex uninstall GAME                    GAME: its id or its name in the games check";
 

@@ -1,6 +1,6 @@
 // Stand-in for Castellan's installer, src/cli.ts (a host program: Castellan itself isn't rebuilt here).
 // Plain JavaScript, so that Node runs it under its .ts name. Manor's setup runs it as
-//   node.exe <stage>/src/cli.ts install [manor] [ids...] [--from zip]... [--keep-newer]
+//   node.exe <stage>/src/cli.ts install [manor] [ids...] [--from zip]...
 //     [--developer-options on|off] [--name N] [--use U] [--pace P] [--import-from X [--import-name Y]]
 //     [--rehire-later] [--local-ai] [--no-browser] [--force] [--dry-run]
 // (SetupPlan.InstallerArgs). It installs Castellan from the release it was unpacked from into
@@ -56,7 +56,7 @@ function unzip(file, into) {
 }
 
 function readArgs(argv) {
-  const a = { ids: [], from: [], dry: false, force: false, keepNewer: false };
+  const a = { ids: [], from: [], dry: false, force: false };
   const valued = { "--from": "from", "--developer-options": "developer", "--name": "name", "--use": "use",
     "--pace": "pace", "--import-from": "importFrom", "--import-name": "importName" };
   for (let i = 0; i < argv.length; i++) {
@@ -66,7 +66,6 @@ function readArgs(argv) {
       if (arg === "--from") a.from.push(argv[++i]); else a[valued[arg]] = argv[++i];
     } else if (arg === "--dry-run") a.dry = true;
     else if (arg === "--force") a.force = true;
-    else if (arg === "--keep-newer") a.keepNewer = true;
     else if (["--local-ai", "--no-browser", "--rehire-later"].includes(arg)) a[arg.slice(2)] = true;
     else if (arg.startsWith("-")) throw new Error(`unknown option ${arg}`);
     else a.ids.push(arg);
@@ -116,8 +115,6 @@ function installManor(a) {
     fs.writeFileSync(settingsFile, JSON.stringify(settings, null, 2) + "\n");
     console.log(`Installed in ${app}; settings in ${settingsFile}.`);
   }
-  if (a.importFrom) console.log(`Nothing was imported from ${a.importName || a.importFrom}: there is no nearby PC to import from here.`);
-  if (a["local-ai"]) console.log("Local AI: the staff use the models on this PC.");
   return task("Manor", path.join(app, "src", "page.js"), ["--home", home], a.dry);
 }
 
@@ -130,29 +127,17 @@ function installStaff(id, name, zip, a) {
   }
   console.log(`${name}: from ${zip}`);
   if (!fs.existsSync(zip)) return `${zip} isn't there.`;
-  const here = readJson(path.join(app, "release.json"));
   if (a.dry) { console.log(`Would unpack it into ${app}.`); task(name, path.join(app, "src", "cli.ts"), ["run"], true); return null; }
   const unpacked = app + ".new";
   fs.rmSync(unpacked, { recursive: true, force: true });
   unzip(zip, unpacked);
   const ours = readJson(path.join(unpacked, "release.json"));
   if (!ours || ours.id !== id) { fs.rmSync(unpacked, { recursive: true, force: true }); return `${zip} isn't ${name}'s release.`; }
-  if (a.keepNewer && here && newer(here.version, ours.version)) {
-    fs.rmSync(unpacked, { recursive: true, force: true });
-    console.log(`Employed in ${app} already: ${here.version} is newer than ${ours.version}, and stays.`);
-    return null;
-  }
   fs.rmSync(app, { recursive: true, force: true });
   fs.renameSync(unpacked, app);
   if (!task(name, path.join(app, "src", "cli.ts"), ["run"], false)) return "its sign-in task couldn't be registered.";
   console.log(`Employed in ${app} (${ours.version}).`);
   return null;
-}
-
-function newer(a, b) {
-  const x = a.split(/[.-]/).map(Number), y = b.split(/[.-]/).map(Number);
-  for (let i = 0; i < Math.max(x.length, y.length); i++) if ((x[i] || 0) !== (y[i] || 0)) return (x[i] || 0) > (y[i] || 0);
-  return false;
 }
 
 function install(a) {

@@ -71,19 +71,15 @@ public class ReleaseTests
     }
 
     [Fact]
-    public void TheLicenseKeptHereReadsBackInEitherForm()
+    public void TheLicenseKeptHereReadsBackFromItsSignedForm()
     {
         var places = Places.InSandbox(Path.Combine(Path.GetTempPath(), "manor-licence-" + Guid.NewGuid().ToString("N")));
         Assert.Null(LicenseFiles.Read(places));
-        LicenseFiles.Save(places, new Granted("t1", """{"tier":"workshop","lic":"L-1","places":3,"runsUntil":"2030-01-01T00:00:00Z"}"""));
-        Assert.Equal(new HeldLicense("t1", "workshop", DateTimeOffset.Parse("2030-01-01T00:00:00Z"), null, "L-1", 3), LicenseFiles.Read(places));
-        var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"tier":"trial","runsUntil":"2020-01-01T00:00:00Z"}""")).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        var payload = Convert.ToBase64String(Encoding.UTF8.GetBytes("""{"tier":"trial","lic":"L-1","places":3,"runsUntil":"2020-01-01T00:00:00Z"}""")).TrimEnd('=').Replace('+', '-').Replace('/', '_');
         LicenseFiles.Save(places, new Granted("t2", "head." + payload + ".sig"));
-        Assert.Equal(new HeldLicense("t2", "trial", DateTimeOffset.Parse("2020-01-01T00:00:00Z"), null), LicenseFiles.Read(places));
+        Assert.Equal(new HeldLicense("t2", "trial", DateTimeOffset.Parse("2020-01-01T00:00:00Z"), null, "L-1", 3), LicenseFiles.Read(places));
         Assert.False(LicenseFiles.Read(places)!.CoversStaff);
-        Assert.Equal("t2", LicensePlace.Token(places));
         File.WriteAllText(LicenseFiles.LicenseFile(places), "{\"token\":\"t3\",\"licence\":\"not json\"}");
         Assert.Null(LicenseFiles.Read(places));
-        Assert.Equal(LicenseFiles.Device(places, System.Runtime.InteropServices.Architecture.Arm64), LicenseFiles.Device(places, System.Runtime.InteropServices.Architecture.Arm64));
     }
 }

@@ -42,6 +42,13 @@ public class SetupTests
     }
 
     [Fact]
+    public void AdminHandsTheRestOfTheLineToPowerShellAndGivesBackItsExitCode()
+    {
+        var (code, said) = Manor(new(), "--admin", "-NoProfile", "-Command", "exit 3");
+        Assert.True(code == 3, said);
+    }
+
+    [Fact]
     public void SetupInASandboxTakesEveryStepToItsLastLine()
     {
         var box = NewFolder("setup");
@@ -119,7 +126,7 @@ public class SetupTests
 
             // A licence kept here that the service doesn't know is forgotten; the setup goes on without it.
             var held = NewFolder("held");
-            LicenseFiles.Save(Places.InSandbox(held), new Granted("t-1", """{"tier":"workshop"}"""));
+            LicenseFiles.Save(Places.InSandbox(held), new Granted("t-1", "h.eyJ0aWVyIjoid29ya3Nob3AifQ.s"));
             env = Sandbox(held);
             env["MANOR_EXCHEQUER_URL"] = $"http://127.0.0.1:{port}";
             (code, said) = Manor(env, "setup", "--yes", "--accept-terms");

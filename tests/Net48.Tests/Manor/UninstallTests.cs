@@ -115,11 +115,9 @@ public class UninstallTests : IDisposable
         Assert.False(UninstallCommand.TalvevoGoes(places, null));
     }
 
-    [Fact]
-    public void TheLicensesPlaceIsAskedBackAndKeptWhenTheExchequerRefuses()
+    /// <summary>Runs the job with the licence stand-in (stubs/exchequer), which refuses everything, and MANOR_EXCHEQUER_URL pointing at it.</summary>
+    private static void AgainstTheRefusingExchequer(Action job)
     {
-        SetUp();
-        Put(Path.Combine(places.Home, "licence.json"), """{"token":"held-0123456789abcdef"}""");
         var port = FreePort();
         using var exchequer = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(Repo, "stubs", "exchequer", "server.py")} {port}") { UseShellExecute = false, RedirectStandardError = true })!;
         var before = Environment.GetEnvironmentVariable("MANOR_EXCHEQUER_URL");
@@ -127,10 +125,7 @@ public class UninstallTests : IDisposable
         try
         {
             WaitForPort(port);
-            var (code, said) = Run("uninstall", "--yes");
-            Assert.True(code == 0, said);
-            Assert.Contains("The Exchequer answered HTTP 403, so this PC's place on its license wasn't given back", said);
-            Assert.True(File.Exists(Path.Combine(places.Home, "licence.json")));
+            job();
         }
         finally
         {
@@ -140,18 +135,37 @@ public class UninstallTests : IDisposable
     }
 
     [Fact]
+    public void TheLicensesPlaceIsAskedBackAndKeptWhenTheExchequerRefuses()
+    {
+        SetUp();
+        Put(Path.Combine(places.Home, "licence.json"), """{"token":"held-0123456789abcdef"}""");
+        AgainstTheRefusingExchequer(() =>
+        {
+            var (code, said) = Run("uninstall", "--yes");
+            Assert.True(code == 0, said);
+            Assert.Contains("The Exchequer answered HTTP 403, so this PC's place on its license wasn't given back", said);
+            Assert.True(File.Exists(Path.Combine(places.Home, "licence.json")));
+        });
+    }
+
+    [Fact]
     public void MachineUninstallTakesWhatSetupForEveryonePutOnThePcAndLeavesRemovedJson()
     {
         SetUp();
         Put(places.MachineSetupExe);
         Put(places.EveryoneFile, "{}");
         Put(Path.Combine(OtherAccounts.Dir(places), "ann.json"), "{}");
-        Put(Path.Combine(EveryoneInstall.LicenseFolder(places), "device.json"), "{}");
         AppsEntry.Write(places.MachineAppsKey, AppsEntry.MachineValues(places, "1.0.0", DateTime.Now), places.MachineRegistry);
         using (var run = places.MachineRegistry.CreateSubKey(places.MachineRunKey)) run.SetValue(EveryoneInstall.RunValue, "x");
-        var (code, said) = Run("machine-uninstall");
+        var licence = Path.Combine(EveryoneInstall.LicenseFolder(places), "licence.json");
+        Put(licence, """{"token":"held-0123456789abcdef"}""");
+        var (code, said) = (0, "");
+        AgainstTheRefusingExchequer(() => (code, said) = Run("machine-uninstall"));
         Assert.True(code == 0, said);
-        foreach (var gone in new[] { places.MachineDir, OtherAccounts.Dir(places), EveryoneInstall.LicenseFolder(places) }) Assert.False(Directory.Exists(gone), gone);
+        foreach (var gone in new[] { places.MachineDir, OtherAccounts.Dir(places) }) Assert.False(Directory.Exists(gone), gone);
+        // The place wasn't given back, so its record stays for a later uninstall to try again.
+        Assert.Contains("wasn't given back", said);
+        Assert.True(File.Exists(licence), said);
         Assert.False(places.ForEveryone);
         Assert.True(File.Exists(places.RemovedFile));
         Assert.False(AppsEntry.Exists(places.MachineAppsKey, places.MachineRegistry));
