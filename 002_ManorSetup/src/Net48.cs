@@ -71,13 +71,13 @@ namespace System.Threading.Tasks
 namespace System.Net.Http
 {
     internal sealed class SocketsHttpHandler : HttpClientHandler { }
-    internal sealed class HttpIOException(string message, Exception? inner = null) : IOException(message, inner) { }
+    internal sealed class HttpIOException : IOException { }
 }
 
 namespace System.Windows.Forms
 {
-    internal enum SystemColorMode { Classic = 0, System = 1, Dark = 2 }
-    internal enum HighDpiMode { DpiUnaware, SystemAware, PerMonitor, PerMonitorV2, DpiUnawareGdiScaled }
+    internal enum SystemColorMode { System }
+    internal enum HighDpiMode { PerMonitorV2 }
 }
 
 namespace Manor.Setup
@@ -213,15 +213,10 @@ namespace Manor.Setup
             public static bool SetHighDpiMode(HighDpiMode mode) => false;
         }
 
-        private static readonly ConditionalWeakTable<TextBox, string> placeholders = new();
         extension(TextBox box)
         {
-            /// <summary>Kept, not drawn (EM_SETCUEBANNER would draw it on Windows).</summary>
-            public string PlaceholderText
-            {
-                get => placeholders.TryGetValue(box, out var t) ? t : "";
-                set { placeholders.Remove(box); placeholders.Add(box, value); }
-            }
+            /// <summary>Not drawn (EM_SETCUEBANNER would draw it on Windows), and nothing reads it back.</summary>
+            public string PlaceholderText { set { } }
         }
 
         extension(DialogResult)

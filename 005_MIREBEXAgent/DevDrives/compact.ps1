@@ -29,8 +29,6 @@ function Log([string]$text) {
 # Times go to the files as ISO 8601 UTC, as the agent reads them; Windows PowerShell reads them back as text.
 function Utc([datetime]$t) { $t.ToUniversalTime().ToString('o') }
 function When($text) {
-    # PowerShell 7 reads them back as times already.
-    if ($text -is [datetime]) { return $text.ToUniversalTime() }
     if ($text) { [datetime]::Parse($text, [Globalization.CultureInfo]::InvariantCulture, [Globalization.DateTimeStyles]::RoundtripKind).ToUniversalTime() }
 }
 
@@ -83,7 +81,7 @@ function Measure-Disk([string]$file) {
     $size = [VhdNative]::SizeOnDisk($file)
     $host_ = New-Object IO.DriveInfo ([IO.Path]::GetPathRoot($file))
     [pscustomobject]@{
-        File = $file; Number = $image.Number; Used = $used; Size = $size; Slack = [Math]::Max(0L, $size - $used)
+        File = $file; Used = $used; Size = $size; Slack = [Math]::Max(0L, $size - $used)
         Letters = @($parts | Where-Object { $_.DriveLetter -match '[A-Z]' } | ForEach-Object { "$($_.DriveLetter):\" })
         Lettered = @($parts | Where-Object { $_.DriveLetter -match '[A-Z]' } | ForEach-Object { @{ Number = $_.PartitionNumber; Letter = $_.DriveLetter } })
         Label = @($volumes | Where-Object { $_.FileSystemLabel } | ForEach-Object { $_.FileSystemLabel })[0]

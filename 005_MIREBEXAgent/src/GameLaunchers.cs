@@ -13,7 +13,6 @@ internal static class GameLaunchers
         "gog" => "GOG Galaxy",
         "ubisoft" => "Ubisoft Connect",
         "battlenet" => "Battle.net",
-        "ea" => "the EA app",
         "xbox" => "the Xbox app",
         _ => "its launcher",
     };
@@ -23,7 +22,7 @@ internal static class GameLaunchers
     {
         "steam" => "Move it in Steam: Properties > Installed Files > Move install folder.",
         "xbox" => "Move it in the Xbox app: Manage > Files > Move.",
-        "epic" or "gog" or "ubisoft" or "battlenet" or "ea" =>
+        "epic" or "gog" or "ubisoft" or "battlenet" =>
             "Uninstall it from " + Name(launcher) + ", then install it again on the other drive.",
         _ => "Move it with the tool that installed it, so that it still finds it.",
     };

@@ -2,7 +2,8 @@
  * lacks (RealMachine's shortcuts). Found by Mono as libole32.so on LD_LIBRARY_PATH.
  * The object answers IUnknown, IShellLinkW and IPersistFile (in the order RealMachine declares
  * them) and IPropertyStore (the AppUserModelID a shortcut carries). Save writes the fields as
- * plain Key=value lines in UTF-8; Load reads them back. PropVariantClear frees what GetValue gave. */
+ * plain Key=value lines in UTF-8; Load reads them back. PropVariantClear frees what GetValue gave.
+ * The slots Manor never calls keep their place in the vtables and answer E_NOTIMPL. */
 #include <errno.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -18,6 +19,7 @@ typedef struct { uint32_t a; uint16_t b, c; uint8_t d[8]; } GUID;
 #define E_OUTOFMEMORY ((HRESULT)0x8007000E)
 #define FILE_NOT_FOUND ((HRESULT)0x80070002)
 #define E_FAIL ((HRESULT)0x80004005)
+#define E_NOTIMPL ((HRESULT)0x80004001)
 #define VT_EMPTY 0
 #define VT_LPWSTR 31
 
@@ -40,8 +42,7 @@ typedef struct {
     void **link, **persist, **store;   /* one vtable pointer per interface */
     int refs;
     wch *field[FIELDS];
-    int iconIndex, showCmd;
-    short hotkey;
+    int iconIndex;
 } Link;
 
 static Link *from(void *self, int slot) { return (Link *)((void ***)self - slot); }
@@ -107,6 +108,7 @@ static HRESULT QueryInterface(Link *l, const GUID *iid, void **out)
     return S_OK;
 }
 static uint32_t AddRef(Link *l) { return __atomic_add_fetch(&l->refs, 1, __ATOMIC_SEQ_CST); }
+static HRESULT NotImplemented(void) { return E_NOTIMPL; }
 static uint32_t Release(Link *l)
 {
     int left = __atomic_sub_fetch(&l->refs, 1, __ATOMIC_SEQ_CST);
@@ -119,33 +121,20 @@ static HRESULT L_QI(void *s, const GUID *iid, void **o) { return QueryInterface(
 static uint32_t L_AddRef(void *s) { return AddRef(from(s, 0)); }
 static uint32_t L_Release(void *s) { return Release(from(s, 0)); }
 static HRESULT L_GetPath(void *s, wch *f, int n, void *data, uint32_t flags) { (void)data; (void)flags; return get(from(s, 0), PATH, f, n); }
-static HRESULT L_GetIDList(void *s, void **id) { (void)s; if (id) *id = NULL; return E_FAIL; }
-static HRESULT L_SetIDList(void *s, void *id) { (void)s; (void)id; return E_FAIL; }
-static HRESULT L_GetDescription(void *s, wch *v, int n) { return get(from(s, 0), DESCRIPTION, v, n); }
 static HRESULT L_SetDescription(void *s, const wch *v) { return set(from(s, 0), DESCRIPTION, v); }
-static HRESULT L_GetWorkingDirectory(void *s, wch *v, int n) { return get(from(s, 0), WORKINGDIRECTORY, v, n); }
 static HRESULT L_SetWorkingDirectory(void *s, const wch *v) { return set(from(s, 0), WORKINGDIRECTORY, v); }
 static HRESULT L_GetArguments(void *s, wch *v, int n) { return get(from(s, 0), ARGUMENTS, v, n); }
 static HRESULT L_SetArguments(void *s, const wch *v) { return set(from(s, 0), ARGUMENTS, v); }
-static HRESULT L_GetHotkey(void *s, short *k) { if (k) *k = from(s, 0)->hotkey; return S_OK; }
-static HRESULT L_SetHotkey(void *s, short k) { from(s, 0)->hotkey = k; return S_OK; }
-static HRESULT L_GetShowCmd(void *s, int *c) { if (c) *c = from(s, 0)->showCmd; return S_OK; }
-static HRESULT L_SetShowCmd(void *s, int c) { from(s, 0)->showCmd = c; return S_OK; }
-static HRESULT L_GetIconLocation(void *s, wch *v, int n, int *i) { if (i) *i = from(s, 0)->iconIndex; return get(from(s, 0), ICONLOCATION, v, n); }
 static HRESULT L_SetIconLocation(void *s, const wch *v, int i) { from(s, 0)->iconIndex = i; return set(from(s, 0), ICONLOCATION, v); }
-static HRESULT L_SetRelativePath(void *s, const wch *v, int r) { (void)s; (void)v; (void)r; return S_OK; }
-static HRESULT L_Resolve(void *s, void *w, int f) { (void)s; (void)w; (void)f; return S_OK; }
 static HRESULT L_SetPath(void *s, const wch *v) { return set(from(s, 0), PATH, v); }
-static void *linkTable[] = {L_QI, L_AddRef, L_Release, L_GetPath, L_GetIDList, L_SetIDList, L_GetDescription,
-    L_SetDescription, L_GetWorkingDirectory, L_SetWorkingDirectory, L_GetArguments, L_SetArguments, L_GetHotkey,
-    L_SetHotkey, L_GetShowCmd, L_SetShowCmd, L_GetIconLocation, L_SetIconLocation, L_SetRelativePath, L_Resolve, L_SetPath};
+static void *linkTable[] = {L_QI, L_AddRef, L_Release, L_GetPath, NotImplemented, NotImplemented, NotImplemented,
+    L_SetDescription, NotImplemented, L_SetWorkingDirectory, L_GetArguments, L_SetArguments, NotImplemented,
+    NotImplemented, NotImplemented, NotImplemented, NotImplemented, L_SetIconLocation, NotImplemented, NotImplemented, L_SetPath};
 
 /* IPersistFile */
 static HRESULT P_QI(void *s, const GUID *iid, void **o) { return QueryInterface(from(s, 1), iid, o); }
 static uint32_t P_AddRef(void *s) { return AddRef(from(s, 1)); }
 static uint32_t P_Release(void *s) { return Release(from(s, 1)); }
-static HRESULT P_GetClassID(void *s, GUID *id) { (void)s; if (id) *id = ShellLinkId; return S_OK; }
-static HRESULT P_IsDirty(void *s) { (void)s; return S_OK; }
 static HRESULT P_Load(void *s, const wch *file, uint32_t mode)
 {
     Link *l = from(s, 1);
@@ -160,8 +149,6 @@ static HRESULT P_Load(void *s, const wch *file, uint32_t mode)
         if (!eq) continue;
         *eq = 0;
         if (!strcmp(line, "IconIndex")) { l->iconIndex = atoi(eq + 1); continue; }
-        if (!strcmp(line, "ShowCmd")) { l->showCmd = atoi(eq + 1); continue; }
-        if (!strcmp(line, "Hotkey")) { l->hotkey = (short)atoi(eq + 1); continue; }
         for (int k = 0; k < FIELDS; k++)
             if (!strcmp(line, names[k])) { wch *v = utf16(eq + 1); free(l->field[k]); l->field[k] = v; }
     }
@@ -181,26 +168,16 @@ static HRESULT P_Save(void *s, const wch *file, int remember)
         if (l->field[k] && v) fprintf(f, "%s=%s\n", names[k], v);
         free(v);
     }
-    fprintf(f, "IconIndex=%d\nShowCmd=%d\nHotkey=%d\n", l->iconIndex, l->showCmd, l->hotkey);
+    fprintf(f, "IconIndex=%d\n", l->iconIndex);
     return fclose(f) == 0 ? S_OK : E_FAIL;
 }
-static HRESULT P_SaveCompleted(void *s, const wch *file) { (void)s; (void)file; return S_OK; }
-static HRESULT P_GetCurFile(void *s, wch **file) { (void)s; if (file) *file = NULL; return E_FAIL; }
-static void *persistTable[] = {P_QI, P_AddRef, P_Release, P_GetClassID, P_IsDirty, P_Load, P_Save, P_SaveCompleted, P_GetCurFile};
+static void *persistTable[] = {P_QI, P_AddRef, P_Release, NotImplemented, NotImplemented, P_Load, P_Save, NotImplemented, NotImplemented};
 
 /* IPropertyStore: the one property a shortcut keeps here, its AppUserModelID. */
 static int isAppId(const PROPERTYKEY *k) { return k && !memcmp(k, &AppIdKey, sizeof(PROPERTYKEY)); }
 static HRESULT S_QI(void *s, const GUID *iid, void **o) { return QueryInterface(from(s, 2), iid, o); }
 static uint32_t S_AddRef(void *s) { return AddRef(from(s, 2)); }
 static uint32_t S_Release(void *s) { return Release(from(s, 2)); }
-static HRESULT S_GetCount(void *s, uint32_t *n) { if (!n) return E_POINTER; *n = from(s, 2)->field[APPID] ? 1 : 0; return S_OK; }
-static HRESULT S_GetAt(void *s, uint32_t i, PROPERTYKEY *k)
-{
-    if (!k) return E_POINTER;
-    if (i != 0 || !from(s, 2)->field[APPID]) return E_FAIL;
-    *k = AppIdKey;
-    return S_OK;
-}
 static HRESULT S_GetValue(void *s, const PROPERTYKEY *k, PROPVARIANT *v)
 {
     Link *l = from(s, 2);
@@ -219,7 +196,7 @@ static HRESULT S_SetValue(void *s, const PROPERTYKEY *k, const PROPVARIANT *v)
     return v->vt == VT_LPWSTR ? set(from(s, 2), APPID, v->value) : E_FAIL;
 }
 static HRESULT S_Commit(void *s) { (void)s; return S_OK; }
-static void *storeTable[] = {S_QI, S_AddRef, S_Release, S_GetCount, S_GetAt, S_GetValue, S_SetValue, S_Commit};
+static void *storeTable[] = {S_QI, S_AddRef, S_Release, NotImplemented, NotImplemented, S_GetValue, S_SetValue, S_Commit};
 
 HRESULT PropVariantClear(PROPVARIANT *v)
 {
@@ -240,7 +217,6 @@ HRESULT CoCreateInstance(const GUID *clsid, void *outer, uint32_t context, const
     l->link = linkTable;
     l->persist = persistTable;
     l->store = storeTable;
-    l->showCmd = 1;   /* SW_SHOWNORMAL */
     l->refs = 1;
     HRESULT hr = QueryInterface(l, iid, out);
     Release(l);

@@ -8,10 +8,15 @@ namespace Agent.Tests;
 public sealed class VerbTests : IDisposable
 {
     private readonly string home = Directory.CreateTempSubdirectory("mirebex-").FullName;
+    private readonly string? before = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
     public VerbTests() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", home);
 
-    public void Dispose() => Directory.Delete(home, true);
+    public void Dispose()
+    {
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", before);
+        Directory.Delete(home, true);
+    }
 
     private static (int Code, string Out) Run(params string[] args)
     {

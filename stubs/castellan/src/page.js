@@ -1,7 +1,7 @@
 // Stand-in for Castellan's page server (a host program: Castellan itself isn't rebuilt here), run by
 // the sign-in task that src/cli.ts registers: node page.js [--home DIR]. It serves on 127.0.0.1 at
 // the port in <home>/settings.json (18585 by default) and writes <home>/server.json {port, token} for
-// Manor (Page.cs). /api/ping says {app: "manor", version}; POST /api/page-launch, only with that
+// Manor (Page.cs). /api/ping says {app: "manor"}; POST /api/page-launch, only with that
 // token in X-Manor-Token, answers {url} with a one-time launch code; the page itself opens with a
 // launch code (then a session cookie) and refuses without one.
 "use strict";
@@ -31,7 +31,7 @@ function send(res, status, body, headers = {}) {
 
 const server = http.createServer((req, res) => {
   const url = new URL(req.url, `http://127.0.0.1:${port}`);
-  if (url.pathname === "/api/ping") return send(res, 200, { app: "manor", version, name: settings.name || null });
+  if (url.pathname === "/api/ping") return send(res, 200, { app: "manor" });
   if (url.pathname === "/api/page-launch") {
     if (req.method !== "POST") return send(res, 405, { error: "POST only" });
     if (req.headers["x-manor-token"] !== token) return send(res, 401, { error: "This page opens only for its own account's setup." });

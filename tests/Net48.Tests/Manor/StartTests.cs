@@ -109,7 +109,7 @@ public class StartTests
             Verb = Verb.Setup, Yes = true, Everyone = true, Name = "Ann", Hire = ["a", "b", "c"],
             DeveloperOptions = false, KeepData = false, After = 42, Use = "gaming,developer",
         };
-        Assert.Equal(expected, Parsed("setup", "--name", "Ann", "-y", "--everyone", "--hire", "a", "--hire=b,c",
+        Assert.Equal(expected, Parsed("setup", "--name", "Ann", "--yes", "--everyone", "--hire", "a", "--hire=b,c",
             "--developer-options", "off", "--delete", "--after", "42", "--use", "gaming,developer"));
         Assert.Equal(expected, Parsed("--for-everyone", "-name=Ann", "--yes", "--hire", "a,b", "--hire", "c", "setup",
             "--developer-options=off", "--delete", "--after=42", "--use=gaming,developer"));
