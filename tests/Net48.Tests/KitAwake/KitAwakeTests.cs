@@ -10,13 +10,11 @@ public class KitAwakeTests
 
     private static Process Start(string args, bool fail = false)
     {
-        var root = AppDomain.CurrentDomain.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Castellan.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
         var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "KitAwake.exe")}\" {args}")
         {
             UseShellExecute = false, RedirectStandardInput = true, RedirectStandardError = true,
         };
-        info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(root, "stubs", "bin", "libkernel32stub.so");
+        info.EnvironmentVariables["LD_PRELOAD"] = Path.Combine(Checkout.Root, "stubs", "bin", "libkernel32stub.so");
         if (fail) info.EnvironmentVariables["STUB_EXECUTION_STATE_FAIL"] = "1";
         return Process.Start(info)!;
     }

@@ -110,14 +110,11 @@ public class SetupTests
     [Fact]
     public void TheLicenceServiceRefusesAKeyAndALicenceHeldHereAndHiresThatNeedALicenceWait()
     {
-        int port = UninstallTests.FreePort();
-        using var service = Process.Start(new ProcessStartInfo("python3", $"\"{Path.Combine(Repo, "stubs", "exchequer", "server.py")}\" {port}") { UseShellExecute = false, RedirectStandardError = true })!;
-        try
+        UninstallTests.AgainstTheRefusingExchequer(url =>
         {
-            UninstallTests.WaitForPort(port);
             var box = NewFolder("licence");
             var env = Sandbox(box);
-            env["MANOR_EXCHEQUER_URL"] = $"http://127.0.0.1:{port}";
+            env["MANOR_EXCHEQUER_URL"] = url;
             var (code, said) = Manor(env, "setup", "--yes", "--accept-terms", "--key", "K-1");
             Assert.True(code == 1, said);
             Assert.Contains("This PC couldn't sign in with the license key given: This licence service grants nothing", said);
@@ -128,7 +125,7 @@ public class SetupTests
             var held = NewFolder("held");
             LicenseFiles.Save(Places.InSandbox(held), new Granted("t-1", "h.eyJ0aWVyIjoid29ya3Nob3AifQ.s"));
             env = Sandbox(held);
-            env["MANOR_EXCHEQUER_URL"] = $"http://127.0.0.1:{port}";
+            env["MANOR_EXCHEQUER_URL"] = url;
             (code, said) = Manor(env, "setup", "--yes", "--accept-terms");
             Assert.True(code == 0, said);
             Assert.Contains("This PC's earlier sign-in no longer works: its place on the license was given back.", said);
@@ -139,8 +136,7 @@ public class SetupTests
             Assert.True(code == 0, said);
             Assert.Contains("Forge comes with a license, and this PC holds none yet", said);
             Assert.EndsWith("--dry-run: nothing was changed.", said.TrimEnd());
-        }
-        finally { service.Kill(); }
+        });
     }
 
     [Fact]

@@ -12,9 +12,7 @@ namespace Net48.Tests.ManorSetup;
 /// </summary>
 public class UninstallTests : IDisposable
 {
-    internal static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
-
-    private static string FindRepo(string dir) => File.Exists(Path.Combine(dir, "Castellan.slnx")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/'))!);
+    internal static readonly string Repo = Checkout.Root;
 
     private readonly string subtree = $@"Software\Manor-Tests-{Guid.NewGuid():N}";
     private readonly string box = Path.Combine(Path.GetTempPath(), $"manor-uninstall-{Guid.NewGuid():N}");
@@ -115,17 +113,18 @@ public class UninstallTests : IDisposable
         Assert.False(UninstallCommand.TalvevoGoes(places, null));
     }
 
-    /// <summary>Runs the job with the licence stand-in (stubs/exchequer), which refuses everything, and MANOR_EXCHEQUER_URL pointing at it.</summary>
-    private static void AgainstTheRefusingExchequer(Action job)
+    /// <summary>Runs the job with the licence stand-in (stubs/exchequer), which refuses everything, at the address it is handed and MANOR_EXCHEQUER_URL points at.</summary>
+    internal static void AgainstTheRefusingExchequer(Action<string> job)
     {
         var port = FreePort();
         using var exchequer = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(Repo, "stubs", "exchequer", "server.py")} {port}") { UseShellExecute = false, RedirectStandardError = true })!;
         var before = Environment.GetEnvironmentVariable("MANOR_EXCHEQUER_URL");
-        Environment.SetEnvironmentVariable("MANOR_EXCHEQUER_URL", $"http://127.0.0.1:{port}");
+        var url = $"http://127.0.0.1:{port}";
+        Environment.SetEnvironmentVariable("MANOR_EXCHEQUER_URL", url);
         try
         {
             WaitForPort(port);
-            job();
+            job(url);
         }
         finally
         {
@@ -139,7 +138,7 @@ public class UninstallTests : IDisposable
     {
         SetUp();
         Put(Path.Combine(places.Home, "licence.json"), """{"token":"held-0123456789abcdef"}""");
-        AgainstTheRefusingExchequer(() =>
+        AgainstTheRefusingExchequer(_ =>
         {
             var (code, said) = Run("uninstall", "--yes");
             Assert.True(code == 0, said);
@@ -160,7 +159,7 @@ public class UninstallTests : IDisposable
         var licence = Path.Combine(EveryoneInstall.LicenseFolder(places), "licence.json");
         Put(licence, """{"token":"held-0123456789abcdef"}""");
         var (code, said) = (0, "");
-        AgainstTheRefusingExchequer(() => (code, said) = Run("machine-uninstall"));
+        AgainstTheRefusingExchequer(_ => (code, said) = Run("machine-uninstall"));
         Assert.True(code == 0, said);
         foreach (var gone in new[] { places.MachineDir, OtherAccounts.Dir(places) }) Assert.False(Directory.Exists(gone), gone);
         // The place wasn't given back, so its record stays for a later uninstall to try again.

@@ -14,9 +14,7 @@ public sealed class OcrModels : IDisposable
 
     public OcrModels()
     {
-        var dir = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(dir, "Castellan.slnx"))) dir = Path.GetDirectoryName(dir)!;
-        Reader = KitOcrExample.Program.Open(Path.Combine(dir, ".cache", "ocr-models"));
+        Reader = KitOcrExample.Program.Open(Path.Combine(Checkout.Root, ".cache", "ocr-models"));
     }
 
     public void Dispose() => Reader.Dispose();
