@@ -42,18 +42,16 @@ namespace KitOcrExample
             return 0;
         }
 
-        // The caller's part: one detection session, one recognition session per bucket, the charset.
+        // The caller's part: one detection session, the recognition session for each bucket, the charset.
+        // On the CPU the recognition model takes any width, so one session serves every bucket.
         public static Reader Open(string models)
         {
             var det = new Session(Path.Combine(models, "ch_PP-OCRv4_det_infer.onnx"));
-            var rec = new Dictionary<int, Session>();
-            foreach (int width in Reader.Buckets) rec[width] = new Session(Path.Combine(models, "ch_PP-OCRv4_rec_infer.onnx"));
+            var rec = new Session(Path.Combine(models, "ch_PP-OCRv4_rec_infer.onnx"));
             // Class 0 is the blank, then one class a line of the keys, then the space; Reader reads one char a class.
             var keys = File.ReadAllLines(Path.Combine(models, "ppocr_keys_v1.txt"));
             string charset = string.Concat(keys.Select(k => k.Length == 1 ? k : "\uFFFD")) + " ";
-            var owned = new List<IDisposable> { det };
-            owned.AddRange(rec.Values);
-            return new Reader(det, width => rec[width], Batches, false, charset, owned);
+            return new Reader(det, width => rec, Batches, false, charset, new IDisposable[] { det, rec });
         }
     }
 }
