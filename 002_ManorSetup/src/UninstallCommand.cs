@@ -142,8 +142,7 @@ internal sealed class UninstallCommand(Places places, IMachine machine, Ui ui, B
             if (await LicensePlace.GiveBackAsync(EveryoneInstall.LicenseFolder(places), machine.Http, LicensePlace.ExchequerBase()) is { } said) ui.Detail(said);
             AppsEntry.Delete(places.MachineAppsKey, places.MachineRegistry);
             using (var run = places.MachineRegistry.OpenSubKey(places.MachineRunKey, writable: true)) run?.DeleteValue(EveryoneInstall.RunValue, throwOnMissingValue: false);
-            foreach (var link in new[] { places.MachineStartMenuLink, places.MachineDesktopLink }) Remove(link, false);
-            foreach (var file in new[] { places.EveryoneFile, OtherAccounts.Dir(places) }) Remove(file, false);
+            foreach (var path in new[] { places.MachineStartMenuLink, places.MachineDesktopLink, places.EveryoneFile, OtherAccounts.Dir(places) }) Remove(path, false);
             if (Directory.Exists(places.Shared))
             {
                 File.WriteAllText(places.RemovedFile, JsonSerializer.Serialize(new { setup = version, at = DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture) }) + "\n");
