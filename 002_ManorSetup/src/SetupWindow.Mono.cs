@@ -41,11 +41,13 @@ internal sealed partial class SetupWindow
         plan.TextChanged += (_, _) => { if (!rewrapping && IsHandleCreated) BeginInvoke((Action)Rewrap); };
         plan.HandleCreated += (_, _) => BeginInvoke((Action)Rewrap);
         // Mono wraps the auto-sized subheading but keeps one line's height: a width to wrap to, and two
-        // lines' height from the start, as Mono's label takes them (one line's preferred height, with
-        // its margin for the descenders, and one line more). A head that changed height inside Show would fire
+        // lines' height from the start. With compatible text rendering off (Run), Mono's label measures a
+        // line at the font's height, yet the second line's descenders reach a row past two of them: two
+        // lines of Font.Height, and below them the 3 pixels Mono's label keeps under a line where it
+        // measures with GDI+ (compatible rendering). A head that changed height inside Show would fire
         // body.SizeChanged there, and the Show it enters again leaves the reused checkboxes in a panel
         // that is no longer shown.
         subheading.MaximumSize = new Size(ClientSize.Width - Px(48) - 4, 0);
-        subheading.MinimumSize = new Size(0, subheading.PreferredHeight + subheading.Font.Height);
+        subheading.MinimumSize = new Size(0, 2 * subheading.Font.Height + 3);
     }
 }
