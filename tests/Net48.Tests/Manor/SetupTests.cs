@@ -110,7 +110,7 @@ public class SetupTests
     [Fact]
     public void TheLicenceServiceRefusesAKeyAndALicenceHeldHereAndHiresThatNeedALicenceWait()
     {
-        UninstallTests.AgainstTheRefusingExchequer(url =>
+        UninstallTests.AgainstTheRefusingExchequer((url, _) =>
         {
             var box = NewFolder("licence");
             var env = Sandbox(box);

@@ -113,18 +113,25 @@ public class UninstallTests : IDisposable
         Assert.False(UninstallCommand.TalvevoGoes(places, null));
     }
 
-    /// <summary>Runs the job with the licence stand-in (stubs/exchequer), which refuses everything, at the address it is handed and MANOR_EXCHEQUER_URL points at.</summary>
-    internal static void AgainstTheRefusingExchequer(Action<string> job)
+    /// <summary>
+    /// Runs the job with the licence stand-in (stubs/exchequer), which refuses everything, at the address it is handed and
+    /// MANOR_EXCHEQUER_URL points at; the job's second argument says whether a request (as "POST /api/v1/activate") reached it.
+    /// </summary>
+    internal static void AgainstTheRefusingExchequer(Action<string, Func<string, bool>> job)
     {
         var port = FreePort();
+        var said = new List<string>();
         using var exchequer = Process.Start(new ProcessStartInfo("python3", $"{Path.Combine(Repo, "stubs", "exchequer", "server.py")} {port}") { UseShellExecute = false, RedirectStandardError = true })!;
+        exchequer.ErrorDataReceived += (_, e) => { if (e.Data is { } line) lock (said) said.Add(line); };
+        exchequer.BeginErrorReadLine();
+        bool Asked(string request) { lock (said) return said.Any(l => l.Contains(request)); }
         var before = Environment.GetEnvironmentVariable("MANOR_EXCHEQUER_URL");
         var url = $"http://127.0.0.1:{port}";
         Environment.SetEnvironmentVariable("MANOR_EXCHEQUER_URL", url);
         try
         {
             WaitForPort(port);
-            job(url);
+            job(url, Asked);
         }
         finally
         {
@@ -138,7 +145,7 @@ public class UninstallTests : IDisposable
     {
         SetUp();
         Put(Path.Combine(places.Home, "licence.json"), """{"token":"held-0123456789abcdef"}""");
-        AgainstTheRefusingExchequer(_ =>
+        AgainstTheRefusingExchequer((_, _) =>
         {
             var (code, said) = Run("uninstall", "--yes");
             Assert.True(code == 0, said);
@@ -159,7 +166,7 @@ public class UninstallTests : IDisposable
         var licence = Path.Combine(EveryoneInstall.LicenseFolder(places), "licence.json");
         Put(licence, """{"token":"held-0123456789abcdef"}""");
         var (code, said) = (0, "");
-        AgainstTheRefusingExchequer(_ => (code, said) = Run("machine-uninstall"));
+        AgainstTheRefusingExchequer((_, _) => (code, said) = Run("machine-uninstall"));
         Assert.True(code == 0, said);
         foreach (var gone in new[] { places.MachineDir, OtherAccounts.Dir(places) }) Assert.False(Directory.Exists(gone), gone);
         // The place wasn't given back, so its record stays for a later uninstall to try again.

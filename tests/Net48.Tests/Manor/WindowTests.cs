@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.IO.Compression;
 using System.Net.Http;
 using System.Reflection;
@@ -15,8 +14,6 @@ namespace Net48.Tests.ManorSetup;
 /// </summary>
 public class WindowTests
 {
-    private static readonly string Repo = UninstallTests.Repo;
-
     /// <summary>The window as the start builds it, with the start's run (Program.Run's Command and Uninstall).</summary>
     private static SetupWindow Window(Places places, Bundle bundle, ExchequerClient exchequer, bool uninstall = false)
     {
@@ -127,61 +124,49 @@ public class WindowTests
     [Fact]
     public void TheLicensePageSaysWhyTheLicenceServiceRefusedAndLetsNothingPast()
     {
-        int port = UninstallTests.FreePort();
-        var asked = new List<string>();
-        using var exchequer = Process.Start(new ProcessStartInfo("python3", $"stubs/exchequer/server.py {port}")
-            { WorkingDirectory = Repo, UseShellExecute = false, RedirectStandardError = true })!;
-        exchequer.ErrorDataReceived += (_, e) => { if (e.Data is { } line) lock (asked) asked.Add(line); };
-        exchequer.BeginErrorReadLine();
-        bool Asked(string route) { lock (asked) return asked.Any(l => l.Contains(route)); }
         const string refused = "This licence service grants nothing: it refuses every sign-in, code, key and token.";
-        try
+        UninstallTests.AgainstTheRefusingExchequer((url, asked) => InSandbox(false, (places, bundle) =>
         {
-            Pump(() => Asked("refusing on"));
-            InSandbox(false, (places, bundle) =>
-            {
-                using var window = Window(places, bundle, new ExchequerClient(new HttpClient(), $"http://127.0.0.1:{port}"));
-                Click(window, "Next");
-                window.Accept(true);
-                Click(window, "Next");
-                Assert.Equal(SetupWindow.LicensePage, window.Page);
-                Assert.False(window.NextEnabled);
+            using var window = Window(places, bundle, new ExchequerClient(new HttpClient(), url));
+            Click(window, "Next");
+            window.Accept(true);
+            Click(window, "Next");
+            Assert.Equal(SetupWindow.LicensePage, window.Page);
+            Assert.False(window.NextEnabled);
 
-                var email = Beside(window, "Send the code");
-                email.Text = "someone.example.com";
-                Assert.False(Shown<Button>(window, "Send the code").Enabled); // no @, no code
-                email.Text = "someone@example.com";
-                Click(window, "Send the code");
-                Pump(() => window.PageText.Contains(refused));
-                Assert.True(Asked("POST /api/v1/signin/start"));
+            var email = Beside(window, "Send the code");
+            email.Text = "someone.example.com";
+            Assert.False(Shown<Button>(window, "Send the code").Enabled); // no @, no code
+            email.Text = "someone@example.com";
+            Click(window, "Send the code");
+            Pump(() => window.PageText.Contains(refused));
+            Assert.True(asked("POST /api/v1/signin/start"));
 
-                // The stand-in never sends a code: the code row is shown as it is once one has gone.
-                typeof(SetupWindow).GetField("codeSent", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
-                window.LicenseChanged();
-                Beside(window, "Sign in").Text = "123 456";
-                int trials = 0;
-                window.ConfirmTrial = () => ++trials > 1; // no at first: nothing is asked of the service
-                Click(window, "Sign in");
-                Assert.False(Asked("POST /api/v1/signin/verify"));
-                Click(window, "Sign in");
-                Pump(() => Asked("POST /api/v1/signin/verify") && window.PageText.Contains(refused) && Shown<Button>(window, "Sign in").Enabled);
-                Assert.Equal(2, trials);
+            // The stand-in never sends a code: the code row is shown as it is once one has gone.
+            typeof(SetupWindow).GetField("codeSent", BindingFlags.NonPublic | BindingFlags.Instance)!.SetValue(window, true);
+            window.LicenseChanged();
+            Beside(window, "Sign in").Text = "123 456";
+            int trials = 0;
+            window.ConfirmTrial = () => ++trials > 1; // no at first: nothing is asked of the service
+            Click(window, "Sign in");
+            Assert.False(asked("POST /api/v1/signin/verify"));
+            Click(window, "Sign in");
+            Pump(() => asked("POST /api/v1/signin/verify") && window.PageText.Contains(refused) && Shown<Button>(window, "Sign in").Enabled);
+            Assert.Equal(2, trials);
 
-                var link = Shown<LinkLabel>(window, "I have a license key");
-                typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
-                    .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
-                Beside(window, "Enter").Text = "CASTELLAN-AAAAA-BBBBB-CCCCC-DDDDD";
-                Click(window, "Enter");
-                Pump(() => Asked("POST /api/v1/activate") && Shown<Button>(window, "Enter").Enabled);
-                Assert.Contains(refused, window.PageText);
+            var link = Shown<LinkLabel>(window, "I have a license key");
+            typeof(LinkLabel).GetMethod("OnLinkClicked", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(link, [new LinkLabelLinkClickedEventArgs(link.Links[0])]);
+            Beside(window, "Enter").Text = "CASTELLAN-AAAAA-BBBBB-CCCCC-DDDDD";
+            Click(window, "Enter");
+            Pump(() => asked("POST /api/v1/activate") && Shown<Button>(window, "Enter").Enabled);
+            Assert.Contains(refused, window.PageText);
 
-                // No license, so Next stays off: nothing that needs one is chosen past this page.
-                Assert.False(window.NextEnabled);
-                Click(window, "Next");
-                Assert.Equal(SetupWindow.LicensePage, window.Page);
-                Assert.Null(LicenseFiles.Read(places));
-            });
-        }
-        finally { exchequer.Kill(); }
+            // No license, so Next stays off: nothing that needs one is chosen past this page.
+            Assert.False(window.NextEnabled);
+            Click(window, "Next");
+            Assert.Equal(SetupWindow.LicensePage, window.Page);
+            Assert.Null(LicenseFiles.Read(places));
+        }));
     }
 }
