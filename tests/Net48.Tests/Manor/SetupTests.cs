@@ -15,7 +15,7 @@ namespace Net48.Tests.ManorSetup;
 /// </summary>
 public class SetupTests
 {
-    private static readonly string Repo = UninstallTests.Repo;
+    private static readonly string Repo = Checkout.Root;
 
     private static string NewFolder(string what) => Path.Combine(Path.GetTempPath(), $"manor-{what}-{Guid.NewGuid():N}");
 

@@ -12,7 +12,7 @@ namespace Net48.Tests.ManorSetup;
 /// </summary>
 public class UninstallTests : IDisposable
 {
-    internal static readonly string Repo = Checkout.Root;
+    private static readonly string Repo = Checkout.Root;
 
     private readonly string subtree = $@"Software\Manor-Tests-{Guid.NewGuid():N}";
     private readonly string box = Path.Combine(Path.GetTempPath(), $"manor-uninstall-{Guid.NewGuid():N}");
