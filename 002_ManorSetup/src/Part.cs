@@ -174,9 +174,9 @@ internal sealed class SetupPlan
         return new(r, installed, Versions.Decide(r.Info, installed));
     }
 
-    /// <summary>The agents whose files go to the installer now: all but those carried or hired afterwards.</summary>
+    /// <summary>The agents whose files go to the installer now: all but those kept, carried or hired afterwards.</summary>
     public IReadOnlyList<Part> AgentsToInstall =>
-        Agents.Where(a => a.Decision is not (Decision.Carry or Decision.Hire)).ToList();
+        Agents.Where(a => a.Decision is not (Decision.Carry or Decision.Hire or Decision.Keep)).ToList();
 
     /// <summary>The agents carried, to hire later from Castellan's page.</summary>
     public IReadOnlyList<Part> ToHire => Agents.Where(a => a.Decision == Decision.Carry).ToList();

@@ -199,6 +199,12 @@ public class SetupTests
         Assert.Equal(new[] { ("forge", "Forge") }, plan.Fetched);
         Assert.Equal(new[] { "cli.ts", "install", "ledger", "forge", "--from", "l.zip", "--developer-options", "off", "--rehire-later", "--local-ai", "--no-browser", "--dry-run" },
             plan.InstallerArgs("cli.ts", new Dictionary<string, string> { ["ledger"] = "l.zip" }, true));
+
+        // A newer Ledger stays: its older file isn't sent, and with Castellan newer too there is nothing to install.
+        File.WriteAllText(Path.Combine(places.AgentApp("ledger"), "release.json"), Card("ledger", "9.0.0"));
+        plan = SetupPlan.Make(bundle, places, false);
+        Assert.Equal("Carry Keep", string.Join(" ", plan.Agents.Select(a => a.Decision)));
+        Assert.False(plan.AnythingToInstall);
     }
 
     [Fact]
