@@ -83,10 +83,10 @@ internal sealed partial class RealMachine : IMachine
         {
             using var p = Process.Start(info)!;
             p.StandardInput.Close();
-            // Standard error is read in the background while standard output is read here, so both
-            // pipes keep draining.
+            // Both pipes are read in the background, so they keep draining while the wait below
+            // runs its minute.
             var err = p.StandardError.ReadToEndAsync();
-            var output = p.StandardOutput.ReadToEnd();
+            var output = p.StandardOutput.ReadToEndAsync();
             if (!p.WaitForExit(60_000))
             {
                 // The process may have exited between the timeout and the kill; that case is
@@ -94,9 +94,9 @@ internal sealed partial class RealMachine : IMachine
                 try { p.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
                 // Exit code 1 stands for both a timeout and a start failure; the text tells them
                 // apart.
-                return (1, output + "(gave no answer within a minute)");
+                return (1, output.Result + "(gave no answer within a minute)");
             }
-            return (p.ExitCode, (output + err.Result).Trim());
+            return (p.ExitCode, (output.Result + err.Result).Trim());
         }
         catch (System.ComponentModel.Win32Exception e)
         {
