@@ -857,8 +857,12 @@ internal sealed partial class SetupWindow : Form, IUiSink
 
     void IUiSink.Step(int number, string text)
     {
-        OnUi(() => stepNow.Text = text);
-        Append((progress.TextLength > 0 ? Environment.NewLine : "") + $"{number}. {text}");
+        // The box's length is read on the UI thread, after the lines posted before this one.
+        OnUi(() =>
+        {
+            stepNow.Text = text;
+            Append((progress.TextLength > 0 ? Environment.NewLine : "") + $"{number}. {text}");
+        });
     }
 
     void IUiSink.Detail(string text) => Append("   " + text);
