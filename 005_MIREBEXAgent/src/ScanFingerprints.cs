@@ -253,8 +253,7 @@ internal sealed class ScanFingerprints(string embeddingCacheKey, bool withAi,
             AgentPaths.AppendLog($"text check: reading {Path.GetFileName(path)} on the"
                 + $" {reader.DeviceName} failed: {Accelerators.OneLine(e.Message)}");
             reader.Dispose(); // a lost model or context is lost for the rest of the run
-            // After a first failure the reader is reopened with false, which is different from the
-            // CPU flag used at first opening.
+            // After a first failure the reader is reopened on the processor (no NPU).
             ocr = ocrFailed || reader.DeviceName == "CPU"
                 ? null : OcrReader.Open(false, Pace.FullSpeed); // reopened once, unless it already ran on the CPU
             // Set even when the reopen returns null, so a second failure always leaves no reader.
@@ -287,7 +286,7 @@ internal sealed class ScanFingerprints(string embeddingCacheKey, bool withAi,
         if (TextDevice == AiDevice.IntelNpu) GpuComponents.TrySelectRuntime();
         // Zero and IntelGpu ask for the CPU. Other devices ask for the default.
         bool cpu = TextDevice is AiDevice.Zero or AiDevice.IntelGpu;
-        ocr = OcrReader.Open(cpu, Pace.FullSpeed);
+        ocr = OcrReader.Open(!cpu, Pace.FullSpeed);
         AgentPaths.AppendLog(ocr is not null
             ? $"text check: reading on the {ocr.DeviceName}"
             + (ocr.FallbackReason is { } why ? $" ({why})" : "")
