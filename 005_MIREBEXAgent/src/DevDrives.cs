@@ -491,7 +491,7 @@ internal static class DevDrives
             pending = null;
             // The cached measurement is dropped, so the next read measures what the elevated run
             // left behind and not what was seen before it.
-            measured = null;
+            lock (measureLock) measured = null;
             p.Process.Dispose();
             // A clean end clears any earlier error the page shows.
             Noted(code == 0 ? null : "Turning it " + p.Keys + " didn't work. Nothing else changed.");
@@ -525,7 +525,8 @@ internal static class DevDrives
                 if (worth.Count == 0)
                     return "No Dev Drive holds enough it doesn't use to be worth it now.";
                 // Who for: the elevated run may be another account.
-                if (WindowsIdentity.GetCurrent().User?.Value is { } sid)
+                using var me = WindowsIdentity.GetCurrent();
+                if (me.User?.Value is { } sid)
                 {
                     args.Add("--user");
                     args.Add(sid);
