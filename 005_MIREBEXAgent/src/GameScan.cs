@@ -37,6 +37,7 @@ internal static class GameScan
         // Opening succeeds only when no scan holds the lock; this probe also deletes the leftover
         // file on close.
         try { using var l = new FileStream(LockPath, FileMode.Open, FileAccess.ReadWrite, FileShare.None, 1, FileOptions.DeleteOnClose); return false; }
+        catch (FileNotFoundException) { return false; }                // the scan ended after the check
         catch (IOException) { return true; }
     }
 }

@@ -106,8 +106,8 @@ internal static class RealPath
             if (!all.Contains(p, StringComparer.OrdinalIgnoreCase)) all.Add(p);
         }
         string full;
-        // Unlike Of, no trailing backslash is added to a bare "C:" here.
-        try { full = Path.TrimEndingDirectorySeparator(Path.GetFullPath(path)); }
+        // As in Of, a bare "C:" is the drive's root.
+        try { full = Path.TrimEndingDirectorySeparator(Full(path)); }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or PathTooLongException) { return all; }
         Add(full);
         var real = Of(path);

@@ -127,6 +127,8 @@ internal sealed class Outbox
 
         internal void StartBeat()
         {
+            // A link already dropped by its opening lines gets no beat: End has run and won't again.
+            if (Volatile.Read(in this.done) != 0) return;
             // Checks at half the beat interval, at least every 20 ms. A keep-alive is sent only
             // when nothing was written for a whole Beat, so with a 30 s Beat it checks every 15 s.
             var every = Math.Max(20, (int)Math.Round(this.t.Beat.TotalMilliseconds / 2));

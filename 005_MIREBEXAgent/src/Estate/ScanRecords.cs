@@ -74,7 +74,12 @@ internal static partial class ScanRecords
                 // still travels.
                 if (under.Length == 0 && (NotRecords.Contains(child.Name) ||
                     child.Name.StartsWith("mirror", StringComparison.OrdinalIgnoreCase))) continue;
-                if (child is DirectoryInfo sub) Walk(sub, name);
+                if (child is DirectoryInfo sub)
+                {
+                    // A subfolder gone during the walk takes only its own files; a root gone too ends the walk.
+                    try { Walk(sub, name); }
+                    catch (DirectoryNotFoundException) when (Directory.Exists(folder)) { }
+                }
                 else if (!child.Name.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) &&
                          !child.Name.EndsWith(".piece", StringComparison.OrdinalIgnoreCase))
                 {

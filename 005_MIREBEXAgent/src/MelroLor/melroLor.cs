@@ -136,13 +136,14 @@ public static class Native
     // CTL_CODE(FILE_DEVICE_FILE_SYSTEM,130,METHOD_BUFFERED,FILE_SPECIAL_ACCESS=FILE_WRITE_DATA) = (9<<16)|(2<<14)|(130<<2)
     const int FsctlFileLevelTrim = (9 << 16) | (2 << 14) | (130 << 2);
 
-    static bool IsDevDrive(string guid)
+    // Null when the volume can't be asked; its file system then tells.
+    static bool? IsDevDrive(string guid)
     {
         // With the trailing backslash this opens the root directory, and opening a directory
         // requires backup semantics.
         using var h = CreateFileW(WithSlash(guid), 0, ShareRead | ShareWrite, IntPtr.Zero,
             OpenExisting, FileFlagBackupSemantics, IntPtr.Zero);
-        if (h.IsInvalid) return false;
+        if (h.IsInvalid) return null;
         var io = Marshal.AllocHGlobal(16);
         try
         {
@@ -152,7 +153,7 @@ public static class Native
             Marshal.WriteInt32(io, 12, 0);
             int n;
             if (!DeviceIoControl(h, FsctlQueryPersistentVolumeState, io, 16, io, 16, out n, IntPtr.Zero))
-                return false;
+                return null;
             return (Marshal.ReadInt32(io, 0) & PersistentVolumeStateDevVolume) != 0;
         }
         finally { Marshal.FreeHGlobal(io); }
@@ -285,7 +286,7 @@ public static class Native
             v.FreeBytes = free;
             v.Known = true;
         }
-        v.DevDrive = IsDevDrive(v.Guid) || string.Equals(v.FileSystem, "ReFS", StringComparison.OrdinalIgnoreCase);
+        v.DevDrive = IsDevDrive(v.Guid) ?? string.Equals(v.FileSystem, "ReFS", StringComparison.OrdinalIgnoreCase);
         return v;
     }
 
