@@ -8,5 +8,4 @@ namespace MIREBEX.Core.Utils;
 [JsonSerializable(typeof(List<HashSet<string>>))]
 [JsonSerializable(typeof(BlacklistStore.Envelope))]
 [JsonSerializable(typeof(Dictionary<string, string>))]
-[JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true, IncludeFields = true)]
 public partial class CoreJsonContext : JsonSerializerContext;

@@ -3,7 +3,6 @@ namespace MIREBEX.Core.Utils;
 /// <summary>
 /// Source-generated serializer context for core DTOs and Settings.
 /// </summary>
-[System.Text.Json.Serialization.JsonSourceGenerationOptions(PropertyNameCaseInsensitive = true, IncludeFields = true)]
 [System.Text.Json.Serialization.JsonSerializable(typeof(System.Collections.Generic.Dictionary<string, string>))]
 [System.Text.Json.Serialization.JsonSerializable(typeof(global::DatabaseWrapper))]
 [System.Text.Json.Serialization.JsonSerializable(typeof(global::Settings))]

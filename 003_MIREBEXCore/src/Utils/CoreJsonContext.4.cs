@@ -5,9 +5,6 @@ using MIREBEX.Core.AI;
 
 namespace MIREBEX.Core.Utils;
 
-[JsonSourceGenerationOptions(
-    PropertyNameCaseInsensitive = true,
-    IncludeFields = true)]
 // Serialize root
 [JsonSerializable(typeof(DatabaseWrapper))]
 [JsonSerializable(typeof(Settings))]

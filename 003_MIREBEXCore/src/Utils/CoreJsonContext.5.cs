@@ -5,7 +5,6 @@ using MIREBEX.Core.AI;
 
 namespace MIREBEX.Core.Utils
 {
-    [JsonSourceGenerationOptions(IncludeFields = true, PropertyNameCaseInsensitive = true)]
     [JsonSerializable(typeof(DatabaseWrapper))]
     [JsonSerializable(typeof(Dictionary<string, string>))]
     [JsonSerializable(typeof(Settings))]

@@ -4,7 +4,6 @@ using System.Text.Json.Serialization;
 
 namespace MIREBEX.Core.Utils
 {
-    [JsonSourceGenerationOptions(IncludeFields = true, PropertyNameCaseInsensitive = true)]
     [JsonSerializable(typeof(DatabaseWrapper))]
     [JsonSerializable(typeof(Settings))]
     [JsonSerializable(typeof(BlacklistStore.Envelope))]

@@ -3,10 +3,6 @@ using System.Text.Json.Serialization;
 
 namespace MIREBEX.Core.Utils;
 
-[JsonSourceGenerationOptions(
-    PropertyNameCaseInsensitive = true,
-    IncludeFields = true)]
-
 [JsonSerializable(typeof(System.Collections.Generic.Dictionary<string, string>))]
 [JsonSerializable(typeof(MIREBEX.Core.Utils.DatabaseWrapper))]
 [JsonSerializable(typeof(MIREBEX.Core.Utils.Settings))]
