@@ -136,7 +136,10 @@ internal sealed class OcrReader : IDisposable
     private static OcrReader OpenCpu(string folder, string charset, int threads)
     {
         var det = new Graph(Session("det.onnx"));
-        var rec = new Graph(Session("rec.onnx"));
+        Graph rec;
+        // A recognition model that won't load leaves no detection session open behind it.
+        try { rec = new Graph(Session("rec.onnx")); }
+        catch { det.Dispose(); throw; }
         // The processor takes any width, so one recognition graph serves every bucket. Each key
         // still has to be present because Recognize looks the graph up by bucket.
         return new(det, Buckets.ToDictionary(w => w, _ => rec), charset, false);
