@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Net48.Tests.Ocr;
 
-// The real PP-OCRv4 models, from the folder where .ci/run puts them (001_KitOcrNpu/fetch-models.sh),
+// The real PP-OCRv4 models, from the folder where .ci/run puts them (KitOcrNpu/fetch-models.sh),
 // opened as the example program opens them.
 public sealed class OcrModels : IDisposable
 {
