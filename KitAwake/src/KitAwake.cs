@@ -40,7 +40,7 @@ public static class KitAwake
         }
 
         // Without a valid pid, only the closing of standard input ends the hold.
-        var agent = (Process)null;
+        Process agent = null;
         int agentPid;
         if (args.Length > 0 && int.TryParse(args[0], out agentPid) && agentPid > 0)
         {
