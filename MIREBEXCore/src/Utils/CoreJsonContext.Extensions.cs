@@ -22,14 +22,12 @@ public partial class CoreJsonContext
     {
         // Only types registered on CoreJsonContext resolve through these options; any other type
         // throws.
-        var indent = new JsonSerializerOptions
+        return new JsonSerializerOptions
         {
             WriteIndented = true,
             PropertyNameCaseInsensitive = true,
             IncludeFields = true,
             TypeInfoResolver = MIREBEX.Core.Utils.CoreJsonContext.Default,
         };
-
-        return indent;
     }
 }
