@@ -9,7 +9,7 @@ public partial class CoreJsonContext
 {
     // Shared default serializer options
     private static Lazy<JsonSerializerOptions> _jsonDefaultOptions =
-        new(CreateDefaultWindowsOptions());
+        new(CreateDefaultOptions());
 
     /// <summary>
     /// Every caller shares this one instance, and System.Text.Json locks options after first use,
@@ -18,7 +18,7 @@ public partial class CoreJsonContext
     public static JsonSerializerOptions JsonDefaultOptions => _jsonDefaultOptions.Value;
 
     // Builds the default options on top of the generated context
-    private static JsonSerializerOptions CreateDefaultWindowsOptions()
+    private static JsonSerializerOptions CreateDefaultOptions()
     {
         // Only types registered on CoreJsonContext resolve through these options; any other type
         // throws.
