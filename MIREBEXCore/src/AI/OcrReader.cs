@@ -259,11 +259,11 @@ internal sealed class OcrReader : IDisposable
     {
         // A side no longer than a tile is read in one tile at 0. For example, size 1500 gives
         // starts 0, 576 and 860, the last pulled back so that 860 + 640 = 1500.
-        if (size <= OcrReader.Tile) return new int[1];
+        if (size <= Tile) return new int[1];
         var starts = new List<int>();
-        for (var s = 0; ; s += OcrReader.Tile - Overlap)
+        for (var s = 0; ; s += Tile - Overlap)
         {
-            if (s + OcrReader.Tile >= size) { starts.Add(size - OcrReader.Tile); break; }
+            if (s + Tile >= size) { starts.Add(size - Tile); break; }
             starts.Add(s);
         }
         return starts.ToArray();
@@ -274,27 +274,27 @@ internal sealed class OcrReader : IDisposable
     private float[] Probabilities(TextPicture pic)
     {
         var maps = new float[pic.Width * pic.Height];
-        var t = new float[3 * OcrReader.Tile * OcrReader.Tile];
+        var t = new float[3 * Tile * Tile];
         foreach (var y in Starts(pic.Height))
         foreach (var x in Starts(pic.Width))
         {
             // h or w falls short of Tile only when the picture itself is smaller than the tile on
             // that side. Stale values from an earlier tile would otherwise sit in the unused part.
-            var h = Math.Min(OcrReader.Tile, pic.Height - y); var w = Math.Min(OcrReader.Tile, pic.Width - x);
+            var h = Math.Min(Tile, pic.Height - y); var w = Math.Min(Tile, pic.Width - x);
             // Only a picture smaller than the tile needs it cleared first.
-            if (h < OcrReader.Tile || w < OcrReader.Tile) Array.Clear(t);
+            if (h < Tile || w < Tile) Array.Clear(t);
             for (var i = 0; i < h; i++)
             {
                 var src = ((y + i) * pic.Width + x) * 3;
                 for (var j = 0; j < w; j++)
                 {
-                    var s = src + j * 3; var k = i * OcrReader.Tile + j;
+                    var s = src + j * 3; var k = i * Tile + j;
                     t[k] = DetValue[0][pic.Bgr[s]];
-                    t[OcrReader.Tile * OcrReader.Tile + k] = DetValue[1][pic.Bgr[s + 1]];
-                    t[2 * OcrReader.Tile * OcrReader.Tile + k] = DetValue[2][pic.Bgr[s + 2]];
+                    t[Tile * Tile + k] = DetValue[1][pic.Bgr[s + 1]];
+                    t[2 * Tile * Tile + k] = DetValue[2][pic.Bgr[s + 2]];
                 }
             }
-            var o = det.Run(t, new[] { 1L, 3, OcrReader.Tile, OcrReader.Tile }, out var shape);
+            var o = det.Run(t, new[] { 1L, 3, Tile, Tile }, out var shape);
             // Output rows are indexed by the width the model reports, not by w, since only the
             // top-left h × w of the result is copied.
             var cols = (int)shape[3];
@@ -470,11 +470,11 @@ internal sealed class OcrReader : IDisposable
     private void Recognize(Job j)
     {
         var width = j.Bucket;
-        var n = OcrReader.LineHeight * width;
+        var n = LineHeight * width;
         var t = new float[3 * n];
         // Columns past the line's width stay 0, the value a mid grey maps to, which fills the rest
         // of the bucket.
-        for (var y = 0; y < OcrReader.LineHeight; y++)
+        for (var y = 0; y < LineHeight; y++)
             for (var x = 0; x < j.Line.Width; x++)
             {
                 var s = (y * j.Line.Width + x) * 3; var i = y * width + x;
@@ -482,7 +482,7 @@ internal sealed class OcrReader : IDisposable
                 t[n + i] = RecValue[j.Line.Bgr[s + 1]];
                 t[2 * n + i] = RecValue[j.Line.Bgr[s + 2]];
             }
-        var logits = recs[width].Run(t, new[] { 1L, 3, OcrReader.LineHeight, width }, out var shape);
+        var logits = recs[width].Run(t, new[] { 1L, 3, LineHeight, width }, out var shape);
         Decode(logits, (int)shape[1], (int)shape[2], j);
     }
 

@@ -27,7 +27,7 @@ public partial class CoreJsonContext
             WriteIndented = true,
             PropertyNameCaseInsensitive = true,
             IncludeFields = true,
-            TypeInfoResolver = MIREBEX.Core.Utils.CoreJsonContext.Default,
+            TypeInfoResolver = Default,
         };
     }
 }
