@@ -163,7 +163,7 @@ internal sealed class OcrReader : IDisposable
         var opened = new List<Graph>();
         try
         {
-            var det = Card("det.onnx", "det", ("h", 640L), ("w", 640L));
+            var det = Card("det.onnx", "det", ("h", Tile), ("w", Tile));
             // The NPU needs fixed shapes, so each bucket gets its own graph with n and w pinned,
             // named after its width, e.g. rec512x1.
             var recs = Buckets.ToDictionary(w => w, w => Card("rec.onnx", $"rec{w}x1", ("n", 1L), ("w", w)));
