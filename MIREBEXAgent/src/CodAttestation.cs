@@ -407,10 +407,10 @@ internal static class PlatformReads
         }
 
         // Each 16-bit half of the two version words is one part.
-        string firmware1 = firmware is { } f && firmwareLow is { } g
+        string firmwareVersion = firmware is { } f && firmwareLow is { } g
             ? $"{f >> 16}.{f & 0xFFFF}.{g >> 16}.{g & 0xFFFF}"
             : null;
-        return (maker, firmware1);
+        return (maker, firmwareVersion);
     }
 
     static uint Word(ReadOnlySpan<byte> b, int at) => ((uint)b[at] << 24) | ((uint)b[at + 1] << 16) | ((uint)b[at + 2] << 8) | b[at + 3];

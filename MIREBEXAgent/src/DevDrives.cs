@@ -174,11 +174,11 @@ internal static class DevDrives
     {
         try
         {
-            using var base_ = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\AutoAttachVirtualDisks");
-            if (base_ is null) return false;
-            foreach (var name in base_.GetSubKeyNames())
+            using var autoAttach = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\AutoAttachVirtualDisks");
+            if (autoAttach is null) return false;
+            foreach (var name in autoAttach.GetSubKeyNames())
             {
-                using var k = base_.OpenSubKey(name);
+                using var k = autoAttach.OpenSubKey(name);
                 // A Path value that isn't a string is passed over.
                 if (k?.GetValue("Path") is string p && p.Equals(file, StringComparison.OrdinalIgnoreCase)) return true;
             }
@@ -313,9 +313,9 @@ internal static class DevDrives
         if (look.Plan is null)
         {
             // Nothing turned on: say what turning it on would win back.
-            var w0 = look.Offer.Sum(d => d.SlackBytes);
+            var slack = look.Offer.Sum(d => d.SlackBytes);
             // Names joins several disks as "A, B and C"; a single disk gives its name alone.
-            if (w0 > 0) w.Add($"{WarningPrefix}{Format.Bytes(w0)} could come back from " +
+            if (slack > 0) w.Add($"{WarningPrefix}{Format.Bytes(slack)} could come back from " +
                 $"{Names(look.Offer)}, whose files hold more than they use. Turn it on in " +
                 $"Talvevo to win it back at the next restart.");
             // Without a plan, a missing drive or a failed run is never reported here.

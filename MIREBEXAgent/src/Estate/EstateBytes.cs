@@ -103,10 +103,10 @@ internal sealed class EstateBytes : IRemoteBytes
                         {
                             while (done + got < count)
                             {
-                                var got0 = body.Read(rent, 0, (int)Math.Min(rent.Length, count - done - got));
-                                if (got0 <= 0) break;
-                                came(start + got, rent.AsSpan(0, got0));
-                                got += got0;
+                                var read = body.Read(rent, 0, (int)Math.Min(rent.Length, count - done - got));
+                                if (read <= 0) break;
+                                came(start + got, rent.AsSpan(0, read));
+                                got += read;
                             }
                         }
                         catch (IOException) when (!ct.IsCancellationRequested)

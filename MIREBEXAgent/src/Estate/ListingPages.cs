@@ -74,9 +74,9 @@ internal static class ListingPages
             {
                 if (n > 0)
                 {
-                    string url2 = "scan/pages?n=" + n + "&stamp=" + Uri.EscapeDataString(stamp);
+                    string pageUrl = "scan/pages?n=" + n + "&stamp=" + Uri.EscapeDataString(stamp);
                     (status, doc) = await EstateLink.GetJsonAsync(
-                        EstateLink.PeerPath(pc, url2), PageTimeout, ct, limit);
+                        EstateLink.PeerPath(pc, pageUrl), PageTimeout, ct, limit);
                     using (doc)
                     {
                         JsonElement? root = doc?.RootElement;

@@ -442,8 +442,8 @@ internal static partial class RemoteScanner
             notices.Add("AI matching is off on this PC: run 'mirebex setup' there.");
 
         // The last scan's files, to tell what's new, changed or gone since.
-        var before_ = resume ? before!.Roots.SelectMany(r => r.Files).ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase) : null;
-        // Past here only `before_` is used, so the parsed listing is let go.
+        var listedBefore = resume ? before!.Roots.SelectMany(r => r.Files).ToDictionary(f => f.Path, StringComparer.OrdinalIgnoreCase) : null;
+        // Past here only `listedBefore` is used, so the parsed listing is let go.
         before = null;
         int unchanged = 0;
         int nowOnly = 0, changed = 0;
@@ -451,13 +451,13 @@ internal static partial class RemoteScanner
         {
             // A record compares by value, so "unchanged" means every listed field matches the last
             // listing.
-            if (before_?.TryGetValue(file.Path, out var old) != true) { nowOnly++; continue; }
+            if (listedBefore?.TryGetValue(file.Path, out var old) != true) { nowOnly++; continue; }
             if (old == file) unchanged++;
             else changed++;
         }
         // Whatever the last listing had that is neither unchanged nor changed now is gone. For
         // example, 100 before, 80 unchanged and 10 changed gives 10 gone.
-        int goneSince = before_ is null ? 0 : before_.Count - unchanged - changed;
+        int goneSince = listedBefore is null ? 0 : listedBefore.Count - unchanged - changed;
 
         int cores = Power.MachineProcessors;
         // CpuCap on a 16-core machine gives 8 × 100 / 16 = 50%. On 4 cores it is clamped to 100%.
@@ -474,10 +474,10 @@ internal static partial class RemoteScanner
         var dates = new System.Collections.Concurrent.ConcurrentDictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         // A kept date only counts while the file's size and modification ticks still match. Any
         // change means the date is read again from the fetched bytes.
-        foreach (var kept1 in ReadDates(DatesIn(home)))
-            if (byStandIn.TryGetValue(kept1.Key, out var fileDated)
-                && fileDated.Size == kept1.Value.Size && fileDated.ModifiedTicks == kept1.Value.ModifiedTicks)
-                dates[kept1.Key] = kept1.Value.Has;
+        foreach (var keptDate in ReadDates(DatesIn(home)))
+            if (byStandIn.TryGetValue(keptDate.Key, out var fileDated)
+                && fileDated.Size == keptDate.Value.Size && fileDated.ModifiedTicks == keptDate.Value.ModifiedTicks)
+                dates[keptDate.Key] = keptDate.Value.Has;
         // While a fetched file is held here: its date taken and its content hash, read once.
         mirror.WhileHeld = path =>
         {
@@ -495,9 +495,9 @@ internal static partial class RemoteScanner
             ListRoot = dir => roots.TryGetValue(Path.TrimEndingDirectorySeparator(dir), out var listed)
                 ? new ScanEngine.RootListing(Array.Empty<System.IO.FileInfo>(),
                     // Unchanged since the last scan: passed by path alone; the rest come with size and date.
-                    listed.Files.Where(f => before_?.TryGetValue(f.Path, out var got) == true && got == f)
+                    listed.Files.Where(f => listedBefore?.TryGetValue(f.Path, out var got) == true && got == f)
                         .Select(f => RemotePath.Mirrored(mirrorDir, f.Path)).ToArray(),
-                    listed.Files.Where(f => !(before_?.TryGetValue(f.Path, out var got) == true && got == f))
+                    listed.Files.Where(f => !(listedBefore?.TryGetValue(f.Path, out var got) == true && got == f))
                         .Select(f => new FileEntry(RemotePath.Mirrored(mirrorDir, f.Path), f.Size, f.ModifiedUtc, f.ModifiedUtc)).ToArray())
                 : null,
             BeforeRead = mirror.Before,
@@ -658,7 +658,7 @@ internal static partial class RemoteScanner
             }
             finally
             {
-                if (fingerprints.FinishReading() is { } noticed1) AgentPaths.AppendLog(noticed1);
+                if (fingerprints.FinishReading() is { } noticed) AgentPaths.AppendLog(noticed);
                 var fetchedNow = bytes.Fetched - dirAt;
                 var asksNow = bytes.Asks - askedAt;
                 // The elapsed time is kept at 1 ms or more, so the rate below never divides by

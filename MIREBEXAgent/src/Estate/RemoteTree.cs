@@ -115,7 +115,7 @@ internal sealed record RemoteListing(
         foreach (var r in arr.EnumerateArray())
         {
             if (r.ValueKind != JsonValueKind.Object
-                || EstateLink.Str(r, "root") is not { } root2
+                || EstateLink.Str(r, "root") is not { } rootPath
                 || EstateLink.Str(r, "stamp") is not { } rootStamp)
                 return null;
             if (!r.TryGetProperty("files", out var fs) || fs.ValueKind != JsonValueKind.Array)
@@ -131,11 +131,11 @@ internal sealed record RemoteListing(
                 // A ticks value DateTime will not take would throw later, far
                 // from here; refusing it here keeps it out.
                 if (size < 0 || ticks < DateTime.MinValue.Ticks || ticks > DateTime.MaxValue.Ticks
-                    || !RemotePath.Valid(path, root2))
+                    || !RemotePath.Valid(path, rootPath))
                     return null;
                 files.Add(new ListedFile(path, size, ticks));
             }
-            roots.Add(new ListedRoot(root2, rootStamp, files));
+            roots.Add(new ListedRoot(rootPath, rootStamp, files));
         }
         // A missing build reads as empty; only stamp and roots are required.
         return new RemoteListing(version, EstateLink.Str(root, "build") ?? "", stamp, roots);

@@ -195,21 +195,21 @@ internal static partial class ScanRecords
 
             Directory.CreateDirectory(Path.GetDirectoryName(path));
             var piece = PieceOf(path, f);
-            using (var into2 = new FileStream(piece, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 65536))
+            using (var pieceFile = new FileStream(piece, FileMode.OpenOrCreate, FileAccess.Write, FileShare.None, 65536))
             {
                 // Resume from whatever bytes the piece already holds; a new piece starts at 0.
-                var at = into2.Seek(0, SeekOrigin.End);
+                var at = pieceFile.Seek(0, SeekOrigin.End);
 
                 /* longer than the file means it changed since the piece began, and its bytes are not
                    this file's to keep */
-                if (at > f.Size) { into2.SetLength(0); at = 0; }
+                if (at > f.Size) { pieceFile.SetLength(0); at = 0; }
 
                 var peer = new ListedFile(f.Path, f.Size, f.Ticks);
                 while (at < f.Size)
                 {
                     // Each request asks at most Piece bytes, 16 MiB by default, so a 40 MiB file
                     // takes three requests of 16, 16 and 8 MiB.
-                    var got = jobByte.Stream(peer, at, Math.Min(Piece, f.Size - at), (o, chunk) => into2.Write(chunk), ct);
+                    var got = jobByte.Stream(peer, at, Math.Min(Piece, f.Size - at), (o, chunk) => pieceFile.Write(chunk), ct);
                     // A zero-byte answer before the pledged size would otherwise loop forever.
                     if (got <= 0) throw new RemoteReadFailed("it ended before its size", null, null);
                     at += got;
