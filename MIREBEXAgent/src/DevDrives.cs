@@ -487,20 +487,20 @@ internal static class DevDrives
                 code = done ? p.Process.ExitCode : 0;
             }
             catch (InvalidOperationException) { done = true; code = 0; }
-            if (!done) return p.Keys;
+            if (!done) return p.Way;
             pending = null;
             // The cached measurement is dropped, so the next read measures what the elevated run
             // left behind and not what was seen before it.
             lock (measureLock) measured = null;
             p.Process.Dispose();
             // A clean end clears any earlier error the page shows.
-            Noted(code == 0 ? null : "Turning it " + p.Keys + " didn't work. Nothing else changed.");
-            AgentPaths.AppendLog("Dev Drives: turning it " + p.Keys + " " + (code == 0 ? "done" : "failed: exit " + code));
+            Noted(code == 0 ? null : "Turning it " + p.Way + " didn't work. Nothing else changed.");
+            AgentPaths.AppendLog("Dev Drives: turning it " + p.Way + " " + (code == 0 ? "done" : "failed: exit " + code));
             return null;
         }
     }
 
-    private static (string Keys, Process Process)? pending;
+    private static (string Way, Process Process)? pending;
 
     /// <summary>Turns it on or off in an elevated run of this program: on takes what's
     /// offered now, or else every disk over the floor, for the current user.</summary>
@@ -513,7 +513,7 @@ internal static class DevDrives
             // Pending takes this same lock. The lock is re-entrant, so this nested call doesn't
             // block. Pending also settles a run that has ended, which lets a new one start.
             if (pending is not null && Pending() is not null)
-                return "Talvevo is turning it " + pending.Value.Keys + " already.";
+                return "Talvevo is turning it " + pending.Value.Way + " already.";
             var args = new List<string> { "devdrives", on ? "--on" : "--off" };
             if (on)
             {

@@ -186,9 +186,9 @@ internal static class ListingPages
         foreach (JsonElement r in rs.EnumerateArray())
         {
             if (r.ValueKind != JsonValueKind.Object || EstateLink.Str(r, "root") is not { } root
-                || EstateLink.Str(r, "stamp") is not { } folder || !Int(r, "files", out int rootFiles))
+                || EstateLink.Str(r, "stamp") is not { } rootStamp || !Int(r, "files", out int rootFiles))
                 return null;
-            roots.Add((root, folder, rootFiles));
+            roots.Add((root, rootStamp, rootFiles));
         }
         // "-1" means the page names no root its files belong to.
         int of = page.TryGetProperty("of", out JsonElement ofE) && ofE.TryGetInt32(out int o) ? o : -1;

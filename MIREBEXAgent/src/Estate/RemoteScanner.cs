@@ -645,7 +645,7 @@ internal static partial class RemoteScanner
             string cacheKey = engine.AiDeviceUsed is not null ? engine.AiCacheKeyUsed! : NpuComponents.CacheKeyFor(settings.AiDevice);
             var fingerprints = new ScanFingerprints(cacheKey, settings.UseAiMatching, stopping.Token) { TextDevice = settings.AiDevice };
             stage("Making the report: sorting each set into the file to keep, its copies and look-alikes");
-            var dirAt = bytes.Fetched;
+            var fetchedAt = bytes.Fetched;
             int askedAt = bytes.Asks;
             var sw = Stopwatch.StartNew();
             hashes.Threads = settings.MaxDegreeOfParallelism;
@@ -659,7 +659,7 @@ internal static partial class RemoteScanner
             finally
             {
                 if (fingerprints.FinishReading() is { } noticed) AgentPaths.AppendLog(noticed);
-                var fetchedNow = bytes.Fetched - dirAt;
+                var fetchedNow = bytes.Fetched - fetchedAt;
                 var asksNow = bytes.Asks - askedAt;
                 // The elapsed time is kept at 1 ms or more, so the rate below never divides by
                 // zero.

@@ -184,7 +184,7 @@ internal static partial class ScanRecords
                 File.Delete(full);
         }
 
-        var jobByte = new EstateBytes(pc, null, null, bytesRoute);
+        var bytes = new EstateBytes(pc, null, null, bytesRoute);
         foreach (var (f, path) in keep.Values)
         {
             ct.ThrowIfCancellationRequested();
@@ -209,7 +209,7 @@ internal static partial class ScanRecords
                 {
                     // Each request asks at most Piece bytes, 16 MiB by default, so a 40 MiB file
                     // takes three requests of 16, 16 and 8 MiB.
-                    var got = jobByte.Stream(peer, at, Math.Min(Piece, f.Size - at), (o, chunk) => pieceFile.Write(chunk), ct);
+                    var got = bytes.Stream(peer, at, Math.Min(Piece, f.Size - at), (o, chunk) => pieceFile.Write(chunk), ct);
                     // A zero-byte answer before the pledged size would otherwise loop forever.
                     if (got <= 0) throw new RemoteReadFailed("it ended before its size", null, null);
                     at += got;

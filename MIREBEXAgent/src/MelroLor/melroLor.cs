@@ -317,7 +317,7 @@ public static class Native
                 if (count < 1) return null;
                 // Entries start after the 8-byte header (version, count). Each entry is 32 bytes
                 // plus four pointers, so 64 bytes on 64-bit; the second entry then begins at 72.
-                int eHeader = 8, strideV3 = 32 + 4 * IntPtr.Size, off = eHeader + 0 * strideV3;
+                int eHeader = 8, stride = 32 + 4 * IntPtr.Size, off = eHeader + 0 * stride;
                 var d = new Dependency
                 {
                     Flags = (uint)Marshal.ReadInt32(buf, off + 0),
@@ -330,7 +330,7 @@ public static class Native
                 // which makes the disk non-expandable.
                 for (int i = 1; i < count; i++)
                 {
-                    int o = eHeader + i * strideV3;
+                    int o = eHeader + i * stride;
                     if (Marshal.ReadInt32(buf, o + 28) > 0) d.Ancestors = true;
                 }
                 // The strings were copied out before the buffer is freed. Entries without a host
