@@ -7,7 +7,7 @@ namespace MIREBEX.Agent.Estate;
 // One PC's NPU, lent to another. A PC has one NPU, so "who holds it" is a single field, and the gate is "is it free".
 internal sealed class Lending
 {
-    private readonly LoanTiming t;
+    private readonly LoanTiming timing;
     private readonly string route;
     private readonly Func<string?> whyNot;               // null, or why it can't lend
     private readonly Func<string> npu;                   // what npu says, over the wire
@@ -23,7 +23,7 @@ internal sealed class Lending
         this.npu = npu;
         this.begin = begin;
         this.onChange = onChange;
-        t = timing ?? LoanTiming.Default;
+        this.timing = timing ?? LoanTiming.Default;
     }
 
     // Who holds it and since when - what the tile shows.
@@ -106,14 +106,14 @@ internal sealed class Lending
                 // The grace timer checks both conditions again when it fires, because a reader may
                 // have rejoined or the loan may have ended during the wait. Only an outbox that is
                 // still empty ends the loan.
-                mine.Gone = new Timer(_ => { lock (gate) if (ReferenceEquals(now, mine) && mine.Outbox.Open == 0) Finish(mine); }, null, t.Grace, Timeout.InfiniteTimeSpan);
+                mine.Gone = new Timer(_ => { lock (gate) if (ReferenceEquals(now, mine) && mine.Outbox.Open == 0) Finish(mine); }, null, timing.Grace, Timeout.InfiniteTimeSpan);
             }
         });
     }
 
     private string? Begin(Pc from, string loan)
     {
-        var n = new Lent { From = from, Loan = loan, Since = DateTime.UtcNow, Owner = this, Outbox = new Outbox(t) };
+        var n = new Lent { From = from, Loan = loan, Since = DateTime.UtcNow, Owner = this, Outbox = new Outbox(timing) };
         // The value of now is set before begin runs, so the work can end its own loan. If begin
         // throws, the field is cleared and the exception's message becomes the refusal.
         now = n;   // before it runs, so the work can end its own loan
@@ -122,8 +122,8 @@ internal sealed class Lending
         // A work that ended its own loan on the spot - say so, don't open a channel nobody is asked to read.
         if (!ReferenceEquals(now, n)) return "it stopped at once";
         var work = n.Work!;
-        n.Puller = new Puller(t, NpuLoan.InPath("talvevo", route, from.Id, loan),
-            (line, number, _) => { lock (gate) { n.Tally.Received.Tick(); n.ReadAt[number] = NpuLoan.NowMs(); if (n.ReadAt.Count > t.Keep) n.ReadAt.Remove(n.ReadAt.Keys.Min()); } work.Line(line, number); },
+        n.Puller = new Puller(timing, NpuLoan.InPath("talvevo", route, from.Id, loan),
+            (line, number, _) => { lock (gate) { n.Tally.Received.Tick(); n.ReadAt[number] = NpuLoan.NowMs(); if (n.ReadAt.Count > timing.Keep) n.ReadAt.Remove(n.ReadAt.Keys.Min()); } work.Line(line, number); },
             _ => { lock (gate) Finish(n); },
             l => work.Line(l, null),
             onChange)

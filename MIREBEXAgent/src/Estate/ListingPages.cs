@@ -303,7 +303,7 @@ internal static class ListingPages
                             roots = new List<ListedRoot>(); counts = new List<int>();
                             foreach (JsonElement o in hs.EnumerateArray())
                             {
-                                if (EstateLink.Str(o, "root") is not { } nm)
+                                if (EstateLink.Str(o, "root") is not { } rootPath)
                                 { whole = false; return; }
                                 if (EstateLink.Str(o, "stamp") is not { } rootStamp)
                                 { whole = false; return; }
@@ -311,7 +311,7 @@ internal static class ListingPages
                                 { whole = false; return; }
                                 // The capacity is capped at 1,000,000, just as in the fetch. A
                                 // count above that still has to be met exactly.
-                                roots.Add(new ListedRoot(nm, rootStamp, new List<ListedFile>(n <= 1_000_000 ? n : 1_000_000)));
+                                roots.Add(new ListedRoot(rootPath, rootStamp, new List<ListedFile>(n <= 1_000_000 ? n : 1_000_000)));
                                 counts.Add(n);
                             }
                             return;

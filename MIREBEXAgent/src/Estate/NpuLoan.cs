@@ -22,16 +22,16 @@ internal sealed class Outbox
 {
     private readonly List<(long N, string Text, double At)> kept = [];
     private readonly List<Sink> streams = [];
-    private readonly LoanTiming t;
+    private readonly LoanTiming timing;
     private readonly object gate = new();
     private long n;
     private string? head;
 
     public string Id { get; }
 
-    public Outbox(LoanTiming t, string? id = null)
+    public Outbox(LoanTiming timing, string? id = null)
     {
-        this.t = t;
+        this.timing = timing;
         Id = id ?? Guid.NewGuid().ToString();
     }
 
@@ -54,7 +54,7 @@ internal sealed class Outbox
             this.kept.Add((this.n, text, NpuLoan.NowMs()));
             // Trims the oldest lines once more than Keep are held, so a link reopening after a
             // number already trimmed gets only what is still kept, with a gap in the numbers.
-            if (this.kept.Count > this.t.Keep) this.kept.RemoveRange(0, this.kept.Count - this.t.Keep);
+            if (this.kept.Count > this.timing.Keep) this.kept.RemoveRange(0, this.kept.Count - this.timing.Keep);
             // Iterates a copy because a Write that exceeds the backlog ends its sink, and End
             // removes it from streams during the loop.
             foreach (var s in this.streams.ToList()) s.Write(text);
@@ -98,7 +98,7 @@ internal sealed class Outbox
             // that cannot be used. Ending it releases that wait at once.
             var old = this.streams.ToList();
             this.streams.Clear();
-            var s = new Sink(this, this.t, closed);
+            var s = new Sink(this, this.timing, closed);
             this.streams.Add(s);
             // Old sinks are ended after the list is cleared, so their Remove finds nothing to take
             // out. The lock is re-entrant, so Remove does not block on this thread.
@@ -112,7 +112,7 @@ internal sealed class Outbox
     internal sealed class Sink
     {
         private readonly Outbox box;
-        private readonly LoanTiming t;
+        private readonly LoanTiming timing;
         private readonly Action? closed;
         private readonly System.Threading.Channels.Channel<string> channel =
             System.Threading.Channels.Channel.CreateUnbounded<string>(new() { SingleReader = true });
@@ -121,7 +121,7 @@ internal sealed class Outbox
         private int done;
         private volatile bool dropped;
 
-        public Sink(Outbox box, LoanTiming t, Action? closed) { this.box = box; this.t = t; this.closed = closed; }
+        public Sink(Outbox box, LoanTiming timing, Action? closed) { this.box = box; this.timing = timing; this.closed = closed; }
         public System.Threading.Channels.ChannelReader<string> Reader => this.channel.Reader;
         internal long Pending => Interlocked.Read(in this.pendingBytes);
 
@@ -131,10 +131,10 @@ internal sealed class Outbox
             if (Volatile.Read(in this.done) != 0) return;
             // Checks at half the beat interval, at least every 20 ms. A keep-alive is sent only
             // when nothing was written for a whole Beat, so with a 30 s Beat it checks every 15 s.
-            var every = Math.Max(20, (int)Math.Round(this.t.Beat.TotalMilliseconds / 2));
+            var every = Math.Max(20, (int)Math.Round(this.timing.Beat.TotalMilliseconds / 2));
             this.beat = new Timer(_ =>
             {
-                if (Environment.TickCount64 - Interlocked.Read(in this.lastWrite) >= this.t.Beat.TotalMilliseconds)
+                if (Environment.TickCount64 - Interlocked.Read(in this.lastWrite) >= this.timing.Beat.TotalMilliseconds)
                     this.Write("{}\n");
             }, null, every, every);
         }

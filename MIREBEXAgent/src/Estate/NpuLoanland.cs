@@ -149,7 +149,7 @@ internal sealed partial class Puller
 	volatile bool stopped;
 	CancellationTokenSource? current;
 
-	readonly LoanTiming t;
+	readonly LoanTiming timing;
 	readonly string path;
 	readonly Action<JsonObject, long, LoanAnswers?> onLine;
 	readonly Action<JsonObject>? onHead;
@@ -168,14 +168,14 @@ internal sealed partial class Puller
 	readonly SemaphoreSlim wake = new(0);
 
 	public Puller(
-		LoanTiming t,
+		LoanTiming timing,
 		string path,
 		Action<JsonObject, long, LoanAnswers?> onLine,
 		Action<LoanOver> onOver,
 		Action<JsonObject>? onHead = null,
 		Action? onChanged = null)
 	{
-		this.t = t;
+		this.timing = timing;
 		this.path = path;
 		this.onLine = onLine;
 		this.onOver = onOver;
@@ -225,7 +225,7 @@ internal sealed partial class Puller
 			}
 			// Stop releases this semaphore so a stopped puller quits at once instead of waiting
 			// out the retry.
-			await wake.WaitAsync(t.Retry);
+			await wake.WaitAsync(timing.Retry);
 		}
 	}
 }
@@ -296,7 +296,7 @@ internal sealed class Tally
 /// </summary>
 internal sealed class Borrowing(string route, Action<JsonObject> onLine, Action<string> onEnd, Action? onChange = null, LoanTiming? timing = null)
 {
-	readonly LoanTiming t = timing ?? LoanTiming.Default;
+	readonly LoanTiming timing = timing ?? LoanTiming.Default;
 	readonly string route = NpuLoan.Route(route);
 	Outbox? outbox;
 	Puller? puller;
@@ -323,14 +323,14 @@ internal sealed class Borrowing(string route, Action<JsonObject> onLine, Action<
 		lock (gate)
 		{
 			Lender = lender;
-			var outbox = new Outbox(t);
+			var outbox = new Outbox(timing);
 			this.outbox = outbox;
 			// Each loan gets its own tally, captured by the callbacks, so late callbacks from an
 			// old puller land in its discarded tally.
 			var counts = new Tally();
 			tally = counts;
 			Puller? started = null;
-			started = new Puller(t, NpuLoan.OutPath("talvevo", route, lender.Id, outbox.Id),
+			started = new Puller(timing, NpuLoan.OutPath("talvevo", route, lender.Id, outbox.Id),
 				onLine: (l, _, answers) =>
 				{
 					counts.Received.Tick();
@@ -381,7 +381,7 @@ internal sealed class Borrowing(string route, Action<JsonObject> onLine, Action<
 			// The grace period runs from when the link went down, not from now; if it has already
 			// run out, due is 0 and the timer fires at once. With Grace 30 s and the link down for
 			// 12 s, due is 18000 ms.
-			var due = Math.Max(0L, down + (long)t.Grace.TotalMilliseconds - Environment.TickCount64);
+			var due = Math.Max(0L, down + (long)timing.Grace.TotalMilliseconds - Environment.TickCount64);
 			gone = new Timer(_ =>
 			{
 				// The timer does nothing if the loan changed or the link came back before it

@@ -15,7 +15,7 @@ internal sealed partial class Puller
 		current = cts;
 		if (stopped) return null;
 		// Nothing at all, not even a keep-alive, for Dead: the link is taken for gone.
-		cts.CancelAfter(t.Dead);
+		cts.CancelAfter(timing.Dead);
 		// A path that names its box already is that box's read; the loan's own path says which box it has heard.
 		using var reply = await EstateLink.AskAsync(
 			NpuLoan.PullPath(path, path.Contains("?box=") ? "" : reader.Box ?? "", reader.Last), cts.Token);
@@ -42,7 +42,7 @@ internal sealed partial class Puller
 		int read;
 		while ((read = await body.ReadAsync(buffer, cts.Token)) > 0)
 		{
-			cts.CancelAfter(t.Dead);
+			cts.CancelAfter(timing.Dead);
 			foreach (var heard in reader.Feed(buffer.AsSpan(0, read)))
 			{
 				switch (heard)

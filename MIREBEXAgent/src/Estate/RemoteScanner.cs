@@ -333,7 +333,7 @@ internal static partial class RemoteScanner
         if (theirs is { Files: { Count: > 0 } })
         {
             stage("Fetching what was kept of its last scan");
-            var kcw = Stopwatch.StartNew();
+            var keptSw = Stopwatch.StartNew();
             var coming = Path.Combine(home, "records.part");
             // A failed fetch is rethrown as HttpRequestException, so Plain reports it as a broken
             // link.
@@ -355,7 +355,7 @@ internal static partial class RemoteScanner
             // has already been fetched by this point.
             resume = before is not null && Report.Load() is not null
                      && File.Exists(RemoteFindings.FilePath);
-            AgentPaths.AppendLog($"scan for {name}: what was kept of its last scan came from it, {Format.Bytes(theirs.Bytes)} in {kcw.Elapsed.TotalSeconds:N1} s");
+            AgentPaths.AppendLog($"scan for {name}: what was kept of its last scan came from it, {Format.Bytes(theirs.Bytes)} in {keptSw.Elapsed.TotalSeconds:N1} s");
         }
         string mirrorDir = MirrorIn(home);
         // Refused as the scan starts, before anything is fetched.
