@@ -16,15 +16,15 @@ internal sealed class DevDrivesPlan
    /// <summary>
    /// The byte defaults are counts times 1024³: 10 GiB here, 4 GiB and 1 GiB below.
    /// </summary>
-   public long WorthBytes { get; set; } = 10L * 1024 * 1024 * 1024;
-   public long LowHostWorthBytes { get; set; } = 4L * 1024 * 1024 * 1024;
+   public long WorthBytes { get; set; } = DevDrives.WorthBytes;
+   public long LowHostWorthBytes { get; set; } = DevDrives.LowHostWorthBytes;
    /// <summary>
    /// This is a percentage, 15 meaning fifteen in a hundred.
    /// </summary>
-   public double LowHostPercent { get; set; } = 15;
-   public long MinDiskBytes { get; set; } = 1L * 1024 * 1024 * 1024;
-   public int EveryDays { get; set; } = 3;
-   public int MaxTries { get; set; } = 3;
+   public double LowHostPercent { get; set; } = DevDrives.LowHostPercent;
+   public long MinDiskBytes { get; set; } = DevDrives.MinDiskBytes;
+   public int EveryDays { get; set; } = DevDrives.EveryDays;
+   public int MaxTries { get; set; } = DevDrives.MaxTries;
    public DevDrivesTasks Tasks { get; set; } = new();
 }
 

@@ -139,8 +139,7 @@ internal sealed record ForeignFindings(
             });
         }
 
-        // The version is written as 1, which must stay equal to Version or Load will reject the
-        // file.
-        return new(1, from.Id, from.Name, found.Build, found.ScannedAtUtc, groups, finished ?? found.EndedUtc);
+        // Written at Version, the one Load reads back.
+        return new(Version, from.Id, from.Name, found.Build, found.ScannedAtUtc, groups, finished ?? found.EndedUtc);
     }
 }

@@ -280,7 +280,7 @@ internal sealed class LentListing : IDisposable
         var page = Pages[n];
         using var w = new Utf8JsonWriter(to, PageJson);
         w.WriteStartObject();
-        w.WriteNumber("v", 2);
+        w.WriteNumber("v", ListingPages.Version);
         w.WriteString("build", Build);
         w.WriteString("stamp", Stamp);
         w.WriteNumber("files", Files);
@@ -320,7 +320,7 @@ internal sealed class LentListing : IDisposable
         var buffer = new ArrayBufferWriter<byte>(1024 * 1024);
         await using var w = new Utf8JsonWriter(buffer, default);
         w.WriteStartObject();
-        w.WriteNumber("v", 1);
+        w.WriteNumber("v", RemoteListing.Version);
         w.WriteString("build", Build);
         w.WriteString("stamp", Stamp);
         w.WriteStartArray("roots");

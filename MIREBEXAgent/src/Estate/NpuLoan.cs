@@ -144,7 +144,7 @@ internal sealed class Outbox
             if (Volatile.Read(in this.done) != 0) return;
             // Backlog over 4 MiB (4 << 20 bytes) of unread text drops the link. dropped is set
             // before End so the reader stops rather than draining what is queued.
-            if (Interlocked.Read(in this.pendingBytes) > 4 << 20) { this.dropped = true; this.End(); return; }
+            if (Interlocked.Read(in this.pendingBytes) > NpuLoan.UnreadMax) { this.dropped = true; this.End(); return; }
             Interlocked.Add(ref this.pendingBytes, System.Text.Encoding.UTF8.GetByteCount(text));
             Interlocked.Exchange(ref this.lastWrite, Environment.TickCount64);
             this.channel.Writer.TryWrite(text);

@@ -64,7 +64,7 @@ internal sealed class LineReader
 		rest = pieces[^1];
 		// A partial line past 1,048,576 characters with no line-break yet is dropped, so a stream
 		// that never sends one cannot grow the buffer without bound.
-		if (rest.Length > 1048576)
+		if (rest.Length > NpuLoan.LineMax)
 			rest = "";
 		var heard = new List<Heard>();
 		for (var i = 0; i < pieces.Length - 1; i++)
@@ -247,7 +247,7 @@ internal sealed class Durations
 		{
 			last.Add(ms);
 			// Only the ten latest durations are kept, so the mean follows recent work.
-			if (last.Count > 10) last.RemoveAt(0);
+			if (last.Count > NpuLoan.DurationsKept) last.RemoveAt(0);
 		}
 	}
 
@@ -270,7 +270,7 @@ internal sealed class PerSecond
 		var now = Environment.TickCount64;
 		// Stamps older than 5000 ms fall out on every tick and read, so the rate covers the last
 		// five seconds.
-		while (at.Count > 0 && now - at.Peek() > 5000)
+		while (at.Count > 0 && now - at.Peek() > NpuLoan.RateWindowMs)
 			at.Dequeue();
 	}
 }

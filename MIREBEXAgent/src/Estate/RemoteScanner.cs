@@ -710,7 +710,7 @@ internal static partial class RemoteScanner
         };
         ListingPages.Save(remote, ListingIn(home));
         var cost = new RemoteCost(bytes.Fetched, bytes.Asks, mirror.MostHeld, timer.Elapsed.TotalSeconds, mirror.Failed.Count);
-        var findings = new RemoteFindings(1, AppBuild.Current, listing.Stamp, started, timer.Elapsed.TotalSeconds,
+        var findings = new RemoteFindings(RemoteFindings.Version, AppBuild.Current, listing.Stamp, started, timer.Elapsed.TotalSeconds,
             mediaCount, ai, Mapped(groups, mirrorDir), cost, DateTime.UtcNow);
         AgentPaths.WriteAtomic(RemoteFindings.FilePath, JsonSerializer.Serialize(findings, AgentConfig.Json));
 
