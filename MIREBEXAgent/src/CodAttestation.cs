@@ -232,7 +232,7 @@ internal static class PlatformReads
             // Firmware type 1 means BIOS (Legacy) and 2 means UEFI. Any other value, or a failed
             // call, reads as unknown.
             return GetFirmwareType(out var type)
-                ? type == 2 ? true : type == 1 ? false : (bool?)null
+                ? type == 2 ? true : type == 1 ? false : null
                 : null;
         }
         catch (Exception e) when (e is EntryPointNotFoundException or DllNotFoundException)

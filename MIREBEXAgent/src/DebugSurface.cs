@@ -505,7 +505,7 @@ static class FolderListing
                 {
                     // The field at 64 holds a reparse tag only for reparse points, so it is zeroed
                     // for everything else.
-                    entries.Add(new DirEntry(name, allocated, length, attributes, (uint)(attributes.HasFlag(FileAttributes.ReparsePoint) ? reparseTag : 0)));
+                    entries.Add(new DirEntry(name, allocated, length, attributes, attributes.HasFlag(FileAttributes.ReparsePoint) ? reparseTag : 0));
                 }
                 if (next == 0)
                 {

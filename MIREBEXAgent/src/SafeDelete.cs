@@ -98,8 +98,7 @@ internal static class SafeDelete
                   return one;
                }
 
-               Result done = one with { Gone = 1 };
-               return done;
+               return one with { Gone = 1 };
             }
             , helpers
       );

@@ -297,16 +297,15 @@ internal sealed class ScanFingerprints(string embeddingCacheKey, bool withAi,
     // The last two decoded pictures are kept, so both sides of a pair decode once.
     TextPicture? Picture(string path)
     {
-        var frames = decoded;
-        foreach ((string Path, TextPicture Frame) item in frames)
+        foreach ((string Path, TextPicture Frame) item in decoded)
             if (string.Equals(item.Path, path, StringComparison.OrdinalIgnoreCase))
                 return item.Frame;
         TextPicture? picture = TextPicture.Load(path);
         // A failed decode is not cached, so asking again retries the decode.
         if (picture is null) return null;
         // Only two pictures are kept, the size of one pair.
-        if (frames.Count == 2) frames.RemoveAt(0); // the oldest goes
-        frames.Add((path, picture));
+        if (decoded.Count == 2) decoded.RemoveAt(0); // the oldest goes
+        decoded.Add((path, picture));
         return picture;
     }
 

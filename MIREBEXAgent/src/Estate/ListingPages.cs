@@ -322,7 +322,7 @@ internal static class ListingPages
                 }
                 while (root < roots.Count && roots[root].Files.Count == counts[root]) root++;
                 // A line the head cannot answer for is a torn or mislaid body.
-                ListedFile? f = (root == roots.Count ? null : ListingLine.Parse(line)) ?? null;
+                ListedFile? f = root == roots.Count ? null : ListingLine.Parse(line);
                 if (f is null) { whole = false; return; }
                 roots[root].Files.Add(f);
             });
