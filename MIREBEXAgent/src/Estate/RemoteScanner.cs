@@ -188,8 +188,8 @@ internal static partial class RemoteScanner
     private sealed class SortFetch : ISortFetch
     {
         private readonly RemoteMirror mirror;
-        private readonly string pc;
-        public SortFetch(RemoteMirror mirror, string name) { this.mirror = mirror; pc = name; }
+        private readonly string name;
+        public SortFetch(RemoteMirror mirror, string name) { this.mirror = mirror; this.name = name; }
 
         public SortNeeds Refuse() => mirror.Refuse();
 
@@ -199,11 +199,11 @@ internal static partial class RemoteScanner
             // mirror is not asked for anything.
             if (needs.Asks == 0)
             {
-                AgentPaths.AppendLog($"scan for {pc}: its sets sorted in {needs.Took.TotalSeconds:N0} s from what was kept of its files: nothing fetched again for them");
+                AgentPaths.AppendLog($"scan for {name}: its sets sorted in {needs.Took.TotalSeconds:N0} s from what was kept of its files: nothing fetched again for them");
                 return;
             }
             var (fetched, bytes) = mirror.SortAhead(needs.Paths);
-            AgentPaths.AppendLog($"scan for {pc}: its sets look at {fetched:N0} photos again ({Format.Bytes(bytes)}), found in {needs.Took.TotalSeconds:N0} s " +
+            AgentPaths.AppendLog($"scan for {name}: its sets look at {fetched:N0} photos again ({Format.Bytes(bytes)}), found in {needs.Took.TotalSeconds:N0} s " +
                 $"without fetching: fetched just ahead of the sorting, {mirror.AheadAsks} asks at once");
         }
     }
