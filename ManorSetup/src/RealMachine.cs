@@ -120,9 +120,9 @@ internal sealed partial class RealMachine : IMachine
             await p.WaitForExitAsync();
             return p.ExitCode;
         }
-        catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == 1223)
+        catch (System.ComponentModel.Win32Exception e) when (e.NativeErrorCode == LamplighterGuard.Declined)
         {
-            return 1223;
+            return LamplighterGuard.Declined;
         }
         catch (System.ComponentModel.Win32Exception)
         {

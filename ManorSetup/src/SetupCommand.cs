@@ -370,8 +370,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 			? EveryoneInstall.SetUpMachine(places, machine, ui, o, version, selfExe)
 			: await machine.RunElevatedAsync(selfExe, EveryoneInstall.MachineSetupArgs(o));
 		if (code == 0) { ui.Detail($"Done: each account gets its own manor at its first sign-in, with the choices made here."); var others = OtherAccounts.JustMe(places); if (others is { Count: > 0 }) ui.Detail(OtherAccounts.JoinText(others)); ui.Log("everyone: machine part done"); return true; }
-		// 1223 is the code checked for a turned-down UAC prompt.
-		string why = code == 1223 ? "Windows' administrator prompt was turned down" : $"it ended with exit code {code}";
+		string why = code == LamplighterGuard.Declined ? "Windows' administrator prompt was turned down" : $"it ended with exit code {code}";
 		ui.Log("everyone: machine part failed (" + why + ")");
 		// On a PC already set up for everyone, a failed machine part still lets this account's
 		// update go on.
