@@ -62,7 +62,7 @@ internal sealed class HireRow(string id, string name)
     public string Problem =>
         GaveUp || Rehire is not null
             ? "Its download couldn't reach the download server."
-            : Reason is { Length: > 0 and <= 160 } r && !r.Contains('\\')
+            : Reason is { Length: > 0 and <= HireProgress.LongestReason } r && !r.Contains('\\')
                 ? HireProgress.Sentence(r)
                 : "It couldn't be installed this time.";
 }

@@ -218,7 +218,7 @@ internal sealed partial class SetupWindow : Form, IUiSink
             Text = "Full speed", AutoSize = true,
             Font = new Font("Segoe UI Semibold", 10F), Margin = new Padding(0, 4, 0, 0),
         };
-        nameBox = new TextBox { Width = 320, Font = new Font("Segoe UI", 10F), MaxLength = 60,
+        nameBox = new TextBox { Width = 320, Font = new Font("Segoe UI", 10F), MaxLength = ManorName.Longest,
             Margin = new Padding(0, 2, 0, 8) };
         nameBox.Text = ManorName.Suggested(ManorName.ForThisUser());
         keepData = new CheckBox
