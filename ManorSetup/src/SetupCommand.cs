@@ -16,7 +16,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 
 	// The ports a test replaces.
 	public Func<Architecture, NodePin?> PinFor { get; init; } = NodeRuntime.PinFor;
-	public string NodeDist { get; init; } = "https://nodejs.org/dist/v22.23.3/";
+	public string NodeDist { get; init; } = $"https://nodejs.org/dist/v{NodeRuntime.Version}/";
 
 	// Node's zip as this setup carries it for a target, or null when it has to be downloaded.
 	public Func<NodePin, Stream?> CarriedNode { get; init; } = NodeRuntime.Carried;
@@ -186,7 +186,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		ui.Detail($"{"Local AI".PadRight(width)}  {SetupFlow.LocalAiText(os)}");
 
 		// The Node install is reached only when pin is non-null, since a null pin returned above.
-		ui.Step($"Node 22.23.3 for {pin!.Arch}, which Castellan and its staff run on: {places.NodeDir}");
+		ui.Step($"Node {NodeRuntime.Version} for {pin!.Arch}, which Castellan and its staff run on: {places.NodeDir}");
 		if (NodeRuntime.InPlace(places.NodeDir, pin)) ui.Detail("In place already.");
 		else if (dry)
 		{

@@ -353,7 +353,7 @@ internal sealed class SetupFlow
         lines.Add(("Castellan", bundle.Manor.Version + ", carried in this setup"));
         var node = NodeRuntime.PinFor(Os);
         if (node != null) lines.Add(("Node", NodeRuntime.InPlace(places.NodeDir, node)
-            ? "22.23.3, in place already" : $"22.23.3, from nodejs.org ({node.ZipBytes / 1_000_000} MB, once, for all of them)"));
+            ? NodeRuntime.Version + ", in place already" : $"{NodeRuntime.Version}, from nodejs.org ({node.ZipBytes / 1_000_000} MB, once, for all of them)"));
         var chosen = Offered.Where(h => hires.Contains(h.Id) && !Barred(h)).ToList();
         // Lists carried hires first, then downloaded ones under one Staff heading, added the first
         // time a downloaded one appears.
