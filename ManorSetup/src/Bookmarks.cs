@@ -85,7 +85,7 @@ internal static class Bookmarks
                 // Open and untouched, so its own line says so, with how to
                 // bookmark the page by hand.
                 lines.Add((b.Name, Result.Open,
-                    $"{b.Name} is open, so it's left alone: on Castellan's page, Ctrl+D bookmarks it."));
+                    $"{b.Name} {LeftOpen}: on Castellan's page, Ctrl+D bookmarks it."));
                 continue;
             }
             // A dry run only reads: a profile counts as Added when the page isn't in its file yet,

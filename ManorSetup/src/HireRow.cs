@@ -61,8 +61,8 @@ internal sealed class HireRow(string id, string name)
     /// </summary>
     public string Problem =>
         GaveUp || Rehire is not null
-            ? "Its download couldn't reach the download server."
+            ? HireProgress.NetworkProblem
             : Reason is { Length: > 0 and <= HireProgress.LongestReason } r && !r.Contains('\\')
                 ? HireProgress.Sentence(r)
-                : "It couldn't be installed this time.";
+                : HireProgress.NoReason;
 }

@@ -181,9 +181,9 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		// DefaultIfEmpty keeps Max from throwing when nothing is fetched.
 		int width = Math.Max(bundle.All.Max(r => r.ShownName.Length), plan.Fetched.Select(f => f.File.Length).DefaultIfEmpty(0).Max());
 		foreach (var line in plan.Agents.Prepend(plan.Manor)) { var label = line.Release.ShownName.PadRight(width); ui.Detail($"{label}  {line.Text(o.Force, false)}", $"{label}  {line.Text(o.Force, true)}"); }
-		foreach (var (_, name) in plan.Fetched) ui.Detail($"{name.PadRight(width)}  to hire now, downloaded");
-		if (plan.Fetched.Count > 0) ui.Detail("Downloaded with this PC's license, from Castellan's releases.");
-		ui.Detail($"{"Local AI".PadRight(width)}  {SetupFlow.LocalAiText(os)}");
+		foreach (var (_, name) in plan.Fetched) ui.Detail($"{name.PadRight(width)}  {SetupFlow.FetchedText}");
+		if (plan.Fetched.Count > 0) ui.Detail(SetupFlow.FetchedNote);
+		ui.Detail($"{SetupFlow.LocalAiName.PadRight(width)}  {SetupFlow.LocalAiText(os)}");
 
 		// The Node install is reached only when pin is non-null, since a null pin returned above.
 		ui.Step($"Node {NodeRuntime.Version} for {pin!.Arch}, which Castellan and its staff run on: {places.NodeDir}");

@@ -517,10 +517,10 @@ internal sealed class SetupFlow
     {
         var bm = Steps.Where(s => s.Text.StartsWith("Bookmarks:", StringComparison.Ordinal))
             .SelectMany(s => s.Lines).ToList();
-        return (bm.Where(d => d.Contains("on the bookmarks bar", StringComparison.Ordinal)
-                && !d.Contains("(--dry-run: not written)", StringComparison.Ordinal))
+        return (bm.Where(d => d.Contains(Bookmarks.OnTheBar, StringComparison.Ordinal)
+                && !d.Contains(Bookmarks.NotWritten, StringComparison.Ordinal))
             .Select(d => d[..d.IndexOf(':')]).ToList(),
-            bm.Any(d => d.Contains("is open, so it's left alone", StringComparison.Ordinal)));
+            bm.Any(d => d.Contains(Bookmarks.LeftOpen, StringComparison.Ordinal)));
     }
     public void AddDetail(string text)
     {

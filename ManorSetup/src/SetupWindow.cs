@@ -609,8 +609,8 @@ internal sealed partial class SetupWindow : Form, IUiSink
             p.Fetched.Select(f => f.Item2.Length).DefaultIfEmpty(0).Max());
         var lines = p.Agents.Prepend(p.Manor).Select(part => part.Release.ShownName.PadRight(width)
             + "  " + part.Text(again.Checked, false)).ToList();
-        lines.AddRange(p.Fetched.Select(f => f.Item2.PadRight(width) + "  to hire now, downloaded"));
-        if (p.Fetched.Count > 0) lines.Add("Downloaded with this PC's license, from Castellan's releases.");
+        lines.AddRange(p.Fetched.Select(f => f.Item2.PadRight(width) + "  " + SetupFlow.FetchedText));
+        if (p.Fetched.Count > 0) lines.Add(SetupFlow.FetchedNote);
         plan.Text = string.Join(Environment.NewLine, lines);
     }
 
