@@ -24,9 +24,9 @@ internal sealed class HireProgress
     private HireRow? current;
     private bool summary;
 
-    public HireProgress(IEnumerable<(string Name, string To)> hires)
+    public HireProgress(IEnumerable<(string Id, string Name)> hires)
     {
-        rows = hires.Select(h => new HireRow(h.Name, h.To)).ToList();
+        rows = hires.Select(h => new HireRow(h.Id, h.Name)).ToList();
     }
 
     public IReadOnlyList<HireRow> Rows => rows;

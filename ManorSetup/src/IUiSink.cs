@@ -16,7 +16,7 @@ internal interface IUiSink
     {
     }
 
-    public void Hiring(IReadOnlyList<(string Name, string Via)> hires)
+    public void Hiring(IReadOnlyList<(string Id, string Name)> hires)
     {
     }
 #endif

@@ -94,7 +94,7 @@ namespace Manor.Setup
         extension(IUiSink sink)
         {
             public void Failed() { }
-            public void Hiring(IReadOnlyList<(string Name, string Via)> hires) { }
+            public void Hiring(IReadOnlyList<(string Id, string Name)> hires) { }
         }
 
         extension(Math)

@@ -72,8 +72,8 @@ internal sealed class SetupPlan
     public string? ImportFrom { get; init; }
     public string? ImportName { get; init; }
 
-    /// <summary>The agents the package does not carry but this setup downloaded to hire now: {agent id, file}.</summary>
-    public IReadOnlyList<(string Id, string File)> Fetched { get; init; } = Array.Empty<(string Id, string File)>();
+    /// <summary>The agents the package does not carry but this setup downloaded to hire now: {agent id, name}.</summary>
+    public IReadOnlyList<(string Id, string Name)> Fetched { get; init; } = Array.Empty<(string Id, string Name)>();
 
     /// <summary>
     /// Measures what the package carries against what is installed here, with the choices
@@ -107,13 +107,13 @@ internal sealed class SetupPlan
                 .Select(p => p.Decision == Decision.Carry && hire is not null && hire.Contains(p.Release.Id, StringComparer.OrdinalIgnoreCase)
                     ? p with { Decision = Decision.Hire }
                     : p)],
-            // What else to hire now, downloaded by this setup: {agent id, file}, keeping Hire
+            // What else to hire now, downloaded by this setup: {agent id, name}, keeping Hire
             // the one sign of having the file here (unlike the choice, which every selected
             // agent has, because the packer stops carrying it once a file is fetched).
             Fetched = [.. (hire ?? Array.Empty<string>())
                 .Where(id => !bundle.Agents.Any(a => a.Id.Equals(id, StringComparison.OrdinalIgnoreCase))
                     && fetchable is not null && fetchable.ContainsKey(id))
-                .Select(id => (Id: id, File: fetchable![id]))],
+                .Select(id => (Id: id, Name: fetchable![id]))],
             Force = force,
             // What the Manor asked for, only when it is asking: left to itself, a choice that
             // is already there stays whatever it is now, and a new one goes to the Installer's

@@ -179,7 +179,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		var plan = SetupPlan.Make(bundle, places, o.Force, o.Hire, o.DeveloperOptions, o.Use, covers, o.Pace, o.Name, o.ImportFrom, o.ImportName);
 		// The label width is the longest carried or fetched name, so every detail line lines up;
 		// DefaultIfEmpty keeps Max from throwing when nothing is fetched.
-		int width = Math.Max(bundle.All.Max(r => r.ShownName.Length), plan.Fetched.Select(f => f.File.Length).DefaultIfEmpty(0).Max());
+		int width = Math.Max(bundle.All.Max(r => r.ShownName.Length), plan.Fetched.Select(f => f.Name.Length).DefaultIfEmpty(0).Max());
 		foreach (var line in plan.Agents.Prepend(plan.Manor)) { var label = line.Release.ShownName.PadRight(width); ui.Detail($"{label}  {line.Text(o.Force, false)}", $"{label}  {line.Text(o.Force, true)}"); }
 		foreach (var (_, name) in plan.Fetched) ui.Detail($"{name.PadRight(width)}  {SetupFlow.FetchedText}");
 		if (plan.Fetched.Count > 0) ui.Detail(SetupFlow.FetchedNote);
@@ -467,7 +467,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		string parts = string.Join(", and ", new[]
 		{
 			kept.Count > 0 ? List(kept.Select(p => p.Release.Name)) + " (installed here already)" : "",
-			plan.Hired.Count + plan.Fetched.Count == 0 ? "" : List(plan.Hired.Select(p => p.Release.Name).Concat(plan.Fetched.Select(f => f.File))) + " (hired now)",
+			plan.Hired.Count + plan.Fetched.Count == 0 ? "" : List(plan.Hired.Select(p => p.Release.Name).Concat(plan.Fetched.Select(f => f.Name))) + " (hired now)",
 		}.Where(x => x.Length > 0));
 		string what = plan.WithManor ? parts.Length > 0 ? "Castellan, and " + parts : "Castellan" : parts.Length > 0 ? parts : "The staff installed here";
 		ui.Step(plan.WithManor ? what + ", by the installer of the Castellan this setup carries:" : what + ", by the installed Castellan's installer (it is newer than this setup's):");

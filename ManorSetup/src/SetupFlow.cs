@@ -399,13 +399,13 @@ internal sealed class SetupFlow
         // Pads every name to the widest release or fetched name so the text columns line up.
         var width = Math.Max(
             bundle.All.Max(r => r.ShownName.Length),
-            plan.Fetched.Select(f => f.Item2.Length).DefaultIfEmpty(0).Max());
+            plan.Fetched.Select(f => f.Name.Length).DefaultIfEmpty(0).Max());
         return plan.Agents.Prepend(plan.Manor).Select(part => part.Release.ShownName.PadRight(width) + "  "
                 + part.Text(Again, false) +
                 (JustFree && part.Decision == Decision.Hire &&
                  part.Release.Id.Equals("talvevo", StringComparison.OrdinalIgnoreCase)
                     ? ", " + FreeText : ""))
-            .Concat(plan.Fetched.Select(f => f.Item2.PadRight(width) + "  " + FetchedText))
+            .Concat(plan.Fetched.Select(f => f.Name.PadRight(width) + "  " + FetchedText))
             .Concat(plan.Fetched.Count > 0 ? new[] { FetchedNote } : Array.Empty<string>())
             .Append(LocalAiName.PadRight(width) + "  " + (JustFree
                 ? LocalAiWaits : LocalAiText(Os)))
@@ -496,7 +496,7 @@ internal sealed class SetupFlow
     // One bar per release still to fetch, filled from the run's own narration.
     public HireProgress Hires { get; private set; }
     private int hiringStep = -1;
-    public void HiringNow(IEnumerable<(string Name, string Id)> hires)
+    public void HiringNow(IEnumerable<(string Id, string Name)> hires)
     {
         Hires = new HireProgress(hires);
         // Ties the bars to the current last step, so only that step's detail lines feed them.

@@ -606,10 +606,10 @@ internal sealed partial class SetupWindow : Form, IUiSink
         // Names are padded to the longest of all carried and downloaded names, so the second
         // column lines up. DefaultIfEmpty keeps Max from throwing when nothing is downloaded.
         int width = Math.Max(bundle.All.Max(r => r.ShownName.Length),
-            p.Fetched.Select(f => f.Item2.Length).DefaultIfEmpty(0).Max());
+            p.Fetched.Select(f => f.Name.Length).DefaultIfEmpty(0).Max());
         var lines = p.Agents.Prepend(p.Manor).Select(part => part.Release.ShownName.PadRight(width)
             + "  " + part.Text(again.Checked, false)).ToList();
-        lines.AddRange(p.Fetched.Select(f => f.Item2.PadRight(width) + "  " + SetupFlow.FetchedText));
+        lines.AddRange(p.Fetched.Select(f => f.Name.PadRight(width) + "  " + SetupFlow.FetchedText));
         if (p.Fetched.Count > 0) lines.Add(SetupFlow.FetchedNote);
         plan.Text = string.Join(Environment.NewLine, lines);
     }

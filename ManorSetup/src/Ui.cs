@@ -71,7 +71,7 @@ internal sealed class Ui
     }
 
     // Passed on to a window, and only when there is something in it.
-    public void Hiring(IReadOnlyList<(string Name, string Via)> hires)
+    public void Hiring(IReadOnlyList<(string Id, string Name)> hires)
     {
         if (hires.Count > 0) sink?.Hiring(hires);
     }
