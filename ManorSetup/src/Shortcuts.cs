@@ -30,9 +30,9 @@ internal static class Shortcuts
         new(lnk, RealMachine.Conhost, $"--headless \"{p.MachineSetupExe}\" open", $"{p.MachineIcon},0", p.MachineDir, Description) { AppId = "JalbeVex.Castellan" };
 
     // Is this one of the shortcuts we put there - ours by where it points.
-    public static bool Ours(ValueTuple<string, string>? link, Places p) =>
-        link is { } l && ($"{l.Item1} {l.Item2}".Contains(p.SetupDir, StringComparison.OrdinalIgnoreCase)
-            || string.Equals(l.Item1.Trim('"'), p.Launcher, StringComparison.OrdinalIgnoreCase));
+    public static bool Ours((string Target, string Arguments)? link, Places p) =>
+        link is { } l && ($"{l.Target} {l.Arguments}".Contains(p.SetupDir, StringComparison.OrdinalIgnoreCase)
+            || string.Equals(l.Target.Trim('"'), p.Launcher, StringComparison.OrdinalIgnoreCase));
 
     /// <summary>
     /// Where ours used to go, where what sits there is still ours
