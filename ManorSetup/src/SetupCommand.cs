@@ -48,11 +48,11 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		ui.Log($"setup {version} started, from {selfExe}");
 
 		// One install for the whole PC, or this account alone: asked for, or what Castellan already is here.
-		bool since = o.Verb == Verb.Account;
-		bool everyone = since || o.Everyone || places.ForEveryone;
-		ui.Log($"for: {(since ? "this account, by the Everyone install" : o.Everyone ? "everyone on this PC" : places.ForEveryone ? "this account, in the Everyone install" : "this account alone")}");
+		bool account = o.Verb == Verb.Account;
+		bool everyone = account || o.Everyone || places.ForEveryone;
+		ui.Log($"for: {(account ? "this account, by the Everyone install" : o.Everyone ? "everyone on this PC" : places.ForEveryone ? "this account, in the Everyone install" : "this account alone")}");
 		ui.Line("Castellan keeps your manor: the home page of your staff on this PC: who's at work, starting and stopping them, and each one's own page.");
-		ui.Line(o.Everyone && !since
+		ui.Line(o.Everyone && !account
 			? $"This sets up Castellan for everyone on this PC, starting with {user}: each account gets its own manor at its first sign-in. Your manor's employees are hired from its page: the first of them now, if you choose them, and any more later."
 			: $"This sets up Castellan for {user}. Your manor's employees are hired from its page: the first of them now, if you choose them, and any more later.");
 		ui.Line("");
@@ -85,7 +85,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 
 		// This-PC details first, so a machine the carried Nodes don't cover is stopped on before anything else is asked (hiring, licensing).
 		var pin = PinFor(os);
-		ui.Step(o.Everyone && !since
+		ui.Step(o.Everyone && !account
 			? $"This PC: Windows on {ArchName(os)}, for everyone on it. An administrator sets Castellan up for the PC once (Windows asks); each account's manor goes in its own folder, {user}'s in {places.Profile}."
 			: $"This PC: Windows on {ArchName(os)}, for {user}. No administrator rights are needed: everything goes in {places.Profile}.");
 		if (pin == null)
@@ -104,7 +104,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		}
 
 		// An administrator sets Castellan up for the PC once: Windows asks for one.
-		if (o.Everyone && !since && !await MachinePartAsync(o, dry))
+		if (o.Everyone && !account && !await MachinePartAsync(o, dry))
 		{
 			ui.StopLog();
 			return 1;
@@ -175,8 +175,8 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		}
 
 		// A covered agent whose CLI is already on disk isn't downloaded again.
-		var covers = covered.Where(c => !File.Exists(places.AgentCli(c.Key))).ToDictionary(c => c.Key, c => c.Value, StringComparer.OrdinalIgnoreCase);
-		var plan = SetupPlan.Make(bundle, places, o.Force, o.Hire, o.DeveloperOptions, o.Use, covers, o.Pace, o.Name, o.ImportFrom, o.ImportName);
+		var fetchable = covered.Where(c => !File.Exists(places.AgentCli(c.Key))).ToDictionary(c => c.Key, c => c.Value, StringComparer.OrdinalIgnoreCase);
+		var plan = SetupPlan.Make(bundle, places, o.Force, o.Hire, o.DeveloperOptions, o.Use, fetchable, o.Pace, o.Name, o.ImportFrom, o.ImportName);
 		// The label width is the longest carried or fetched name, so every detail line lines up;
 		// DefaultIfEmpty keeps Max from throwing when nothing is fetched.
 		int width = Math.Max(bundle.All.Max(r => r.ShownName.Length), plan.Fetched.Select(f => f.Name.Length).DefaultIfEmpty(0).Max());
@@ -478,9 +478,9 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		string stage = Path.Combine(places.Unpacked, "Manor-" + bundle!.Manor.Version);
 		// A newer installed Castellan runs its own CLI; otherwise the carried one's source is
 		// unpacked into stage and run from there.
-		string argv = plan.WithManor ? Path.Combine(stage, "src", "cli.ts") : places.ManorCli;
-		var staff = toInstall.ToDictionary(a => a.Release.Id, a => Path.Combine(places.Unpacked, a.Release.File));
-		var arguments = plan.InstallerArgs(cli: argv, files: staff, dryRun: places.Sandbox);
+		string cli = plan.WithManor ? Path.Combine(stage, "src", "cli.ts") : places.ManorCli;
+		var files = toInstall.ToDictionary(a => a.Release.Id, a => Path.Combine(places.Unpacked, a.Release.File));
+		var arguments = plan.InstallerArgs(cli: cli, files: files, dryRun: places.Sandbox);
 		if (dry)
 		{
 			ui.Detail($"The releases unpacked in {places.Unpacked}, then:");
