@@ -121,7 +121,7 @@ internal sealed class HiringGuide
     {
         // Strip a UTF-8 byte-order mark: System.Text.Json will not parse one and
         // fails the whole table (the guide opens empty and no role can be hired).
-        var reader = staffJson.AsSpan().TrimStart('\uFEFF');
+        var text = staffJson.AsSpan().TrimStart('\uFEFF');
 
         // The titles the roles are shown by (the table the tray reads too), in its order.
         var titles = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
@@ -139,7 +139,7 @@ internal sealed class HiringGuide
             }
         }
 
-        using var doc = JsonDocument.Parse(reader.ToString());
+        using var doc = JsonDocument.Parse(text.ToString());
         var root = doc.RootElement;
 
         var uses = new List<Use>();
@@ -166,7 +166,7 @@ internal sealed class HiringGuide
                 if (id == null || Flag(a, "internal") || Flag(a, "heldBack")) continue;
                 var developer = a.TryGetProperty(DeveloperUse, out var d) && d.ValueKind == JsonValueKind.True;
                 // where it comes from
-                var getKind = a.TryGetProperty("release", out var r) && r.ValueKind == JsonValueKind.Object
+                var kind = a.TryGetProperty("release", out var r) && r.ValueKind == JsonValueKind.Object
                     ? Str(r, "kind") : null;
                 var bundled = offered.Contains(id);
                 // Any tier outside the three known names falls back by kind: a developer needs a
@@ -175,7 +175,7 @@ internal sealed class HiringGuide
                     ? Str(a, "tier")!
                     : developer ? "workshop" : "household";
                 // bundled, or fetchable
-                var have = bundled || (getKind == "node" && fetched?.Invoke(id, tier) == true);
+                var have = bundled || (kind == "node" && fetched?.Invoke(id, tier) == true);
                 if (!have) continue;
 
                 // Only the first entry of fills counts; an empty, missing or non-string first
@@ -189,14 +189,14 @@ internal sealed class HiringGuide
                     : new List<string>();
                 // Null when autonomous is absent or not a boolean, so "not stated" stays apart
                 // from false.
-                var free = a.TryGetProperty("autonomous", out var f)
+                var autonomous = a.TryGetProperty("autonomous", out var f)
                     && f.ValueKind is JsonValueKind.True or JsonValueKind.False
                         ? f.GetBoolean() : (bool?)null;
                 var needs = a.TryGetProperty("needs", out var ns) && ns.ValueKind == JsonValueKind.Array
                     ? ns.EnumerateArray().Where(x => x.ValueKind == JsonValueKind.String).Select(x => x.GetString()!).ToList()
                     : new List<string>();
                 staff.Add(new Hireling(id, Str(a, "name") ?? id, Str(a, "role") ?? "", fills
-                    , titles.GetValueOrDefault(fills, fills), Str(a, "category"), completes, free, developer, bundled)
+                    , titles.GetValueOrDefault(fills, fills), Str(a, "category"), completes, autonomous, developer, bundled)
                     { Needs = needs, Ai = !string.IsNullOrEmpty(Str(a, "ai")), Tier = tier }
                 );
             }
