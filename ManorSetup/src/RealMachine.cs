@@ -191,10 +191,10 @@ internal sealed partial class RealMachine : IMachine
     {
         // PowerShell ends a single-quoted string at any of these quote marks, so each one is
         // doubled, not only the plain apostrophe.
-        var allowed = "'‘’‚‛";
+        var quotes = "'‘’‚‛";
         var text = new StringBuilder(s.Length + 2).Append('\'');
         // For example, O'Brien becomes 'O''Brien'.
-        foreach (var c in s) text.Append(allowed.Contains(c) ? "" + c + c : c);
+        foreach (var c in s) text.Append(quotes.Contains(c) ? "" + c + c : c);
         return text.Append('\'').ToString();
     }
 

@@ -577,9 +577,9 @@ internal sealed class SetupFlow
         if (step.StartsWith("Castellan for everyone", StringComparison.Ordinal))
             return "Removing Castellan for everyone on this PC";
         var colon = step.IndexOf(':');
-        var name2 = colon > 0 ? step[..colon] : step;
+        var title = colon > 0 ? step[..colon] : step;
         // Caps names at 60 characters: longer ones keep 57 and add "...", 60 in all.
-        return name2.Length <= 60 ? name2 : name2[..57] + "...";
+        return title.Length <= 60 ? title : title[..57] + "...";
     }
 
     private const string OwnUninstall = ": its own uninstall";
