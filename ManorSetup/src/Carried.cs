@@ -62,8 +62,8 @@ internal static class Carried
         // new one.
         File.Move(next, path, overwrite: true);
 
-        /// A release the next edition no longer carries would leave its last copy behind.
-        /// Anything in here that this write didn't come from goes.
+        // A release the next edition no longer carries would leave its last copy behind.
+        // Anything in here that this write didn't come from goes.
         HashSet<string> known = new(
             tools.Select(r => r.File).Append(Manifest), StringComparer.OrdinalIgnoreCase);
 

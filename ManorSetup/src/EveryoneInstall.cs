@@ -73,13 +73,13 @@ internal static class EveryoneInstall
             Setup = version,
             At = now.ToUniversalTime().ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
 
-            /// What isn't given this time keeps the answer the setup before wrote.
+            // What isn't given this time keeps the answer the setup before wrote.
             Use = o.Use ?? before?.Use,
             Pace = o.Pace ?? before?.Pace,
 
             Hire = o.Hire.Count > 0 || before is null ? o.Hire : before.Hire,
 
-            /// Terms agreed to now are the current ones; otherwise those agreed to before stand.
+            // Terms agreed to now are the current ones; otherwise those agreed to before stand.
             TermsAccepted = o.AcceptTerms ? Terms.Effective : before?.TermsAccepted,
         };
 
@@ -122,13 +122,13 @@ internal static class EveryoneInstall
     /// </summary>
     public static Options? AccountOptions(Places p, Options given)
     {
-        /// Not a setup for everyone, or an account already set up and marked: nothing is done.
+        // Not a setup for everyone, or an account already set up and marked: nothing is done.
         if (!p.ForEveryone || (p.SetUp && File.Exists(p.EveryoneAccount)))
         {
             return null;
         }
 
-        /// An account set up but without its mark is repaired: nothing is chosen again for it.
+        // An account set up but without its mark is repaired: nothing is chosen again for it.
         Choices choices = Read(p) ?? new();
         // SetUp without the mark means the account was set up before; its choices aren't applied
         // again over what it has.
@@ -220,8 +220,8 @@ internal static class EveryoneInstall
             new([accounts, "/setowner", Administrators, "/C", "/Q"],
                 "Windows didn't make the administrators the owner of the accounts' list"),
 
-            /// Every account may add files to the accounts' list, and CREATOR OWNER has full control
-            /// of what each one makes there.
+            // Every account may add files to the accounts' list, and CREATOR OWNER has full control
+            // of what each one makes there.
             new([accounts, "/grant", $"{Users}:(CI)(WD,AD,WEA,WA)",
                 $"{CreatorOwner}:(OI)(CI)(IO)F", "/C", "/Q"],
             "Windows didn't let every account add itself to the accounts' list"),
@@ -249,7 +249,7 @@ internal static class EveryoneInstall
             ui.Step($"Castellan's own copy, for every account: {p.MachineSetupExe}");
             Directory.CreateDirectory(Path.GetDirectoryName(p.MachineSetupExe)!);
 
-            /// Already running as the machine-wide copy: there's nothing to copy.
+            // Already running as the machine-wide copy: there's nothing to copy.
             if (!p.IsMachineCopy(self))
             {
                 try
@@ -277,8 +277,8 @@ internal static class EveryoneInstall
             Directory.CreateDirectory(LicenseFolder(p));
             Directory.CreateDirectory(OtherAccounts.Dir(p));
 
-            /// Not for a sandbox: its setups run back to back, and ACLs aren't undone by removing
-            /// a folder, so running these against a real one's would strand the next sandbox's.
+            // Not for a sandbox: its setups run back to back, and ACLs aren't undone by removing
+            // a folder, so running these against a real one's would strand the next sandbox's.
             if (!p.Sandbox)
             {
                 string icacls = Path.Combine(Environment.SystemDirectory, "icacls.exe");
@@ -291,7 +291,7 @@ internal static class EveryoneInstall
                     {
                         if (step.Fails is null)
                         {
-                            /// A step that may fail: it's reported and setup goes on.
+                            // A step that may fail: it's reported and setup goes on.
                             ui.Detail($"Windows kept every account's right to change some of what's there: {output.Trim()}");
                         }
                         else
