@@ -198,7 +198,7 @@ internal static class EveryoneInstall
 
         string license = LicenseFolder(p);
 
-        AccessRun[] runs =
+        return
         [
             new([p.Shared, "/remove:g", Users, "/T", "/C", "/Q"], null),
 
@@ -232,8 +232,6 @@ internal static class EveryoneInstall
             new([license, "/grant", $"{Users}:(OI)(CI)M", "/T", "/C", "/Q"],
                 "Windows didn't let every account change the PC's license folder"),
         ];
-
-        return [.. runs];
     }
 
     /// <summary>

@@ -433,7 +433,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		catch (Exception e) when (e is IOException or UnauthorizedAccessException or InvalidDataException)
 		{
 			// The install itself worked: a staff member hired later from the page falls back to downloading.
-			ui.Detail($"Couldn't keep them there: {e.Message} {"Castellan is set up all the same"}; running the setup again tries again.");
+			ui.Detail($"Couldn't keep them there: {e.Message} Castellan is set up all the same; running the setup again tries again.");
 			ui.Log($"carried: {e}");
 		}
 	}
