@@ -271,7 +271,7 @@ internal sealed class SetupPlan
         if (Fetched.Count > 0)
         {
             // Each agent hired above records where its own file came from (agentstore.ps1's
-            // --rehire-later switch, day 295); this switch records the same for the Manor in
+            // --rehire-later switch); this switch records the same for the Manor in
             // its own app.json, which no per-agent CLI reaches.
             args.Add("--rehire-later");
         }

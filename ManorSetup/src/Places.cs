@@ -17,7 +17,7 @@ internal sealed class Places
     /// <summary>
     /// Only the removal paths below use this name. Nothing creates a link with it.
     /// </summary>
-    public const string OldLinkName = "Manor.lnk";  // what this install put down before the rename (#049); removed, never recreated
+    public const string OldLinkName = "Manor.lnk";  // what this install put down before the rename; removed, never recreated
 
     /// <summary>This user's profile folder (USERPROFILE / C:\Users\name).</summary>
     public required string Profile { get; init; }
@@ -74,7 +74,7 @@ internal sealed class Places
     public string Settings => Path.Combine(Home, "settings.json");          // the page's port lives in settings.port (paths.ts's settingsFile)
     public string StartMenuLink => Path.Combine(StartMenu, LinkName);
     public string DesktopLink => Path.Combine(Desktop, LinkName);
-    public string OldStartMenuLink => Path.Combine(StartMenu, OldLinkName); // Manor.lnk, before the rename (#049)
+    public string OldStartMenuLink => Path.Combine(StartMenu, OldLinkName); // Manor.lnk, before the rename
     public string OldDesktopLink => Path.Combine(Desktop, OldLinkName);
     public string InstalledBy => Path.Combine(Home, "installed-by.json");   // who set this manor up (src\setup.ts's markInstallUser)
     /// <summary>
@@ -101,7 +101,7 @@ internal sealed class Places
     /// </summary>
     public string Registry => Path.Combine(Home, "agents.json");
 
-    // Setup for everyone (#046): a PC set up for everyone keeps one manor under Program Files and
+    // Setup for everyone: a PC set up for everyone keeps one manor under Program Files and
     // one shown-to-everyone uninstall entry under HKEY_LOCAL_MACHINE, and one admin's setup marks the
     // PC for every account (src\shared.ts, src\setup.ts). A copy setup.ts has marked reads
     // everyone-account.json for which account's manor to work on (setupHome).

@@ -5,7 +5,7 @@ namespace Manor.Setup;
 
 /// <summary>What one start of the setup shows and does with, per agent.</summary>
 /// <param name="Id">the staff.json id, the directory name the CLI and the agent's library are under; validated before it is ever a path</param>
-/// <param name="NodeCandidates">where staff.json says the agent's private node.exe is; a list because one machine may keep the copy a folder moved to next to an older one (Castellan's Burrow, day 272), and order is the candidate order</param>
+/// <param name="NodeCandidates">where staff.json says the agent's private node.exe is; a list because one machine may keep the copy a folder moved to next to an older one (Castellan's Burrow), and order is the candidate order</param>
 internal sealed record StaffMember(string Id, string Name, string Role, string Kind, IReadOnlyList<string> NodeCandidates, bool Unsold = false)
 {
     /// <summary>The task name for this member's home page on this machine, as TaskNames forms it.</summary>
@@ -119,7 +119,7 @@ internal static class Staff
     public static bool IsInstalled(StaffMember m, Places p) =>
         m.IsTalvevo ? TalvevoHere.Find(p).Installed : File.Exists(p.AgentCli(m.Id));
 
-    /// <summary>One staff.json path, with the placeholders DAY 226 named expanded (%USERPROFILE% and %LOCALAPPDATA% from the elevated user's profile, %ProgramFiles% from this process).</summary>
+    /// <summary>One staff.json path, with its placeholders expanded (%USERPROFILE% and %LOCALAPPDATA% from the elevated user's profile, %ProgramFiles% from this process).</summary>
     public static string Expand(string s, Places p) =>
         Environment.ExpandEnvironmentVariables(s
             .Replace("%USERPROFILE%", p.Profile, StringComparison.OrdinalIgnoreCase)
