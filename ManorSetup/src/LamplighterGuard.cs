@@ -85,12 +85,12 @@ internal static class LamplighterGuard
         // or version lookup.
         if (!Present(p, g)) return (How.None, "", []);
         var agentCli = p.AgentCli(g.Id);
-        var agentApp = ReleaseInfo.ReadFrom(p.AgentApp(g.Id));
+        var installed = ReleaseInfo.ReadFrom(p.AgentApp(g.Id));
         // The CLI is used only with a node to run it, the CLI on disk, a readable release, and a
         // version at or above GuardOffSince; e.g. 0.3.9 for the Lamplighter falls through to the
         // script.
-        if (node != null && File.Exists(agentCli) && agentApp != null
-            && Versions.Compare(agentApp.Version, g.GuardOffSince) >= 0)
+        if (node != null && File.Exists(agentCli) && installed != null
+            && Versions.Compare(installed.Version, g.GuardOffSince) >= 0)
             return (How.Cli, node, [agentCli, "guard", "off"]);
         var script = Script(p, g);
         // Present but without its uninstaller: Stuck, so the caller stops instead of removing the

@@ -180,7 +180,7 @@ internal sealed class SetupCommand(Places places, IMachine machine, Ui ui, Bundl
 		// The label width is the longest carried or fetched name, so every detail line lines up;
 		// DefaultIfEmpty keeps Max from throwing when nothing is fetched.
 		int width = Math.Max(bundle.All.Max(r => r.ShownName.Length), plan.Fetched.Select(f => f.Name.Length).DefaultIfEmpty(0).Max());
-		foreach (var line in plan.Agents.Prepend(plan.Manor)) { var label = line.Release.ShownName.PadRight(width); ui.Detail($"{label}  {line.Text(o.Force, false)}", $"{label}  {line.Text(o.Force, true)}"); }
+		foreach (var part in plan.Agents.Prepend(plan.Manor)) { var label = part.Release.ShownName.PadRight(width); ui.Detail($"{label}  {part.Text(o.Force, false)}", $"{label}  {part.Text(o.Force, true)}"); }
 		foreach (var (_, name) in plan.Fetched) ui.Detail($"{name.PadRight(width)}  {SetupFlow.FetchedText}");
 		if (plan.Fetched.Count > 0) ui.Detail(SetupFlow.FetchedNote);
 		ui.Detail($"{SetupFlow.LocalAiName.PadRight(width)}  {SetupFlow.LocalAiText(os)}");
